@@ -1,0 +1,12 @@
+using System;
+
+namespace FreeVideoConverter.Controls;
+
+/// <summary>
+/// Carries which kind of value changed, so a handler can tell range edits from position moves.
+/// </summary>
+public sealed class TimelineChangedEventArgs : EventArgs
+{
+    public TimelineChangedEventArgs(TimelineChangeKind kind)=>Kind=kind;
+    public TimelineChangeKind Kind { get; }
+}
