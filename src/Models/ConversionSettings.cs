@@ -4,7 +4,7 @@ namespace FreeVideoConverter.Models;
 /// This is the immutable, init-only set of settings for one conversion. JobConversionOptions is the
 /// editable form and converts to and from this class.
 /// </summary>
-public sealed class ConversionSettings
+public sealed record ConversionSettings
 {
     public required ConversionPreset Preset { get; init; }
     public required string OutputDirectory { get; init; }
@@ -39,6 +39,11 @@ public sealed class ConversionSettings
     /// ToSettings share one instance instead.
     /// </summary>
     public ProEncodingOptions EncodingOptions { get; init; } = new();
+    /// <summary>
+    /// When set, only this many seconds from the start of the trim window are converted, for a
+    /// quick sample of the settings.
+    /// </summary>
+    public double? SampleDuration { get; init; }
 }
 
 /// <summary>

@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using FreeVideoConverter.Resources;
+using FreeVideoConverter.Models;
 
 namespace FreeVideoConverter.Models;
 

@@ -29,6 +29,12 @@ public sealed record ProEncodingOptions
     public int AudioQuality { get; init; } = 7;
     public string Profile { get; init; } = "Auto";
     public string Speed { get; init; } = "Auto";
+    /// <summary>
+    /// Playback speed of the output in percent. No setting changes it, so outputs keep the
+    /// source's speed and estimates never divide by zero.
+    /// </summary>
+    [JsonIgnore]
+    public double SpeedPercent => 100;
     public string Tune { get; init; } = "Auto";
     public int? GopSize { get; init; }
     public int? MaximumBFrames { get; init; }

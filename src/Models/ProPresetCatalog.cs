@@ -841,14 +841,3 @@ pro-youtube-720¦YouTube - HD 720p¦5842¦224¦¦¦main¦25¦0¦¦true
         };
     }
 }
-
-/// <summary>
-/// Group is one of "Video", "Audio" or "Images" in the families defined here. PresetIds lists ids
-/// in the order they are shown.
-/// </summary>
-public sealed record ProFormatFamily(
-    string Name,
-    string Code,
-    string Icon,
-    string Group,
-    IReadOnlyList<string> PresetIds);

@@ -15,6 +15,8 @@ using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
 
+using static FreeVideoConverter.Services.LocalizationService.AttachedProperties;
+
 namespace FreeVideoConverter.Services;
 
 public sealed partial class LocalizationService
@@ -40,19 +42,26 @@ public sealed partial class LocalizationService
     public CultureInfo Culture { get; private set; } = CultureInfo.GetCultureInfo("en-US");
     public static void MarkLiveText(TextBlock target) => target.SetValue(LiveTextProperty, true);
 
-    private static readonly DependencyProperty LiveTextProperty =
-        DependencyProperty.RegisterAttached("LiveText", typeof(bool), typeof(LocalizationService), new PropertyMetadata(false));
-    private static readonly DependencyProperty ContentArgumentsProperty =
-        DependencyProperty.RegisterAttached("ContentArguments", typeof(object[]), typeof(LocalizationService));
-    private static readonly DependencyProperty ToolTipArgumentsProperty =
-        DependencyProperty.RegisterAttached("ToolTipArguments", typeof(object[]), typeof(LocalizationService));
-    private static readonly DependencyProperty TitleKeyProperty = DependencyProperty.RegisterAttached("TitleKey", typeof(string), typeof(LocalizationService));
-    private static readonly DependencyProperty TextKeyProperty = DependencyProperty.RegisterAttached("TextKey", typeof(string), typeof(LocalizationService));
-    private static readonly DependencyProperty ContentKeyProperty = DependencyProperty.RegisterAttached("ContentKey", typeof(string), typeof(LocalizationService));
-    private static readonly DependencyProperty HeaderKeyProperty = DependencyProperty.RegisterAttached("HeaderKey", typeof(string), typeof(LocalizationService));
-    private static readonly DependencyProperty ToolTipKeyProperty = DependencyProperty.RegisterAttached("ToolTipKey", typeof(string), typeof(LocalizationService));
-    private static readonly DependencyProperty AutomationKeyProperty = DependencyProperty.RegisterAttached("AutomationKey", typeof(string), typeof(LocalizationService));
-    private static readonly DependencyProperty AutomationHelpKeyProperty = DependencyProperty.RegisterAttached("AutomationHelpKey", typeof(string), typeof(LocalizationService));
+    /// <summary>
+    /// The attached properties live in their own class, so that Text, PresetName and SetLanguage run
+    /// without loading WPF.
+    /// </summary>
+    internal static class AttachedProperties
+    {
+        internal static readonly DependencyProperty LiveTextProperty =
+            DependencyProperty.RegisterAttached("LiveText", typeof(bool), typeof(LocalizationService), new PropertyMetadata(false));
+        internal static readonly DependencyProperty ContentArgumentsProperty =
+            DependencyProperty.RegisterAttached("ContentArguments", typeof(object[]), typeof(LocalizationService));
+        internal static readonly DependencyProperty ToolTipArgumentsProperty =
+            DependencyProperty.RegisterAttached("ToolTipArguments", typeof(object[]), typeof(LocalizationService));
+        internal static readonly DependencyProperty TitleKeyProperty = DependencyProperty.RegisterAttached("TitleKey", typeof(string), typeof(LocalizationService));
+        internal static readonly DependencyProperty TextKeyProperty = DependencyProperty.RegisterAttached("TextKey", typeof(string), typeof(LocalizationService));
+        internal static readonly DependencyProperty ContentKeyProperty = DependencyProperty.RegisterAttached("ContentKey", typeof(string), typeof(LocalizationService));
+        internal static readonly DependencyProperty HeaderKeyProperty = DependencyProperty.RegisterAttached("HeaderKey", typeof(string), typeof(LocalizationService));
+        internal static readonly DependencyProperty ToolTipKeyProperty = DependencyProperty.RegisterAttached("ToolTipKey", typeof(string), typeof(LocalizationService));
+        internal static readonly DependencyProperty AutomationKeyProperty = DependencyProperty.RegisterAttached("AutomationKey", typeof(string), typeof(LocalizationService));
+        internal static readonly DependencyProperty AutomationHelpKeyProperty = DependencyProperty.RegisterAttached("AutomationHelpKey", typeof(string), typeof(LocalizationService));
+    }
 
     private LocalizationService()
     {

@@ -1,4 +1,5 @@
 using FreeVideoConverter.Models;
+using System.IO;
 
 namespace FreeVideoConverter.Services;
 
