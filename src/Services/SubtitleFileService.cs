@@ -1,5 +1,6 @@
 using System.Buffers;
 using System.Globalization;
+using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
 using FreeVideoConverter.Models;
