@@ -10,3 +10,8 @@ public sealed class TimelineChangedEventArgs : EventArgs
     public TimelineChangedEventArgs(TimelineChangeKind kind)=>Kind=kind;
     public TimelineChangeKind Kind { get; }
 }
+
+/// <summary>
+/// Range is a change of the trim handles; Position a move of the playhead.
+/// </summary>
+public enum TimelineChangeKind { Range, Position }
