@@ -240,7 +240,7 @@ public partial class MainWindow : Window
             // changed instead of per-item options.
             if (JoinCheck.IsChecked == true)
             {
-                _rateMode = constantBitrate ? EncodingRateMode.Bitrate : EncodingRateMode.Quality;
+                _rateMode = constantBitrate ? EncodingRateMode.AverageBitrate : EncodingRateMode.Quality;
                 if (constantBitrate) _videoBitrateKbps = (int)Math.Round(videoKbps * 1000);
                 QualitySlider.Value = ProQualitySlider.Value;
                 _twoPass = false;
@@ -271,7 +271,7 @@ public partial class MainWindow : Window
                     (double qualityMin, double qualityMax) = ProQualityRange(itemPreset);
                     double qualityAmount = itemPreset.VideoEncoder == "libtheora" ? libtheoraQuality : 1 - libtheoraQuality;
                     options.Quality = (int)Math.Round(qualityMin + qualityAmount * (qualityMax - qualityMin));
-                    options.RateMode = constantBitrate ? EncodingRateMode.Bitrate : EncodingRateMode.Quality;
+                    options.RateMode = constantBitrate ? EncodingRateMode.AverageBitrate : EncodingRateMode.Quality;
                     if (constantBitrate) options.VideoBitrateKbps = (int)Math.Round(videoKbps * 1000);
                     options.TwoPass = false;
                     options.EncodingOptions = options.EncodingOptions with {
@@ -321,7 +321,7 @@ public partial class MainWindow : Window
         if (!ApplyProCompression()) return;
         _proSampleSeconds = minutes * 60;
         MediaList.SelectedItem = _proCompressionItem;
-        PreviewSample_Click(sender, e);
+        CreateOutputSample();
     }
 
     private void ProAudioPopup_Click(object sender, RoutedEventArgs e)

@@ -53,7 +53,7 @@ public partial class MainWindow : Window
         _proEncodingOptions = _appSettings.EncodingOptions ?? new ProEncodingOptions();
         _joinStrategy = Enum.TryParse<JoinStrategy>(_appSettings.JoinStrategy, out var savedJoinStrategy)
             ? savedJoinStrategy
-            : JoinStrategy.AutoSafe;
+            : JoinStrategy.Auto;
         // The language is set before InitializeComponent so that text built during construction
         // uses it.
         LocalizationService.Current.SetLanguage(_appSettings.Language);
@@ -102,7 +102,7 @@ public partial class MainWindow : Window
         UpdateFormatPage();
         // Created after the queue exists; changes mark the project dirty and trigger recovery
         // saves.
-        _recoveryAutosave = new RecoveryAutosaveController(_mediaItems, SaveRecovery, Dispatcher, onDirty: () => _isDirty = true);
+        _recoveryAutosave = new RecoveryAutosaveController(_mediaItems, SaveRecovery, Dispatcher, onChanged: () => _isDirty = true);
         InitializeProWorkspace();
         InitializeProPreferences();
         UpdateProDestinationHelp();

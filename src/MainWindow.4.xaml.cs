@@ -234,13 +234,13 @@ public partial class MainWindow
         MetadataCheck.IsChecked = options.PreserveMetadata;
         TracksCheck.IsChecked = options.PreserveAllTracks;
         SelectComboByContent(HdrCombo, options.HdrHandling, 0);
-        // An unknown or missing rate mode name falls back to Crf. An unknown join strategy falls
-        // back to Compatible in the same way.
-        _rateMode = Enum.TryParse<EncodingRateMode>(options.RateMode, out var rateMode) ? rateMode : EncodingRateMode.Crf;
+        // An unknown or missing rate mode name falls back to Quality. An unknown join strategy falls
+        // back to Auto in the same way.
+        _rateMode = Enum.TryParse<EncodingRateMode>(options.RateMode, out var rateMode) ? rateMode : EncodingRateMode.Quality;
         _videoBitrateKbps = Math.Clamp(options.VideoBitrateKbps, 100, 200000);
         _targetSizeMb = Math.Clamp(options.TargetSizeMb, 1, 1000000);
         _twoPass = options.TwoPass;
-        _joinStrategy = Enum.TryParse<JoinStrategy>(options.JoinStrategy, out var strategy) ? strategy : JoinStrategy.Compatible;
+        _joinStrategy = Enum.TryParse<JoinStrategy>(options.JoinStrategy, out var strategy) ? strategy : JoinStrategy.Auto;
         // Joining is switched on only when at least two parts are included. This depends on the
         // queue already being replaced, which LoadProjectAsync does before calling this method.
         JoinCheck.IsChecked = options.JoinFiles && IncludedJoinPartCount >= 2;
@@ -305,10 +305,10 @@ public partial class MainWindow
         {
             var progress = new Progress<DiscSourceProgress>(value =>
             {
-                OverallStatusText.Text = T("Reading disc structure") + $" ? {value.Percent:0}%";
+                OverallStatusText.Text = T("Reading disc structure") + $" — {value.Percent:0}%";
                 DetailStatusText.Text = string.IsNullOrWhiteSpace(value.CurrentFile)
                     ? T(value.Stage)
-                    : T(value.Stage) + " ? " + Path.GetFileName(value.CurrentFile);
+                    : T(value.Stage) + " · " + Path.GetFileName(value.CurrentFile);
             });
             var scan = await _discSourceImportService.ScanAsync(dialog.FolderName, cancellationToken: cancellation.Token, progress: progress);
             var picker = new DiscTitlePickerDialog(scan) { Owner = this };
@@ -320,7 +320,7 @@ public partial class MainWindow
             }
             var prepareProgress = new Progress<DiscTitlePreparationProgress>(value =>
             {
-                OverallStatusText.Text = $"{T(value.Stage)} ? {value.Percent:0}%";
+                OverallStatusText.Text = $"{T(value.Stage)} — {value.Percent:0}%";
                 DetailStatusText.Text = string.IsNullOrWhiteSpace(value.CurrentFile)
                     ? T("Select titles to add")
                     : Path.GetFileName(value.CurrentFile);
@@ -336,7 +336,7 @@ public partial class MainWindow
                 cancellation.Token.ThrowIfCancellationRequested();
                 // A path that is already known is not queued again, and its prepared title is
                 // released.
-                if (_knownPaths.Add(item.FilePath))
+                if (_knownPaths.Add(item.SourceIdentity))
                 {
                     _mediaItems.Add(item);
                     added++;
@@ -472,7 +472,7 @@ public partial class MainWindow
             // The containing folder is opened through the shell, and only if it still exists.
             var folder = Directory.GetParent(result.Path)?.FullName;
             if (folder is not null && Directory.Exists(folder))
-                Diagnostics.Process.Start(new Diagnostics.ProcessStartInfo(folder) { UseShellExecute = true });
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(folder) { UseShellExecute = true });
         }
     }
 

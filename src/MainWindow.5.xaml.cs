@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Shapes;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -359,7 +358,7 @@ private void BrowsePresets_Click(object sender, RoutedEventArgs e)
                     DetailStatusText.Text = result.Success
                         ? (losslessDecision.Compatible && settings.JoinStrategy != JoinStrategy.Encode
                             ? T("Created {0} with lossless stream copy.", Path.GetFileName(result.OutputPath))
-                            : settings.JoinStrategy == JoinStrategy.Lossless
+                            : settings.JoinStrategy == JoinStrategy.Auto
                                 ? T("Created {0} with encoded fallback: {1}", Path.GetFileName(result.OutputPath), losslessDecision.Reason)
                                 : T("Created {0} with encoded joining.", Path.GetFileName(result.OutputPath)))
                         : result.Error ?? T("Open diagnostics for details.");

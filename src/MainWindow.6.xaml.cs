@@ -125,7 +125,7 @@ public partial class MainWindow
             _pauseAfterCurrent = true;
             LocalizationService.Current.SetLocalizedContent(PauseQueueButton, "Resume queue");
             IconAssist.SetName(PauseQueueButton, "play");
-            DetailStatusText.Text = LocalizationService.Current.Localize("The queue will pause safely after the current file finishes.");
+            DetailStatusText.Text = LocalizationService.Current.Text("The queue will pause safely after the current file finishes.");
         });
 
         // Cancelling while paused must end the wait; otherwise the loop would hang on a signal
@@ -251,7 +251,7 @@ public partial class MainWindow
             return;
         }
 
-        var preset = PresetCombo.SelectedItem as ConversionPreset ?? PresetCatalog.Find("copy");
+        var preset = PresetCombo.SelectedItem as ConversionPreset ?? PresetCatalog.Find("remux-mkv");
         // Every sample gets its own GUID folder under Cache/Samples, so TryDeleteSampleDirectory
         // can later remove it without touching other samples.
         var outputDirectory = AppDataPaths.UnderProduct("Cache", "Samples", Guid.NewGuid().ToString("N"));
@@ -367,7 +367,7 @@ public partial class MainWindow
         if (_discImportCancellation is not null)
         {
             CancelButton.IsEnabled = false;
-            DetailStatusText.Text = T("Stopping disc import?");
+            DetailStatusText.Text = T("Stopping disc import…");
             _discImportCancellation.Cancel();
             return;
         }

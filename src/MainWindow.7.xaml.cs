@@ -433,7 +433,7 @@ public partial class MainWindow : Window
         ?? (combo.SelectedItem as ComboBoxItem)?.Content?.ToString()
         ?? combo.Text;
 
-    private static void SelectComboByContent(ComboBox combo, string content, int fallback)
+    private static void SelectComboByContent(ComboBox combo, string content, int fallback = 0)
     {
         var item = combo.Items.Cast<object>().OfType<ComboBoxItem>().FirstOrDefault(x =>
             string.Equals(x.Tag?.ToString(), content, StringComparison.OrdinalIgnoreCase)

@@ -1,6 +1,7 @@
 using FreeVideoConverter.Models;
 using FreeVideoConverter.Services;
 using Microsoft.Win32;
+using System.IO;
 using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Input;

@@ -116,7 +116,6 @@ public partial class MainWindow
         _hardware = FilterProAcceleration(_proDetectedHardware, _proPreferences);
         HardwareSummaryText.Text = _hardware.Summary;
         ThemeService.Current.Apply(dialog.SelectedTheme);
-        LocalizationService.Current.SetLanguage(dialog.SelectedLanguage);
         // First throws if the dialog returns a language code that is not in the list.
         LanguageCombo.SelectedItem = LocalizationService.Languages.First(l => l.Code == dialog.SelectedLanguage);
         if (dialog.RequestedDevicePresetId is { } presetId)
