@@ -116,6 +116,14 @@ internal static class MainWindowAcceleratorBootstrap
     [System.Runtime.CompilerServices.ModuleInitializer]
     internal static void Initialize()
     {
+        // WPF loads only on Windows. Elsewhere (the test host on Linux) the module must still
+        // load, and a method that names WPF types fails as soon as it is compiled, so the
+        // registration sits in its own method.
+        if (OperatingSystem.IsWindows()) Register();
+    }
+
+    private static void Register()
+    {
         EventManager.RegisterClassHandler(
             typeof(MainWindow),
             FrameworkElement.LoadedEvent,
