@@ -46,7 +46,6 @@ public sealed partial class MediaItem : INotifyPropertyChanged
     /// A pending online input has no local media yet, so nothing can be previewed or edited.
     /// </summary>
     public bool CanEditSource => !NeedsOnlineDownload;
-    public bool IsDisc { get; set; }
     public long FileSize { get; set; }
     public string? ThumbnailPath { get => _thumbnailPath; set => SetField(ref _thumbnailPath, value); }
     public bool IsThumbnailLoading { get => _isThumbnailLoading; set => SetField(ref _isThumbnailLoading, value); }

@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace FreeVideoConverter.Services;
 
 /// <summary>Test hooks for publication, rollback, stale-recovery and cleanup failures.</summary>
@@ -33,4 +35,17 @@ internal sealed class BluRayAuthoringFaultInjection
         if (_throwAt?.Contains(point) == true)
             throw new IOException($"Injected Blu-ray reliability failure at {point}.");
     }
+}
+
+/// <summary>
+/// The steps of Blu-ray authoring where a test can make the publication fail.
+/// </summary>
+internal enum BluRayFaultPoint
+{
+    BeforeFolderPublish,
+    AfterFolderPublish,
+    BeforeIsoPublish,
+    AfterIsoPublish,
+    StaleRecovery,
+    TransactionCleanup
 }

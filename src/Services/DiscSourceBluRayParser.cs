@@ -305,8 +305,8 @@ internal static class DiscSourceBluRayParser
 				int? pid = type switch
 				{
 					1 => DiscSourceUtilities.U16(data, entryStart + 1),
-					2 or 4 when entryLength >= 4 => DiscSourceUtilities.U16(data, entryStart + 2),
-					3 when entryLength >= 5 => DiscSourceUtilities.U16(data, entryStart + 3),
+					2 or 4 when entryLength >= 5 => DiscSourceUtilities.U16(data, entryStart + 3),
+					3 when entryLength >= 4 => DiscSourceUtilities.U16(data, entryStart + 2),
 					_ => null
 				};
 				cursor = entryEnd;

@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Globalization;
+using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
 using FreeVideoConverter.Models;
@@ -43,7 +44,7 @@ internal static class DiscSourceDvdParser
         {
             globalTitles = ReadGlobalTitles(manager);
         }
-        catch (InvalidDataException exception)
+        catch (Exception exception) when (exception is InvalidDataException || exception is OverflowException)
         {
             throw InvalidControl(managerPath, exception);
         }
