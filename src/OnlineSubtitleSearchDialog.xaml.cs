@@ -48,7 +48,7 @@ public partial class OnlineSubtitleSearchDialog : Window
             ResultsGrid.ItemsSource = results;
             StatusText.Text = results.Count == 0 ? T("No subtitles found. Try another title or import a local file.") : T("{0} subtitle files found.", results.Count);
         }
-        catch (OperationCanceledException) { }
+        catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { }
         catch (Exception ex) { StatusText.Text = ex.Message; }
         finally { SetBusy(false); }
     }
@@ -70,7 +70,7 @@ public partial class OnlineSubtitleSearchDialog : Window
             SubtitlePath = await new OnlineSubtitleService(_sessionApiKey, _sessionToken).DownloadAsync(selected, _lifetime.Token);
             DialogResult = true;
         }
-        catch (OperationCanceledException) { }
+        catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { }
         catch (Exception ex) { StatusText.Text = ex.Message; }
         finally { SetBusy(false); }
     }

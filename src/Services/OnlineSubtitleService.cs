@@ -110,10 +110,12 @@ public sealed class OnlineSubtitleService
         using var response = await http.PostAsJsonAsync("download", new { file_id = subtitle.FileId, sub_format = "srt" }, token);
         await EnsureAsync(response, token);
         using var json = JsonDocument.Parse(await response.Content.ReadAsStringAsync(token));
-        // The link is followed only over https to the service's own host or its subdomains.
+        // The link is followed only over https to the service's own host or its subdomains; with
+        // another API address set, that address's host is the service's host.
+        var host = ConfiguredApi?.Host ?? "opensubtitles.com";
         if (!Uri.TryCreate(Str(json.RootElement, "link"), UriKind.Absolute, out var link) || link.Scheme != "https" ||
-            (!link.Host.Equals("opensubtitles.com", StringComparison.OrdinalIgnoreCase) &&
-             !link.Host.EndsWith(".opensubtitles.com", StringComparison.OrdinalIgnoreCase)))
+            (!link.Host.Equals(host, StringComparison.OrdinalIgnoreCase) &&
+             !link.Host.EndsWith("." + host, StringComparison.OrdinalIgnoreCase)))
             throw new InvalidDataException(T("The subtitle service returned an unexpected download address."));
 #pragma warning disable ERP022
         // A separate client without the API key or bearer headers fetches the file from the
@@ -169,13 +171,20 @@ public sealed class OnlineSubtitleService
         return path;
     }
 
+    /// <summary>
+    /// Another API address from the OpenSubtitlesApiUrl key in branding.ini (a regional or test
+    /// server); only an absolute https address counts, so the key cannot turn TLS off.
+    /// </summary>
+    private static Uri? ConfiguredApi
+        => Uri.TryCreate(BrandingService.Current.Setting("OpenSubtitlesApiUrl"), UriKind.Absolute, out var address) && address.Scheme == Uri.UriSchemeHttps ? address : null;
+
     private HttpClient Client()
     {
         // Control characters are rejected because the key is sent as a header value.
         if (string.IsNullOrWhiteSpace(_apiKey) || _apiKey.Any(char.IsControl))
             throw new InvalidDataException(T("Enter your OpenSubtitles API key under Service connection. Local subtitle import is always available."));
 #pragma warning disable ERP022
-        var http = new HttpClient { BaseAddress = new Uri("https://api.opensubtitles.com/api/v1/"), Timeout = TimeSpan.FromSeconds(45) };
+        var http = new HttpClient { BaseAddress = ConfiguredApi ?? new Uri("https://api.opensubtitles.com/api/v1/"), Timeout = TimeSpan.FromSeconds(45) };
 #pragma warning restore ERP022
         http.DefaultRequestHeaders.Add("Api-Key", _apiKey.Trim());
         http.DefaultRequestHeaders.UserAgent.ParseAdd("FreeMP3WMAOGGConverter/8.9.0");

@@ -32,7 +32,7 @@ public sealed partial class SubtitleFileService
         var format = DetectFormat(fullPath, text);
         // Format is set again after parsing so the detected value is the one stored, and
         // validation runs on the final document.
-        var document = format == SubtitleFileFormat.AdvancedSubStationAlpha ? ParseAss(text) : ParseSrt(text);
+        var document = format == SubtitleFileFormat.AdvancedSubStationAlpha ? ParseAss(text) : ParseSrt(text, fullPath.EndsWith(".vtt", StringComparison.OrdinalIgnoreCase));
         document.Format = format;
         document.SourcePath = fullPath;
         SubtitleFileServiceValidation.Validate(document);
@@ -97,7 +97,11 @@ public sealed partial class SubtitleFileService
             ? SubtitleFileFormat.AdvancedSubStationAlpha : SubtitleFileFormat.SubRip;
     }
 
-    private static SubtitleDocument ParseSrt(string input)
+    /// <summary>
+    /// WebVTT is read as SubRip with its differences allowed: blocks without a time range (the
+    /// WEBVTT header, NOTE and STYLE blocks) are skipped and times without hours get them.
+    /// </summary>
+    private static SubtitleDocument ParseSrt(string input, bool webVtt = false)
     {
         var document = new SubtitleDocument { Format = SubtitleFileFormat.SubRip };
         string text = NormalizeLines(input).Trim();
@@ -110,11 +114,13 @@ public sealed partial class SubtitleFileService
             // Lines before the arrow line, usually the cue number, are ignored, so numbering is
             // never checked.
             int arrow = Array.FindIndex(lines, static line => line.Contains("-->", StringComparison.Ordinal));
+            if (arrow < 0 && webVtt) continue;
             if (arrow < 0) throw new InvalidDataException("A SubRip cue is missing its time range.");
             string[] times = lines[arrow].Split("-->", StringSplitOptions.TrimEntries);
+            if (webVtt) times = [.. times.Select(static time => time.Split(' ')[0].Count(static c => c == ':') == 1 ? "00:" + time : time)];
             // Text after the end time, e.g. position hints, is dropped by taking only the first
             // space-separated token.
-            if (times.Length != 2 || !TryParseSrtTime(times[0], out var start) || !TryParseSrtTime(times[1].Split(' ', StringSplitOptions.RemoveEmptyEntries)[0], out var end))
+            if (times.Length != 2 || !TryParseSrtTime(times[0], out var start) || !TryParseSrtTime(times[1].Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? "", out var end))
                 throw new InvalidDataException("A SubRip cue contains an invalid time range.");
             // Cue text uses the platform newline, while lines were split on normalized "\n".
             string content = string.Join(Environment.NewLine, lines.Skip(arrow + 1));
