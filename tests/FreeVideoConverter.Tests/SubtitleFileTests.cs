@@ -113,4 +113,18 @@ public sealed class SubtitleFileTests
         File.WriteAllText(media.PathOf("colour.ass"), $"[V4+ Styles]\nFormat: Name, PrimaryColour\nStyle: Default,{read}\n\n[Events]\nDialogue: 0,0:00:00.00,0:00:01.00,Default,,0,0,0,,x\n");
         Assert.Equal(parsed, (await _service.LoadAsync(media.PathOf("colour.ass"))).Style.PrimaryColor);
     }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void TheStudioResultIsDeletedOnDisposeUnlessTheEditorKeptIt(bool kept)
+    {
+        using var media = new TestMedia();
+        File.WriteAllText(media.PathOf("studio.srt"), "1\n00:00:01,000 --> 00:00:02,000\nx\n");
+        var candidate = new OwnedSubtitleCandidate(media.PathOf("studio.srt"), SubtitleOutputMode.EmbeddedTrack, "eng", "", false, false);
+        if (kept) candidate.Detach();
+        candidate.Dispose();
+        candidate.Dispose();
+        Assert.Equal(kept, File.Exists(media.PathOf("studio.srt")));
+    }
 }
