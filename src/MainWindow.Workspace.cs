@@ -191,6 +191,24 @@ public partial class MainWindow
         RetryFailedButton.IsEnabled = !_isConverting && _mediaItems.Any(item => item.CanRetry);
     }
 
+    /// <summary>
+    /// A disc item whose prepared file was released is prepared again from its title. Each item
+    /// holds one title, so there is never another title to append. A failure is left in LastError
+    /// for the caller to show, never thrown.
+    /// </summary>
+    private async Task PrepareDiscTitlesAsync(MediaItem source, bool appendMissingTitles)
+    {
+        if (source.DiscSource is not { } title || source.DiscTitles.Count > 0) return;
+        try
+        {
+            var prepared = (await _discTitleAdapter.CreateMediaItemsAsync([title], cancellationToken: _lifetime.Token)).Single();
+            source.FilePath = prepared.FilePath;
+            source.PreparedInputPath = prepared.PreparedInputPath;
+            source.DiscTitles = prepared.DiscTitles;
+        }
+        catch (Exception ex) { source.LastError = T(ex.Message); }
+    }
+
     private void ShowProQueueInsertion(double lineY)
     {
         _proQueueAdornerLayer ??= AdornerLayer.GetAdornerLayer(MediaList);
