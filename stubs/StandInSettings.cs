@@ -12,6 +12,7 @@ internal static class StandInSettings
     [
         ("OpenSubtitlesApiUrl", "api/v1/"),
         ("AppUpdateFeedUrl", "releases/feed.json"),
+        ("YtDlpReleaseFeedUrl", "yt-dlp/releases/latest"),
     ];
 
     [ModuleInitializer]

@@ -40,8 +40,6 @@ public sealed partial class MediaItem : INotifyPropertyChanged
     /// </summary>
     public string EffectiveInputPath => PreparedInputPath ?? FilePath;
     public string? PreparedInputPath { get; set; }
-    public bool IsOnlineSource { get; set; }
-    public bool NeedsOnlineDownload { get; set; }
     /// <summary>
     /// A pending online input has no local media yet, so nothing can be previewed or edited.
     /// </summary>
