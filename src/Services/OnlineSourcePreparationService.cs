@@ -32,7 +32,7 @@ public sealed class OnlineSourcePreparationService(FfmpegLocator locator)
         return new MediaItem
         {
             OnlineSource = source,
-            Title = string.IsNullOrWhiteSpace(source.Title) ? "Online video" : source.Title.Trim(),
+            Title = string.IsNullOrWhiteSpace(source.Title) ? LocalizationService.Current.Text("Online video") : source.Title.Trim(),
             SourceIdentity = "online:" + Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(request))),
             Duration = source.Duration is > 0 and < 1e9 ? TimeSpan.FromSeconds(source.Duration.Value) : TimeSpan.Zero
         };
