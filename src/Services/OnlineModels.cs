@@ -35,8 +35,6 @@ public sealed record OnlineMediaInfo(string Title, double? Duration, string? Thu
         using var document = JsonDocument.Parse(json);
         var root = document.RootElement;
         var formats = Items(root, "formats").Select(Format).ToList();
-        // A single direct format may come without a list; the root then describes it.
-        if (formats.Count == 0 && Text(root, "format_id") is not null) formats.Add(Format(root));
         string? thumbnail = Text(root, "thumbnail") ?? Items(root, "thumbnails").Select(item => Text(item, "url")).LastOrDefault(value => value is not null);
         var entries = Items(root, "entries").Select(entry => Text(entry, "url") ?? Text(entry, "webpage_url")).OfType<string>().ToList();
         return new(Text(root, "title") ?? Text(root, "id") ?? url, Number(root, "duration"), thumbnail, formats, entries);

@@ -65,6 +65,20 @@ public sealed class OnlineTests
     }
 
     [Fact]
+    public async Task ThumbnailOfAQueuedLinkIsFetchedIntoTheCache()
+    {
+        using var media = new TestMedia();
+        string image = media.PathOf("preview.png");
+        TestMedia.Run("ffmpeg", ["-hide_banner", "-loglevel", "error", "-f", "lavfi", "-i", "color=c=blue:size=64x36", "-frames:v", "1", image]);
+        using var site = new MediaSite(media.Folder);
+        var item = OnlineSourcePreparationService.CreateMediaItem(new OnlineInputSource { Url = site.Url("clip.mp4"), ThumbnailUrl = site.Url("preview.png") });
+        string? thumbnail = await new OnlineSourcePreparationService(Locator).LoadThumbnailAsync(item, CancellationToken.None);
+        Assert.NotNull(thumbnail);
+        try { Assert.Equal(File.ReadAllBytes(image), File.ReadAllBytes(thumbnail)); }
+        finally { File.Delete(thumbnail); }
+    }
+
+    [Fact]
     public async Task FailedLinkGivesAdviceAndARedactedLog()
     {
         using var media = new TestMedia();
@@ -247,7 +261,7 @@ public sealed class OnlineTests
                 return;
             }
             byte[] data = File.ReadAllBytes(path);
-            response.ContentType = "video/mp4";
+            response.ContentType = path.EndsWith(".png", StringComparison.Ordinal) ? "image/png" : "video/mp4";
             response.ContentLength64 = data.Length;
             try
             {
