@@ -53,8 +53,8 @@ public sealed record ConversionSettings
 public sealed class JobConversionOptions
 {
     /// <summary>
-    /// This value must be an id present in PresetCatalog.All when ToSettings runs. That list
-    /// contains only audio-only presets.
+    /// This value must be the id of a preset that PresetCatalog.Find knows, video or audio, when
+    /// ToSettings runs.
     /// </summary>
     public string PresetId { get; set; } = "mp4-h264";
     public string OutputDirectory { get; set; } = string.Empty;
@@ -108,13 +108,12 @@ public sealed class JobConversionOptions
     };
 
     /// <summary>
-    /// First throws InvalidOperationException when no preset in All has a matching id, including
-    /// any video preset id. JoinFiles is always false here, and the join strategy comes only from
-    /// the argument.
+    /// Throws KeyNotFoundException when no preset has a matching id. JoinFiles is always false
+    /// here, and the join strategy comes only from the argument.
     /// </summary>
     public ConversionSettings ToSettings(JoinStrategy joinStrategy = JoinStrategy.Auto) => new()
     {
-        Preset = PresetCatalog.All.First(preset => preset.Id == PresetId),
+        Preset = PresetCatalog.Find(PresetId),
         OutputDirectory = OutputDirectory,
         Resolution = Resolution,
         FrameRate = FrameRate,

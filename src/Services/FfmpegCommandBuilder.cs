@@ -13,8 +13,8 @@ public static partial class FfmpegCommandBuilder
         var preset = new ConversionPreset(pal ? "dvd-author-pal" : "dvd-author-ntsc", "DVD-Video",
             "DVD-Video authoring title", ".mpg", "mpeg2video", "ac3", 5, 192, true, false,
             "Same as source", "Same as source", "General", EncodingRateMode.Quality,
-            DefaultSizeMb: 4000, DefaultVideoBitrateKbps: 700, IsRemux: false, QualityLabel: "Balanced constant quality",
-            "Variable size; quality controlled", null, "");
+            DefaultVideoBitrateKbps: 4000, DefaultTargetSizeMb: 700, DefaultTwoPass: false, QualitySemantics: "Balanced constant quality",
+            SizeSemantics: "Variable size; quality controlled", RequiredHardwareEncoder: null, SearchTerms: "");
         var settings = new ConversionSettings
         {
             Preset = preset,
@@ -84,8 +84,8 @@ public static partial class FfmpegCommandBuilder
         Directory.CreateDirectory(Path.GetDirectoryName(finalPath)!);
         var preset = new ConversionPreset("bluray-author", "Blu-ray", "Blu-ray authoring title", ".mkv",
             "libx264", "ac3", 20, 448, true, false, "Same as source", "Same as source", "General",
-            EncodingRateMode.Quality, DefaultSizeMb: 4000, DefaultVideoBitrateKbps: 700, IsRemux: false,
-            QualityLabel: "Balanced constant quality", "Variable size; quality controlled", null, "");
+            EncodingRateMode.Quality, DefaultVideoBitrateKbps: 4000, DefaultTargetSizeMb: 700, DefaultTwoPass: false,
+            QualitySemantics: "Balanced constant quality", SizeSemantics: "Variable size; quality controlled", RequiredHardwareEncoder: null, SearchTerms: "");
         var settings = new ConversionSettings
         {
             Preset = preset,
@@ -1227,7 +1227,7 @@ public static partial class FfmpegCommandBuilder
     private static HdrHandling ResolveHdrHandling(MediaItem item, ConversionSettings settings)
     {
         if (!IsHdr(item)) return HdrHandling.Auto;
-        if (settings.HdrHandling != HdrHandling.Auto) return settings.HdrHandling;
+        if (settings.HdrHandling is not (HdrHandling.Auto or HdrHandling.PreserveWhenSupported)) return settings.HdrHandling;
         return PresetCanPreserveHdr(settings.Preset) ? HdrHandling.Preserve : HdrHandling.ToneMapToSdr;
     }
 
@@ -1499,7 +1499,7 @@ public static partial class FfmpegCommandBuilder
     public static IReadOnlyList<string> BuildEditorPreview(MediaItem item, double position, string output, bool videoClip, bool fullResolution = false, CancellationToken cancellationToken = default)
     {
         PrepareProEditing(item, cancellationToken);
-        var preset = PresetCatalog.All.First(p => p.VideoEncoder == "libx264" && p.Extension == ".mp4");
+        var preset = PresetCatalog.Find("mp4-h264");
         var settings = new ConversionSettings
         {
             Preset = preset,
@@ -1677,7 +1677,7 @@ public static partial class FfmpegCommandBuilder
 
         Validate(item, settings);
         var preset = settings.Preset;
-        string outputPath = !string.IsNullOrWhiteSpace(item.OutputNameOverride) ? OutputPathService.CreateAvailableOnlinePath(settings.OutputDirectory, item.OutputNameOverride, preset.Extension) : item.IsOnlineSource ? OutputPathService.CreateAvailableOnlinePath(settings.OutputDirectory, item.Title, preset.Extension) : OutputPathService.CreateAvailablePath(settings.OutputDirectory, item.FilePath, preset.Extension);
+        string outputPath = CreateOutputPath(item, settings);
         string temporaryPath = OutputPathService.CreateTemporaryPath(outputPath);
         var args = new List<string>
         {

@@ -171,7 +171,7 @@ public static class ProEditingAssetService
             // Start and are dropped.
             foreach (var cue in document.Cues.Where(c => c.End <= c.Start).ToArray()) document.Cues.Remove(cue);
         }
-        Task.Run(() => service.SaveAsync(document, path, SubtitleFileFormat.AdvancedSubStationAlpha)).GetAwaiter().GetResult();
+        Task.Run(() => service.SaveAsync(document, path, SubtitleFileFormat.AdvancedSubStationAlpha, true)).GetAwaiter().GetResult();
         return path;
     }
     private static string NormalizeVtt(string source)
