@@ -159,7 +159,7 @@ public sealed class ConversionService(FfmpegLocator locator)
             string finalPath = MoveToFinalPath(job);
             item.SetLocalizedStatus("Completed");
             item.OutputPath = finalPath;
-            Report(item, "Completed", 100, null, TimeSpan.Zero);
+            Report(item, "Completed", progressStart + progressSpan, null, TimeSpan.Zero);
             return new ConversionResult(item, true, finalPath, null, log.ToString());
         }
         catch (OperationCanceledException)
@@ -172,7 +172,7 @@ public sealed class ConversionService(FfmpegLocator locator)
         {
             LastCleanupResult = RemoveTemporary(job);
             item.SetLocalizedStatus("Failed");
-            log.AppendLine(ex.ToString());
+            log.AppendLine(ex.GetType().Name + ": " + ex.Message);
             return new ConversionResult(item, false, null, ex.Message, log.ToString());
         }
         finally

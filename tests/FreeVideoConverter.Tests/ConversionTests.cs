@@ -107,11 +107,15 @@ public sealed class ConversionTests
         using var media = new TestMedia();
         // Noise keeps the encoder from undershooting the bitrate it is given.
         var item = await ProbeAsync(media.Clip("noise.mkv", 4, extra: ["-vf", "noise=alls=60:allf=t+u", "-c:v", "mpeg4", "-q:v", "2"]));
-        var settings = Settings("mp4-h264", media.Folder) with { RateMode = EncodingRateMode.TargetSize, TargetSizeMb = 1, TargetSizeTolerancePercent = 5 };
+        var settings = Settings("mp4-h264", media.Folder) with { RateMode = EncodingRateMode.TargetSize, TargetSizeMb = 1, TargetSizeTolerancePercent = 5, TwoPass = true };
+        var service = new ConversionService(Locator);
+        var stages = new HashSet<string>();
+        service.ProgressChanged += (_, progress) => stages.Add(progress.Message);
 
-        var result = Assert.Single(await new ConversionService(Locator).ConvertBatchAsync([item], settings, HardwareCapabilities.None, CancellationToken.None));
+        var result = Assert.Single(await service.ConvertBatchAsync([item], settings, HardwareCapabilities.None, CancellationToken.None));
 
         Assert.True(result.Success, result.Error);
+        Assert.Equal(["Analyzing", "Completed", "Converting"], stages.Order());
         Assert.InRange(new FileInfo(result.OutputPath!).Length, 0.95 * 1048576, 1.05 * 1048576);
     }
 
