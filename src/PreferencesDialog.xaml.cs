@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Windows;
+using System.Windows.Controls;
 using FreeVideoConverter.Models;
 using FreeVideoConverter.Services;
 using Microsoft.Win32;

@@ -74,5 +74,9 @@ internal static partial class ProUiTranslations
 
 /// <summary>
 /// One interface language: its code, its name in that language and the culture used for formats.
+/// The language picker lists the records themselves, so each shows its own name.
 /// </summary>
-public sealed record LanguageOption(string Code, string NativeName, string CultureName);
+public sealed record LanguageOption(string Code, string NativeName, string CultureName)
+{
+    public override string ToString() => NativeName;
+}
