@@ -53,7 +53,7 @@ public partial class PreferencesDialog
         ApplicationUpdatesCheck.IsChecked = p.CheckApplicationUpdatesOnStartup;
         OpenOutputCheck.IsChecked = p.OpenOutputFolderWhenFinished;
         CompletionSoundCheck.IsChecked = p.PlayCompletionSound;
-        // Index 1 maps to Overwrite and index 0 to AutoRename. This follows the item order in the
+        // Index 1 maps to Overwrite and index 0 to Rename. This follows the item order in the
         // XAML, so reordering those items swaps the policies.
         ConflictPolicyCombo.SelectedIndex = p.ConflictPolicy == ProOutputConflictPolicy.Overwrite ? 1 : 0;
         FastConversionCheck.IsChecked = p.FastConversionEnabled;
@@ -69,7 +69,7 @@ public partial class PreferencesDialog
             CheckApplicationUpdatesOnStartup = ApplicationUpdatesCheck.IsChecked == true,
             OpenOutputFolderWhenFinished = OpenOutputCheck.IsChecked == true,
             PlayCompletionSound = CompletionSoundCheck.IsChecked == true,
-            ConflictPolicy = ConflictPolicyCombo.SelectedIndex == 1 ? ProOutputConflictPolicy.Overwrite : ProOutputConflictPolicy.AutoRename,
+            ConflictPolicy = ConflictPolicyCombo.SelectedIndex == 1 ? ProOutputConflictPolicy.Overwrite : ProOutputConflictPolicy.Rename,
             FastConversionEnabled = FastConversionCheck.IsChecked == true,
             UseNvidia = NvidiaCheck.IsChecked == true, UseIntel = IntelCheck.IsChecked == true, UseAmd = AmdCheck.IsChecked == true
         };

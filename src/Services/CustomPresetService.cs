@@ -1,0 +1,146 @@
+using System.IO;
+using System.Text.Json.Serialization;
+using FreeVideoConverter.Models;
+
+namespace FreeVideoConverter.Services;
+
+/// <summary>
+/// A user's saved output settings on top of a built-in preset. It holds the same choices as
+/// JobConversionOptions except the folder and join strategy, which belong to the moment of use.
+/// </summary>
+public sealed class CustomPresetProfile
+{
+    public string Id { get; set; } = Guid.NewGuid().ToString("N");
+    public string Name { get; set; } = string.Empty;
+    public string BasePresetId { get; set; } = "mp4-h264";
+    public bool IsFavorite { get; set; }
+    public DateTimeOffset ModifiedUtc { get; set; } = DateTimeOffset.UtcNow;
+    public string Resolution { get; set; } = "Same as source";
+    public string FrameRate { get; set; } = "Same as source";
+    public int AudioBitrate { get; set; } = 192;
+    public int Quality { get; set; } = 22;
+    public bool UseHardwareAcceleration { get; set; } = true;
+    public bool PreserveMetadata { get; set; } = true;
+    public bool PreserveAllTracks { get; set; }
+    public HdrHandling HdrHandling { get; set; } = HdrHandling.PreserveWhenSupported;
+    public EncodingRateMode RateMode { get; set; } = EncodingRateMode.Quality;
+    public int VideoBitrateKbps { get; set; } = 4000;
+    public int TargetSizeMb { get; set; } = 700;
+    public bool TwoPass { get; set; }
+    public ProEncodingOptions EncodingOptions { get; set; } = new();
+
+    /// <summary>
+    /// Built at read time so it follows the interface language, e.g. "MP3 audio · Same as source ·
+    /// Quality 22 · 192 kbps".
+    /// </summary>
+    [JsonIgnore]
+    public string Summary
+    {
+        get
+        {
+            var text = LocalizationService.Current;
+            string rate = RateMode switch
+            {
+                EncodingRateMode.AverageBitrate => text.Text("{0} kbps", VideoBitrateKbps),
+                EncodingRateMode.TargetSize => text.Text("{0} MB target", TargetSizeMb),
+                _ => text.Text("Quality {0}", Quality)
+            };
+            string preset = PresetCatalog.All.FirstOrDefault(preset => preset.Id == BasePresetId)?.LocalizedName ?? BasePresetId;
+            return string.Join(" · ", preset, text.Text(Resolution), rate, text.Text("{0} kbps", AudioBitrate));
+        }
+    }
+
+    /// <summary>
+    /// A new profile with a fresh Id; callers that replace an existing profile copy its Id back.
+    /// </summary>
+    public static CustomPresetProfile FromSettings(string name, ConversionSettings settings) => new()
+    {
+        Name = name,
+        BasePresetId = settings.Preset.Id,
+        Resolution = settings.Resolution,
+        FrameRate = settings.FrameRate,
+        AudioBitrate = settings.AudioBitrate,
+        Quality = settings.Quality,
+        UseHardwareAcceleration = settings.UseHardwareAcceleration,
+        PreserveMetadata = settings.PreserveMetadata,
+        PreserveAllTracks = settings.PreserveAllTracks,
+        HdrHandling = settings.HdrHandling,
+        RateMode = settings.RateMode,
+        VideoBitrateKbps = settings.VideoBitrateKbps,
+        TargetSizeMb = settings.TargetSizeMb,
+        TwoPass = settings.TwoPass,
+        EncodingOptions = settings.EncodingOptions
+    };
+
+    /// <summary>
+    /// Resolves the base preset in the same catalogue as JobConversionOptions.ToSettings, so an
+    /// unknown base preset throws InvalidOperationException here too.
+    /// </summary>
+    public ConversionSettings ToSettings(string outputDirectory, JoinStrategy joinStrategy) => new()
+    {
+        Preset = PresetCatalog.All.First(preset => preset.Id == BasePresetId),
+        OutputDirectory = outputDirectory,
+        Resolution = Resolution,
+        FrameRate = FrameRate,
+        AudioBitrate = AudioBitrate,
+        Quality = Quality,
+        UseHardwareAcceleration = UseHardwareAcceleration,
+        PreserveMetadata = PreserveMetadata,
+        PreserveAllTracks = PreserveAllTracks,
+        HdrHandling = HdrHandling,
+        RateMode = RateMode,
+        VideoBitrateKbps = VideoBitrateKbps,
+        TargetSizeMb = TargetSizeMb,
+        TwoPass = TwoPass,
+        JoinStrategy = joinStrategy,
+        EncodingOptions = EncodingOptions
+    };
+}
+
+/// <summary>
+/// Custom presets live in custom-presets.json; single presets travel as .fvcpreset files.
+/// </summary>
+public sealed class CustomPresetService(string? path = null)
+{
+    private const long MaximumFileBytes = 4 * 1024 * 1024;
+    public string StorePath { get; } = Path.GetFullPath(path ?? AppDataPaths.UnderProduct("custom-presets.json"));
+
+    /// <summary>
+    /// Throws for a damaged file rather than returning an empty list, so the next save cannot wipe
+    /// presets that were only unreadable.
+    /// </summary>
+    public List<CustomPresetProfile> Load()
+        => File.Exists(StorePath) ? JsonFileStore.Read<List<CustomPresetProfile>>(StorePath, MaximumFileBytes) : [];
+
+    public void Save(IEnumerable<CustomPresetProfile> profiles) => JsonFileStore.Write(StorePath, profiles.ToList());
+
+    /// <summary>
+    /// Imports are always appended, so the profile gets a fresh Id that cannot collide with one in
+    /// the list; a file whose name or base preset this program cannot use is refused.
+    /// </summary>
+    public CustomPresetProfile Import(string path)
+    {
+        var profile = JsonFileStore.Read<CustomPresetProfile>(path, 64 * 1024);
+        string name = profile.Name?.Trim() ?? "";
+        if (name.Length is < 1 or > 80 || name.Any(char.IsControl))
+            throw new InvalidDataException(LocalizationService.Current.Text("Enter a preset name with 1 to 80 printable characters."));
+        if (PresetCatalog.All.All(preset => preset.Id != profile.BasePresetId))
+            throw new InvalidDataException(LocalizationService.Current.Text("The preset is based on an output format that is not available."));
+        profile.Name = name;
+        profile.Id = Guid.NewGuid().ToString("N");
+        profile.ModifiedUtc = DateTimeOffset.UtcNow;
+        profile.EncodingOptions ??= new();
+        return profile;
+    }
+
+    public static void Export(string path, CustomPresetProfile profile) => JsonFileStore.Write(path, profile);
+
+    /// <summary>
+    /// Matches the query anywhere in the name or summary, ignoring case; a blank query keeps all.
+    /// </summary>
+    public static IEnumerable<CustomPresetProfile> Filter(IEnumerable<CustomPresetProfile> profiles, string query, bool favoritesOnly)
+        => profiles.Where(profile => (!favoritesOnly || profile.IsFavorite)
+            && (string.IsNullOrWhiteSpace(query)
+                || profile.Name.Contains(query.Trim(), StringComparison.CurrentCultureIgnoreCase)
+                || profile.Summary.Contains(query.Trim(), StringComparison.CurrentCultureIgnoreCase)));
+}
