@@ -73,12 +73,12 @@ public sealed class CustomPresetProfile
     };
 
     /// <summary>
-    /// Resolves the base preset in the same catalogue as JobConversionOptions.ToSettings, so an
-    /// unknown base preset throws InvalidOperationException here too.
+    /// Goes through JobConversionOptions so the base preset is resolved exactly as a job's own
+    /// settings are, and an unknown one fails the same way.
     /// </summary>
-    public ConversionSettings ToSettings(string outputDirectory, JoinStrategy joinStrategy) => new()
+    public ConversionSettings ToSettings(string outputDirectory, JoinStrategy joinStrategy) => new JobConversionOptions
     {
-        Preset = PresetCatalog.All.First(preset => preset.Id == BasePresetId),
+        PresetId = BasePresetId,
         OutputDirectory = outputDirectory,
         Resolution = Resolution,
         FrameRate = FrameRate,
@@ -92,9 +92,8 @@ public sealed class CustomPresetProfile
         VideoBitrateKbps = VideoBitrateKbps,
         TargetSizeMb = TargetSizeMb,
         TwoPass = TwoPass,
-        JoinStrategy = joinStrategy,
         EncodingOptions = EncodingOptions
-    };
+    }.ToSettings(joinStrategy);
 }
 
 /// <summary>
@@ -124,12 +123,15 @@ public sealed class CustomPresetService(string? path = null)
         string name = profile.Name?.Trim() ?? "";
         if (name.Length is < 1 or > 80 || name.Any(char.IsControl))
             throw new InvalidDataException(LocalizationService.Current.Text("Enter a preset name with 1 to 80 printable characters."));
-        if (PresetCatalog.All.All(preset => preset.Id != profile.BasePresetId))
-            throw new InvalidDataException(LocalizationService.Current.Text("The preset is based on an output format that is not available."));
+        profile.EncodingOptions ??= new();
+        try { profile.ToSettings("", JoinStrategy.Auto); }
+        catch (Exception ex) when (ex is InvalidOperationException or KeyNotFoundException)
+        {
+            throw new InvalidDataException(LocalizationService.Current.Text("The preset is based on an output format that is not available."), ex);
+        }
         profile.Name = name;
         profile.Id = Guid.NewGuid().ToString("N");
         profile.ModifiedUtc = DateTimeOffset.UtcNow;
-        profile.EncodingOptions ??= new();
         return profile;
     }
 
