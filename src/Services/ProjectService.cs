@@ -39,10 +39,10 @@ public static class ProjectService
     /// Copies every edit of the item. The result also keys the editor's preview cache, so it holds
     /// nothing that changes without an edit.
     /// </summary>
-    public static VideoProjectItem CaptureItem(MediaItem item, DISC_SOURCE? discSource = null) => new()
+    public static VideoProjectItem CaptureItem(MediaItem item, DiscSourceTitle? discSource = null) => new()
     {
         FilePath = item.FilePath, OutputPath = item.OutputPath, IsIncluded = item.IsIncluded, OutputNameOverride = item.OutputNameOverride,
-        DiscTitle = DISC_CAPTURE, OnlineSource = item.OnlineSource,
+        DiscTitle = discSource is null ? null : new() { Title = discSource }, OnlineSource = item.OnlineSource,
         TrimStart = item.TrimStart, TrimEnd = item.TrimEnd, Rotation = item.Rotation,
         CropLeft = item.CropLeft, CropTop = item.CropTop, CropRight = item.CropRight, CropBottom = item.CropBottom,
         SubtitlePath = item.SubtitlePath, BurnSubtitles = item.BurnSubtitles, SubtitleLanguage = item.SubtitleLanguage,
@@ -88,6 +88,23 @@ public static class ProjectService
         item.JobOptions = saved.JobOptions;
         item.NotifyEditSummary();
     }
+
+    /// <summary>
+    /// A saved online item comes back pending, with its edits, and downloads again when converted.
+    /// </summary>
+    public static MediaItem? RestoreOnlineItem(VideoProjectItem saved)
+    {
+        if (saved.OnlineSource is null) return null;
+        var item = OnlineSourcePreparationService.CreateMediaItem(saved.OnlineSource);
+        ApplyItem(item, saved);
+        return item;
+    }
+
+    /// <summary>
+    /// The saved title is prepared again as it was parsed, without scanning the disc.
+    /// </summary>
+    public static DiscSourceTitle RestoreDiscTitle(VideoProjectDiscTitle saved)
+        => saved.Title ?? throw new InvalidDataException(LocalizationService.Current.Text("The saved disc title is incomplete."));
 
     private static VideoProjectTrack Capture(MediaTrackMetadata track) => new()
     {
