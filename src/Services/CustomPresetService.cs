@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.Json;
 using System.Text.Json.Serialization;
 using FreeVideoConverter.Models;
 
@@ -51,49 +52,29 @@ public sealed class CustomPresetProfile
     }
 
     /// <summary>
-    /// A new profile with a fresh Id; callers that replace an existing profile copy its Id back.
+    /// A new profile with a fresh Id; callers that replace an existing profile copy its Id back. The
+    /// settings properties carry JobConversionOptions' names, so both directions go through the job
+    /// form as JSON and a setting added to both classes is carried without a mapping to update.
     /// </summary>
-    public static CustomPresetProfile FromSettings(string name, ConversionSettings settings) => new()
+    public static CustomPresetProfile FromSettings(string name, ConversionSettings settings)
     {
-        Name = name,
-        BasePresetId = settings.Preset.Id,
-        Resolution = settings.Resolution,
-        FrameRate = settings.FrameRate,
-        AudioBitrate = settings.AudioBitrate,
-        Quality = settings.Quality,
-        UseHardwareAcceleration = settings.UseHardwareAcceleration,
-        PreserveMetadata = settings.PreserveMetadata,
-        PreserveAllTracks = settings.PreserveAllTracks,
-        HdrHandling = settings.HdrHandling,
-        RateMode = settings.RateMode,
-        VideoBitrateKbps = settings.VideoBitrateKbps,
-        TargetSizeMb = settings.TargetSizeMb,
-        TwoPass = settings.TwoPass,
-        EncodingOptions = settings.EncodingOptions
-    };
+        var profile = JsonSerializer.SerializeToElement(JobConversionOptions.From(settings)).Deserialize<CustomPresetProfile>()!;
+        profile.Name = name;
+        profile.BasePresetId = settings.Preset.Id;
+        return profile;
+    }
 
     /// <summary>
-    /// Goes through JobConversionOptions so the base preset is resolved exactly as a job's own
-    /// settings are, and an unknown one fails the same way.
+    /// Resolves the base preset exactly as a job's own settings are, so an unknown one fails the
+    /// same way.
     /// </summary>
-    public ConversionSettings ToSettings(string outputDirectory, JoinStrategy joinStrategy) => new JobConversionOptions
+    public ConversionSettings ToSettings(string outputDirectory, JoinStrategy joinStrategy)
     {
-        PresetId = BasePresetId,
-        OutputDirectory = outputDirectory,
-        Resolution = Resolution,
-        FrameRate = FrameRate,
-        AudioBitrate = AudioBitrate,
-        Quality = Quality,
-        UseHardwareAcceleration = UseHardwareAcceleration,
-        PreserveMetadata = PreserveMetadata,
-        PreserveAllTracks = PreserveAllTracks,
-        HdrHandling = HdrHandling,
-        RateMode = RateMode,
-        VideoBitrateKbps = VideoBitrateKbps,
-        TargetSizeMb = TargetSizeMb,
-        TwoPass = TwoPass,
-        EncodingOptions = EncodingOptions
-    }.ToSettings(joinStrategy);
+        var options = JsonSerializer.SerializeToElement(this).Deserialize<JobConversionOptions>()!;
+        options.PresetId = BasePresetId;
+        options.OutputDirectory = outputDirectory;
+        return options.ToSettings(joinStrategy);
+    }
 }
 
 /// <summary>
