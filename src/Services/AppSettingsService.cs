@@ -24,12 +24,12 @@ public sealed class AppSettings
     public bool PreserveMetadata { get; set; } = true;
     public bool PreserveAllTracks { get; set; }
     public string HdrHandling { get; set; } = "Auto";
-    public string RateMode { get; set; } = nameof(EncodingRateMode.Quality);
+    public string RateMode { get; set; } = "Quality";
     public int VideoBitrateKbps { get; set; } = 4000;
     public int TargetSizeMb { get; set; } = 700;
     public bool TwoPass { get; set; }
     public ProEncodingOptions? EncodingOptions { get; set; }
-    public string JoinStrategy { get; set; } = nameof(Models.JoinStrategy.Auto);
+    public string JoinStrategy { get; set; } = "Auto";
     public bool CheckYtDlpUpdatesOnStartup { get; set; } = true;
     public bool SaveNextToSource { get; set; }
 }

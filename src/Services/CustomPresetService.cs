@@ -23,8 +23,8 @@ public sealed class CustomPresetProfile
     public bool UseHardwareAcceleration { get; set; } = true;
     public bool PreserveMetadata { get; set; } = true;
     public bool PreserveAllTracks { get; set; }
-    public HdrHandling HdrHandling { get; set; } = HdrHandling.PreserveWhenSupported;
-    public EncodingRateMode RateMode { get; set; } = EncodingRateMode.Quality;
+    public HdrHandling HdrHandling { get; set; }
+    public EncodingRateMode RateMode { get; set; }
     public int VideoBitrateKbps { get; set; } = 4000;
     public int TargetSizeMb { get; set; } = 700;
     public bool TwoPass { get; set; }

@@ -51,7 +51,7 @@ public sealed class SettingsAndHistoryTests
         CustomPresetService.Export(media.PathOf("podcast.fvcpreset"), podcast);
         var imported = service.Import(media.PathOf("podcast.fvcpreset"));
         Assert.NotEqual(podcast.Id, imported.Id);
-        Assert.Equal(baseline with { JoinStrategy = JoinStrategy.Encode }, imported.ToSettings(media.Folder, JoinStrategy.Encode));
+        Assert.Equal(baseline with { JoinStrategy = JoinStrategy.Auto }, imported.ToSettings(media.Folder, JoinStrategy.Auto));
 
         var all = new[] { podcast, archive, imported };
         Assert.Equal([archive], CustomPresetService.Filter(all, "", favoritesOnly: true));
