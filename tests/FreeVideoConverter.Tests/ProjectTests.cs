@@ -73,4 +73,29 @@ public sealed class ProjectTests
         Assert.Equal((online.SourceIdentity, true, TimeSpan.FromSeconds(2), "Talk"), (again.SourceIdentity, again.NeedsOnlineDownload, again.TrimStart, again.OutputNameOverride));
         Assert.Null(ProjectService.RestoreOnlineItem(saved[1]));
     }
+
+    [Fact]
+    public async Task EditorPreviewRendersAFrameWithTheItemsEdits()
+    {
+        using var media = new TestMedia();
+        var locator = new FfmpegLocator();
+        var item = await new MediaProbeService(locator).ProbeAsync(media.Clip("clip.mp4", 2), CancellationToken.None);
+        (item.CropTop, item.CropBottom, item.Rotation) = (20, 20, Rotation.Clockwise90);
+        var preview = new ProEditorPreviewService(locator);
+        string frame = await preview.RenderAsync(item, 0.5, clip: false);
+        try
+        {
+            string size = TestMedia.Run("ffprobe", ["-v", "error", "-select_streams", "v:0", "-show_entries", "stream=width,height", "-of", "csv=p=0", frame]).Trim();
+            Assert.Equal("200,320", size);
+            Assert.Equal(frame, await preview.RenderAsync(item, 0.5, clip: false));
+            item.Rotation = Rotation.None;
+            string unrotated = await preview.RenderAsync(item, 0.5, clip: false);
+            Assert.NotEqual(frame, unrotated);
+            File.Delete(unrotated);
+        }
+        finally
+        {
+            File.Delete(frame);
+        }
+    }
 }
