@@ -36,8 +36,8 @@ public static class ProjectService
     public static void Save(string path, VideoProject project) => JsonFileStore.Write(path, project);
 
     /// <summary>
-    /// Copies every edit of the item. The result also keys the editor's preview cache, so it holds
-    /// nothing that changes without an edit.
+    /// Copies every edit of the item. The result also keys the editor's preview cache, so the same
+    /// item always gives the same result.
     /// </summary>
     public static VideoProjectItem CaptureItem(MediaItem item, DiscSourceTitle? discSource = null) => new()
     {
