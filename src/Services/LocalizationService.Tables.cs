@@ -54,25 +54,6 @@ internal static class OnlineFeatureTranslations
 }
 
 /// <summary>
-/// Rows are the English text and nine translations separated by '¦', one row a line.
-/// </summary>
-internal static partial class ProUiTranslations
-{
-    private const string Rows = "";
-    private const string DetailRows = "";
-    private const string ValidationRows = "";
-    private const string EditorValidationRows = "";
-    private const string EncodingValidationRows = "";
-    private const string ConversionFailureRows = "";
-    private const string DiscFailureRows = "";
-    private const string R7ReviewRows = "";
-    private const string R8CatalogRows = "";
-    private const string R8EncodingRows = "";
-    private const string EditorR8Rows = "";
-    private const string WorkspaceR8Rows = "";
-}
-
-/// <summary>
 /// One interface language: its code, its name in that language and the culture used for formats.
 /// The language picker lists the records themselves, so each shows its own name.
 /// </summary>
