@@ -133,7 +133,7 @@ public partial class EditMediaDialog
             if (!_usingProxy && !_proxyRecoveryStarted)
             {
                 _proxyRecoveryStarted = true;
-                _ = PrepareAndOpenPreviewAsync(restorePosition: true);
+                _ = PrepareAndOpenPreviewAsync(forceProxy: true);
             }
             else
             {
@@ -272,7 +272,7 @@ public partial class EditMediaDialog
             _proxyRecoveryStarted = true;
             _playWhenOpened = true;
             Pause();
-            _ = PrepareAndOpenPreviewAsync(restorePosition: true);
+            _ = PrepareAndOpenPreviewAsync(forceProxy: true);
         }
         else
         {
@@ -481,7 +481,7 @@ public partial class EditMediaDialog
         if (SegmentList.SelectedItem is not MediaSegment segment) return;
         // The timeline is set without raising change events so selecting a segment is not treated
         // as an edit; the observed state is then re-captured to match.
-        Timeline.SetRange(segment.Start.TotalSeconds, segment.End.TotalSeconds, segment.Start.TotalSeconds, raiseChanged: false);
+        Timeline.SetRange(segment.Start.TotalSeconds, segment.End.TotalSeconds, segment.Start.TotalSeconds, notify: false);
         SetTimelinePosition(segment.Start.TotalSeconds, seek: true);
         if (!_restoringEditorState) _lastObservedState = CaptureEditorState();
     }

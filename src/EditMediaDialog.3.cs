@@ -378,7 +378,7 @@ public partial class EditMediaDialog : Window
         int sourceWidth = Math.Max(2, _item.Width - ProCropValue(CropLeftText.Text) - ProCropValue(CropRightText.Text));
         int sourceHeight = Math.Max(2, _item.Height - ProCropValue(CropTopText.Text) - ProCropValue(CropBottomText.Text));
         string? rotation = (RotationCombo.SelectedItem as ComboBoxItem)?.Tag?.ToString();
-        if (rotation is "Clockwise90" or "Clockwise270")
+        if (rotation is "Clockwise90" or "Clockwise270" or "Transpose" or "Transverse")
             (sourceWidth, sourceHeight) = (sourceHeight, sourceWidth);
         // An unknown source size overrides crop and rotation with a 16:9 placeholder.
         if (_item.Width <= 0 || _item.Height <= 0) (sourceWidth, sourceHeight) = (16, 9);

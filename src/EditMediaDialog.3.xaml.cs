@@ -197,7 +197,7 @@ namespace FreeVideoConverter
             catch { }
         }
 
-        private void ShowBusy(string message, double? percent, params object[] arguments)
+        private void ShowBusy(string message, double? percent = null, params object[] arguments)
         {
             BusyOverlay.Visibility = Visibility.Visible;
             SetEditorLiveText(BusyText, message, arguments);

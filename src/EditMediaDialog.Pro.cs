@@ -118,7 +118,7 @@ public partial class EditMediaDialog
             // Playback starts inside the trim selection. When the playhead lies outside it,
             // playback begins at the selection start.
             if (Timeline.Position < Timeline.LowerValue || Timeline.Position >= Timeline.UpperValue)
-                Timeline.SetPosition(Timeline.LowerValue, updateMedia: false);
+                Timeline.SetPosition(Timeline.LowerValue, notify: false);
             double start = Timeline.Position;
             bool original = !_proShowAfter || _cropModeActive;
             var draft = CreateProDraft(original);
@@ -207,14 +207,14 @@ public partial class EditMediaDialog
         }
         // The brush references update even before the controls are ready, so that the initial
         // toggle states are styled.
-        if (_proControlsReady) { ObserveEditorChange(); ScheduleProPreview(requestClip: false); }
+        if (_proControlsReady) { ObserveEditorChange(); ScheduleProPreview(); }
     }
 
     private void ProPreviewMode_Changed(object sender, RoutedEventArgs e)
     {
         if (!_proControlsReady) return;
         _proShowAfter = ProAfterRadio.IsChecked == true;
-        ScheduleProPreview(requestClip: false);
+        ScheduleProPreview();
     }
 
     private void ProApplyAll_Changed(object sender, RoutedEventArgs e)
@@ -250,7 +250,7 @@ public partial class EditMediaDialog
         }
         else UpdateProTextWatermark();
         ObserveEditorChange();
-        ScheduleProPreview(requestClip: false);
+        ScheduleProPreview();
     }
 
     private void ProTextWatermark_Changed(object sender, RoutedEventArgs e)
@@ -260,7 +260,7 @@ public partial class EditMediaDialog
         if (!_proControlsReady || TextWatermarkRadio.IsChecked != true) return;
         UpdateProTextWatermark();
         ObserveEditorChange();
-        ScheduleProPreview(requestClip: false);
+        ScheduleProPreview();
     }
 
     private bool IsLiveAdjustmentSlider(Slider? slider)
@@ -296,7 +296,7 @@ public partial class EditMediaDialog
     {
         if (!_proAdjustmentGestureActive) return;
         _proAdjustmentGestureActive = false;
-        ScheduleProPreview(requestClip: false);
+        ScheduleProPreview();
     }
 
     private void WatermarkColor_Click(object sender, RoutedEventArgs e)
@@ -380,7 +380,7 @@ public partial class EditMediaDialog
             // Record the new state as already observed, so the cached gain does not count as a
             // user edit.
             _lastObservedState = CaptureEditorState();
-            ScheduleProPreview(requestClip: false);
+            ScheduleProPreview();
         }
         catch (OperationCanceledException)
         {
@@ -404,7 +404,7 @@ public partial class EditMediaDialog
         ReleasePendingSubtitleCandidate();
         SubtitleText.Text = dialog.SubtitlePath;
         BurnSubtitleCheck.IsChecked = true;
-        ScheduleProPreview(requestClip: false);
+        ScheduleProPreview();
     }
 
     private static int ProCropValue(string text)
@@ -419,7 +419,7 @@ public partial class EditMediaDialog
         _ => id
     };
 
-    private static string ProSubtitlePositionKey(SubtitlePosition position) => position switch
+    internal static string ProSubtitlePositionKey(SubtitlePosition position) => position switch
     {
         SubtitlePosition.TopLeft => "Top left",
         SubtitlePosition.TopCenter => "Top center",
@@ -451,7 +451,7 @@ public partial class EditMediaDialog
         string? rotation = (RotationCombo.SelectedItem as ComboBoxItem)?.Tag?.ToString();
         // A quarter-turn rotation swaps the axes, so the edited width comes from the source height
         // minus the top and bottom crop. For example, 1080 − 20 − 20 gives 1040.
-        bool portrait = rotation is "Clockwise90" or "Clockwise270";
+        bool portrait = rotation is "Clockwise90" or "Clockwise270" or "Transpose" or "Transverse";
         return portrait
             ? _item.Height - ProCropValue(CropTopText.Text) - ProCropValue(CropBottomText.Text)
             : _item.Width - ProCropValue(CropLeftText.Text) - ProCropValue(CropRightText.Text);
@@ -573,14 +573,14 @@ public partial class EditMediaDialog
     private void EditorJumpStart_Click(object sender, RoutedEventArgs e)
     {
         Pause();
-        SetTimelinePosition(0, updatePlayback: true);
+        SetTimelinePosition(0, seek: true);
     }
 
     private void EditorJumpEnd_Click(object sender, RoutedEventArgs e)
     {
         Pause();
         // Stop one frame before the end, because seeking to the exact maximum can show no frame.
-        SetTimelinePosition(Math.Max(0, Timeline.Maximum - FrameDuration), updatePlayback: true);
+        SetTimelinePosition(Math.Max(0, Timeline.Maximum - FrameDuration), seek: true);
     }
 
     private void EditorJumpSelectionStart_Click(object sender, RoutedEventArgs e)
@@ -588,14 +588,14 @@ public partial class EditMediaDialog
         Pause();
         var segment = SegmentList.SelectedItem as MediaSegment;
         // Without a selected segment, jump to the edge of the trim selection.
-        SetTimelinePosition(segment?.Start.TotalSeconds ?? Timeline.LowerValue, updatePlayback: true);
+        SetTimelinePosition(segment?.Start.TotalSeconds ?? Timeline.LowerValue, seek: true);
     }
 
     private void EditorJumpSelectionEnd_Click(object sender, RoutedEventArgs e)
     {
         Pause();
         var segment = SegmentList.SelectedItem as MediaSegment;
-        SetTimelinePosition(segment?.End.TotalSeconds ?? Timeline.UpperValue, updatePlayback: true);
+        SetTimelinePosition(segment?.End.TotalSeconds ?? Timeline.UpperValue, seek: true);
     }
 
     private async void EditorSnapshot_Click(object sender, RoutedEventArgs e)

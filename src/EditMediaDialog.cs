@@ -37,6 +37,7 @@ public partial class EditMediaDialog : Window
         _item = item;
         _locator = locator;
         InitializeComponent();
+        BuildEditorLayout();
         InitializeEditorLiveText();
         InitializeProEditorLayout();
         LocalizationService.Current.Apply(this);
@@ -119,7 +120,7 @@ public partial class EditMediaDialog : Window
         Timeline.Maximum = sourceSeconds;
         // The range is set before the handlers below are attached, so loading the saved trim
         // records no undo step and is not observed as a user edit.
-        Timeline.SetRange(lower, upper, lower, refreshFrame: false);
+        Timeline.SetRange(lower, upper, lower, notify: false);
         Timeline.ValuesChanged += Timeline_ValuesChanged;
         Timeline.PositionDragStarted += Timeline_PositionDragStarted;
         Timeline.PositionDragCompleted += Timeline_PositionDragCompleted;
@@ -235,7 +236,7 @@ public partial class EditMediaDialog : Window
         // out of both the undo state and the reset.
         if (_cropModeActive)
         {
-            ExitCropMode(applyCrop: false);
+            ExitCropMode(cancel: true);
         }
 
         Pause();
@@ -260,7 +261,7 @@ public partial class EditMediaDialog : Window
         SetEditorLiveText(PeakNormalizeStatus, string.Empty);
         // The playhead returns to 0 after the restore, so the position is not left where it was
         // before the trim was reset.
-        SetTimelinePosition(0, refreshFrame: true);
+        SetTimelinePosition(0, seek: true);
         UpdateUndoButtons();
     }
 
@@ -280,7 +281,7 @@ public partial class EditMediaDialog : Window
                 case 0:
                     if (_cropModeActive)
                     {
-                        ExitCropMode(applyCrop: false);
+                        ExitCropMode(cancel: true);
                     }
 
                     SelectComboByTag(RotationCombo, "None");
@@ -289,7 +290,7 @@ public partial class EditMediaDialog : Window
                     CropLeftText.Text = CropTopText.Text = CropRightText.Text = CropBottomText.Text = "0";
                     // Crop fields are pushed into the selection without a preview update here. The
                     // preview is refreshed once in the finally block through ScheduleProPreview.
-                    UpdateCropSelectionFromFields(updatePreview: false);
+                    UpdateCropSelectionFromFields(showErrors: false);
                     break;
                 case 1:
                     NormalizeAudioCheck.IsChecked = false;
@@ -357,7 +358,7 @@ public partial class EditMediaDialog : Window
                     SegmentList.SelectedIndex = -1;
                     // Clearing segments also widens the range back to the whole source and moves
                     // the playhead to 0.
-                    Timeline.SetRange(0, Timeline.Maximum, 0, refreshFrame: false);
+                    Timeline.SetRange(0, Timeline.Maximum, 0, notify: false);
                     RefreshSegments();
                     UpdateTimelineText();
                     break;
@@ -371,7 +372,7 @@ public partial class EditMediaDialog : Window
             // tracking and the preview are then updated once.
             RefreshCropRatioButtons();
             ObserveEditorChange();
-            ScheduleProPreview(recreate: false);
+            ScheduleProPreview();
         }
     }
 
@@ -507,7 +508,7 @@ public partial class EditMediaDialog : Window
     /// preview is scheduled. Outside clip mode, the playhead returns to the lower trim.
     /// </summary>
     private void PreviewMedia_MediaEnded(object sender, RoutedEventArgs e)
-    { if (_proClipMode) { Pause(); var resumeAt = Math.Min(_proClipEnd, Timeline.UpperValue); Timeline.SetPosition(resumeAt, false); UpdateTimelineText(); if (resumeAt < Timeline.UpperValue - .05) PlayProPreviewAsync(); else ScheduleProPreview(false); } else { Pause(); SetTimelinePosition(Timeline.LowerValue, refreshFrame: true); } }
+    { if (_proClipMode) { Pause(); var resumeAt = Math.Min(_proClipEnd, Timeline.UpperValue); Timeline.SetPosition(resumeAt, false); UpdateTimelineText(); if (resumeAt < Timeline.UpperValue - .05) PlayProPreviewAsync(); else ScheduleProPreview(false); } else { Pause(); SetTimelinePosition(Timeline.LowerValue, seek: true); } }
 
     private async void OpenWatchdog_Tick(object? sender, EventArgs e)
     {
@@ -540,7 +541,7 @@ public partial class EditMediaDialog : Window
         BusyOverlay.Visibility = Visibility.Collapsed;
         PlayPauseButton.IsEnabled = false;
         SetEditorLiveText(PreviewStatusText, status);
-        ScheduleFramePreview(valueIsFinal: true);
+        ScheduleFramePreview(immediate: true);
     }
 
     private void Timeline_ValuesChanged(object? sender, TimelineChangedEventArgs e)
@@ -585,11 +586,11 @@ public partial class EditMediaDialog : Window
         {
             // Intermediate drag positions are sent as non-final seeks so they can be throttled.
             // The release position is sent as final.
-            ScheduleSeek(Timeline.Position, finalPosition: !Timeline.IsPositionDragging);
+            ScheduleSeek(Timeline.Position, immediate: !Timeline.IsPositionDragging);
             return;
         }
 
-        ScheduleFramePreview(valueIsFinal: !Timeline.IsPositionDragging);
+        ScheduleFramePreview(immediate: !Timeline.IsPositionDragging);
     }
 
     private void Timeline_PositionDragStarted(object? sender, EventArgs e)

@@ -175,7 +175,7 @@ namespace FreeVideoConverter
                 // The baseline is recaptured after restoring, so the restored values themselves
                 // are not seen as a new user change.
                 _lastObservedState = CaptureEditorState();
-                ScheduleProPreview(autoPlay: false);
+                ScheduleProPreview();
             }
         }
 
@@ -315,7 +315,7 @@ namespace FreeVideoConverter
             EnterCropMode(true);
         }
 
-        private bool EnterCropMode(bool showErrors)
+        private bool EnterCropMode(bool showErrors = false)
         {
             if (_cropModeActive)
                 return true;
@@ -426,7 +426,7 @@ namespace FreeVideoConverter
                 UpdateCropOverlay();
         }
 
-        private void ExitCropMode(bool cancel)
+        private void ExitCropMode(bool cancel = false)
         {
             if (!_cropModeActive)
                 return;
