@@ -51,16 +51,18 @@ public partial class SubtitleEditorDialog : Window
     /// </summary>
     public OwnedSubtitleCandidate? ResultCandidate { get; private set; }
 
-    private async Task LoadAsync(string path)
+    private async Task<bool> LoadAsync(string path)
     {
         try
         {
             ShowDocument(await new SubtitleFileService().LoadAsync(path));
             StatusText.Text = T("{0} cue(s) loaded.", _document.Cues.Count);
+            return true;
         }
         catch (Exception exception) when (exception is IOException or InvalidDataException or UnauthorizedAccessException)
         {
             StatusText.Text = T(exception.Message);
+            return false;
         }
     }
 
@@ -110,8 +112,10 @@ public partial class SubtitleEditorDialog : Window
                 return;
             }
             string file = await service.ExtractAsync(_item.FilePath, stream, AppDataPaths.UnderProduct("Subtitles", "Studio", "Imported"), CancellationToken.None);
-            try { await LoadAsync(file); }
+            bool loaded;
+            try { loaded = await LoadAsync(file); }
             finally { File.Delete(file); }
+            if (!loaded) return;
             _document.SourcePath = null;
             SourceText.Text = stream.DisplayName;
             (LanguageText.Text, TitleText.Text, DefaultCheck.IsChecked, ForcedCheck.IsChecked) = (stream.Language, stream.Title, stream.IsDefault, stream.IsForced);
