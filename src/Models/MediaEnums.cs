@@ -38,8 +38,18 @@ public enum ProOutputConflictPolicy { Rename, Overwrite }
 
 public enum DiscStandard { Ntsc, Pal }
 
-public enum DiscCapacity { Dvd5, Dvd9 }
+/// <summary>
+/// Single- and dual-layer DVDs and Blu-ray discs; the Blu-ray dialog offers the last two.
+/// </summary>
+public enum DiscCapacity { Dvd5, Dvd9, Bd25, Bd50 }
 
-public enum DiscQuality { FitToDisc }
+/// <summary>
+/// FitToDisc spends the whole disc on the titles; the others are the fixed rates of the DVD presets
+/// (and their Blu-ray counterparts), which may leave the disc part empty or refuse too much video.
+/// </summary>
+public enum DiscQuality { FitToDisc, High, Medium, Low }
 
-public enum DiscMenuTheme { Classic }
+/// <summary>
+/// The colours of the DVD menu of title thumbnails; None plays the titles one after another.
+/// </summary>
+public enum DiscMenuTheme { Classic, Modern, Minimal, None }

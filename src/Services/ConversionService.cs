@@ -184,6 +184,28 @@ public sealed class ConversionService(FfmpegLocator locator)
     }
 
     /// <summary>
+    /// Runs a job built outside the queue (a disc title) with the same process handling, progress,
+    /// cancel and clean-up as a conversion, and returns the path it was given.
+    /// </summary>
+    internal async Task<string> RunJobAsync(MediaItem item, FfmpegJob job, double progressStart, double progressSpan, CancellationToken cancellationToken)
+    {
+        var log = new StringBuilder();
+        try
+        {
+            locator.EnsureAvailable();
+            if (await RunFfmpegAsync(item, job.Arguments, job.ExpectedDuration, "Converting", progressStart, progressSpan, log, cancellationToken) != 0
+                || !File.Exists(job.TemporaryPath))
+                throw new InvalidOperationException(LocalizationService.Current.Text("FFmpeg could not convert the file: {0}", LastLine(log)));
+            return MoveToFinalPath(job);
+        }
+        catch
+        {
+            LastCleanupResult = RemoveTemporary(job);
+            throw;
+        }
+    }
+
+    /// <summary>
     /// The first seconds of the part's trim window.
     /// </summary>
     private static MediaItem Sample(MediaItem part, double seconds)
