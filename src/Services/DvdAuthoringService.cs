@@ -107,7 +107,7 @@ internal sealed class DvdAuthoringService(FfmpegLocator locator)
             int x = 72 + index % columns * cellWidth + (cellWidth - tileWidth) / 2 & ~1;
             int y = 48 + index / columns * cellHeight + (cellHeight - tileHeight) / 2 & ~1;
             arguments.AddRange(["-ss", "0.5", "-i", titles[index]]);
-            graph.Add($"[{index + 2}:v]scale={tileWidth}:{tileHeight},trim=end_frame=1[t{index}];[{last}][t{index}]overlay={x}:{y}[m{index}]");
+            graph.Add($"[{index + 2}:v]scale={tileWidth}:{tileHeight},trim=end_frame=1,setpts=PTS-STARTPTS[t{index}];[{last}][t{index}]overlay={x}:{y}[m{index}]");
             last = "m" + index;
             boxes.Add($"drawbox=x={x - 6}:y={y - 6}:w={tileWidth + 12}:h={tileHeight + 12}:color=white:t=4");
             buttons.Add(new XElement("button", new XAttribute("name", index + 1), new XAttribute("x0", x - 6), new XAttribute("y0", y - 6),

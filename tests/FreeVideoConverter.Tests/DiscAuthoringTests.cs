@@ -36,7 +36,9 @@ public sealed class DiscAuthoringTests
 
         Assert.Equal(["Holiday 2026", "Holiday 2026.iso"], Listing(output));
         Assert.Equal((Path.Combine(output, "Holiday 2026"), Path.Combine(output, "Holiday 2026.iso")), (result.DvdFolder, result.IsoPath));
-        Assert.True(new FileInfo(Path.Combine(result.DvdFolder!, "VIDEO_TS", "VIDEO_TS.VOB")).Length > 0);
+        // The menu's buttons are the subpicture stream that spumux adds to the menu video.
+        Assert.Contains("subtitle", TestMedia.Run("ffprobe", ["-v", "error", "-show_entries", "stream=codec_type", "-of", "csv=p=0",
+            Path.Combine(result.DvdFolder!, "VIDEO_TS", "VIDEO_TS.VOB")]));
         var scan = await new DiscSourceImportService().ScanAsync(result.DvdFolder!, ShortTitles);
         Assert.False(scan.IsBluRay);
         Assert.Equal([2.0, 1.5], scan.Titles.Select(title => Math.Round(title.Duration.TotalSeconds * 2) / 2));
