@@ -72,23 +72,26 @@ public sealed class DiscAuthoringTests
     }
 
     [Fact]
-    public async Task AFaultAtPublishingRollsBackAndTheNextRunRecoversWhatStayed()
+    public async Task AFaultAtPublishingLeavesTheOutputFolderAsItWasAndStaleWorkIsRecovered()
     {
         using var media = new TestMedia();
         var item = await ProbeAsync(media.Clip("clip.mkv", 1));
         string output = Directory.CreateDirectory(media.PathOf("out")).FullName;
         File.WriteAllText(Path.Combine(output, "Film"), "a file the disc folder must not replace");
-        var faults = new BluRayAuthoringFaultInjection(new HashSet<BluRayFaultPoint> { BluRayFaultPoint.AfterIsoPublish }, failIsoRollback: true);
+        BluRayAuthoringFaultInjection Fault(BluRayFaultPoint point, bool failFolderRollback = false) => new(new HashSet<BluRayFaultPoint> { point }, failFolderRollback);
 
-        await Assert.ThrowsAsync<IOException>(() => new BluRayAuthoringService(Locator, faults, Muxer()).CreateAsync([item], BluRay(output)));
+        // Both results were published (the folder as "Film (2)"), and both go back.
+        await Assert.ThrowsAsync<IOException>(() => new BluRayAuthoringService(Locator, Fault(BluRayFaultPoint.AfterIsoPublish), Muxer()).CreateAsync([item], BluRay(output)));
+        Assert.Equal(["Film"], Listing(output));
 
-        // The folder (published as "Film (2)") went back; the ISO whose rollback failed stays with
-        // the work folder and its journal.
+        // A folder whose rollback fails stays, with the work folder and its journal ...
+        await Assert.ThrowsAsync<IOException>(() =>
+            new BluRayAuthoringService(Locator, Fault(BluRayFaultPoint.BeforeIsoPublish, failFolderRollback: true), Muxer()).CreateAsync([item], BluRay(output)));
         var left = Listing(output);
-        Assert.Equal(["Film", "Film.iso"], left.Where(name => !name.StartsWith('.')));
+        Assert.Equal(["Film", "Film (2)"], left.Where(name => !name.StartsWith('.')));
         Assert.Single(left, name => name.StartsWith(".fvc-bluray-"));
 
-        // The next run recovers the stale work before it starts, even when it is cancelled at once.
+        // ... until the next run recovers the stale work before it starts, even when it is cancelled at once.
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
             new BluRayAuthoringService(Locator, muxerPath: Muxer()).CreateAsync([item], BluRay(output), null, new CancellationToken(true)));
         Assert.Equal(["Film"], Listing(output));
