@@ -1,7 +1,6 @@
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows;
-using System.Windows.Threading;
 using FreeVideoConverter.Diagnostics;
 using FreeVideoConverter.Services;
 
@@ -19,6 +18,10 @@ public partial class App : Application
     /// </summary>
     public static bool IsDiagnosticMode { get; private set; }
 
+    /// <summary>
+    /// An exception nothing handles, the window's included, ends in AppDomain.UnhandledException
+    /// and is logged there.
+    /// </summary>
     private async void App_Startup(object sender, StartupEventArgs e)
     {
         AppDomain.CurrentDomain.UnhandledException += (_, args) => WriteCrashLog(args.ExceptionObject);
@@ -40,8 +43,6 @@ public partial class App : Application
         window.Show();
         window.LoadInitialPaths(e.Args.Where(argument => argument != CliConversionRunner.DiagnosticSwitch));
     }
-
-    private void App_DispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e) => WriteCrashLog(e.Exception);
 
     /// <summary>
     /// Written where the diagnostics export collects logs; a failure to write is ignored so the
