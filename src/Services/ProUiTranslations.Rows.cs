@@ -633,7 +633,152 @@ yt-dlp was updated. Try again.¦yt-dlp 已更新。请重试。¦yt-dlp 已更�
     private const string R7ReviewRows = "";
     private const string R8CatalogRows = "";
     private const string R8EncodingRows = "";
-    private const string EditorR8Rows = "";
+    private const string EditorR8Rows = """
+90° clockwise¦顺时针 90°¦順時針 90°¦90° en sentido horario¦90° no sentido horário¦90° im Uhrzeigersinn¦90° dans le sens horaire¦時計回りに 90°¦시계 방향 90°¦90° по часовой стрелке
+90° counterclockwise¦逆时针 90°¦逆時針 90°¦90° en sentido antihorario¦90° no sentido anti-horário¦90° gegen den Uhrzeigersinn¦90° dans le sens antihoraire¦反時計回りに 90°¦시계 반대 방향 90°¦90° против часовой стрелки
+Add a chapter at the playhead¦在播放头位置添加章节¦在播放頭位置新增章節¦Añadir un capítulo en el cabezal de reproducción¦Adicionar um capítulo no cursor de reprodução¦Kapitel am Abspielkopf hinzufügen¦Ajouter un chapitre à la tête de lecture¦再生ヘッドの位置にチャプターを追加¦재생 헤드 위치에 챕터 추가¦Добавить главу в позиции указателя воспроизведения
+Add a watermark¦添加水印¦新增浮水印¦Añadir una marca de agua¦Adicionar uma marca d’água¦Wasserzeichen hinzufügen¦Ajouter un filigrane¦透かしを追加¦워터마크 추가¦Добавить водяной знак
+Add as a subtitle track¦添加为字幕轨道¦新增為字幕軌¦Añadir como pista de subtítulos¦Adicionar como faixa de legenda¦Als Untertitelspur hinzufügen¦Ajouter comme piste de sous-titres¦字幕トラックとして追加¦자막 트랙으로 추가¦Добавить как дорожку субтитров
+Add at least one cue.¦请至少添加一个字幕条目。¦請至少新增一個字幕條目。¦Añade al menos una entrada.¦Adicione pelo menos uma entrada.¦Fügen Sie mindestens einen Eintrag hinzu.¦Ajoutez au moins une entrée.¦字幕項目を 1 つ以上追加してください。¦항목을 하나 이상 추가하세요.¦Добавьте хотя бы одну реплику.
+Add chapter¦添加章节¦新增章節¦Añadir capítulo¦Adicionar capítulo¦Kapitel hinzufügen¦Ajouter un chapitre¦チャプターを追加¦챕터 추가¦Добавить главу
+Add cue¦添加条目¦新增條目¦Añadir entrada¦Adicionar entrada¦Eintrag hinzufügen¦Ajouter une entrée¦字幕項目を追加¦항목 추가¦Добавить реплику
+Advanced SubStation Alpha (.ass)¦Advanced SubStation Alpha (.ass)¦Advanced SubStation Alpha (.ass)¦Advanced SubStation Alpha (.ass)¦Advanced SubStation Alpha (.ass)¦Advanced SubStation Alpha (.ass)¦Advanced SubStation Alpha (.ass)¦Advanced SubStation Alpha (.ass)¦Advanced SubStation Alpha (.ass)¦Advanced SubStation Alpha (.ass)
+Apply the edits to this item¦将编辑应用于此项目¦將編輯套用至此項目¦Aplicar las ediciones a este elemento¦Aplicar as edições a este item¦Bearbeitungen auf dieses Element anwenden¦Appliquer les modifications à cet élément¦編集をこの項目に適用¦편집 내용을 이 항목에 적용¦Применить изменения к этому элементу
+Apply this page to all items¦将本页设置应用于所有项目¦將本頁設定套用至所有項目¦Aplicar esta página a todos los elementos¦Aplicar esta página a todos os itens¦Diese Seite auf alle Elemente anwenden¦Appliquer cette page à tous les éléments¦このページの設定をすべての項目に適用¦이 페이지 설정을 모든 항목에 적용¦Применить настройки страницы ко всем элементам
+Aspect ratio¦宽高比¦長寬比¦Relación de aspecto¦Proporção¦Seitenverhältnis¦Format d’image¦縦横比¦가로세로 비율¦Соотношение сторон
+Audio only: there is no picture to show¦仅音频：没有可显示的画面¦僅音訊：沒有可顯示的畫面¦Solo audio: no hay imagen que mostrar¦Somente áudio: não há imagem para exibir¦Nur Audio: kein Bild zum Anzeigen¦Audio uniquement : aucune image à afficher¦音声のみ: 表示する映像がありません¦오디오 전용: 표시할 화면이 없습니다¦Только аудио: нет изображения для показа
+Auto enhance¦自动增强¦自動增強¦Mejora automática¦Melhoria automática¦Automatisch verbessern¦Amélioration automatique¦自動補正¦자동 개선¦Автоулучшение
+Bold¦粗体¦粗體¦Negrita¦Negrito¦Fett¦Gras¦太字¦굵게¦Полужирный
+Bottom¦底部¦底部¦Abajo¦Inferior¦Unten¦En bas¦下¦아래쪽¦Внизу
+Bottom left¦左下¦左下¦Abajo a la izquierda¦Inferior esquerdo¦Unten links¦En bas à gauche¦左下¦왼쪽 아래¦Внизу слева
+Bottom right¦右下¦右下¦Abajo a la derecha¦Inferior direito¦Unten rechts¦En bas à droite¦右下¦오른쪽 아래¦Внизу справа
+Brightness¦亮度¦亮度¦Brillo¦Brilho¦Helligkeit¦Luminosité¦明るさ¦밝기¦Яркость
+Burn into the video¦烧录到视频中¦燒錄到影片中¦Incrustar en el vídeo¦Embutir no vídeo¦In das Video einbrennen¦Incruster dans la vidéo¦動画に焼き込む¦영상에 입히기¦Вшить в видео
+Center¦居中¦置中¦Centro¦Centro¦Mitte¦Au centre¦中央¦가운데¦По центру
+Character encoding¦字符编码¦字元編碼¦Codificación de caracteres¦Codificação de caracteres¦Zeichenkodierung¦Encodage des caractères¦文字コード¦문자 인코딩¦Кодировка символов
+Compress dynamics¦压缩动态范围¦壓縮動態範圍¦Comprimir la dinámica¦Comprimir a dinâmica¦Dynamik komprimieren¦Compresser la dynamique¦ダイナミックレンジを圧縮¦다이내믹 레인지 압축¦Сжать динамический диапазон
+Contrast¦对比度¦對比度¦Contraste¦Contraste¦Kontrast¦Contraste¦コントラスト¦대비¦Контраст
+Crop in pixels¦按像素裁剪¦依像素裁剪¦Recorte en píxeles¦Recorte em pixels¦Zuschnitt in Pixeln¦Rognage en pixels¦ピクセル単位で切り抜き¦픽셀 단위 자르기¦Обрезка в пикселях
+Deband¦去色带¦去色帶¦Eliminar bandas¦Remover bandas¦Debanding¦Suppression des bandes¦バンディング除去¦밴딩 제거¦Устранение полос
+Default track¦默认轨道¦預設軌道¦Pista predeterminada¦Faixa padrão¦Standardspur¦Piste par défaut¦既定のトラック¦기본 트랙¦Дорожка по умолчанию
+Deinterlace¦去隔行¦去交錯¦Desentrelazar¦Desentrelaçar¦Deinterlacing¦Désentrelacer¦インターレース解除¦디인터레이스¦Деинтерлейсинг
+Delay (ms)¦延迟（ms）¦延遲（ms）¦Retardo (ms)¦Atraso (ms)¦Verzögerung (ms)¦Délai (ms)¦遅延（ms）¦지연(ms)¦Задержка (ms)
+Delete cue¦删除条目¦刪除條目¦Eliminar entrada¦Excluir entrada¦Eintrag löschen¦Supprimer l’entrée¦字幕項目を削除¦항목 삭제¦Удалить реплику
+Delete the selected segment¦删除所选片段¦刪除所選片段¦Eliminar el segmento seleccionado¦Excluir o segmento selecionado¦Ausgewähltes Segment löschen¦Supprimer le segment sélectionné¦選択したセグメントを削除¦선택한 구간 삭제¦Удалить выбранный сегмент
+Denoise¦降噪¦降噪¦Reducción de ruido¦Redução de ruído¦Rauschreduzierung¦Réduction du bruit¦ノイズ低減¦노이즈 감소¦Шумоподавление
+Detelecine¦反电视电影¦反電視電影¦Eliminar telecine¦Remover telecine¦Telecine entfernen¦Supprimer le télécinéma¦逆テレシネ¦역텔레시네¦Обратное телекино
+Drag to choose the area to keep. Enter applies, Esc cancels.¦拖动以选择要保留的区域。按 Enter 应用，按 Esc 取消。¦拖曳以選擇要保留的區域。按 Enter 套用，按 Esc 取消。¦Arrastra para elegir la zona que se conserva. Enter aplica, Esc cancela.¦Arraste para escolher a área a manter. Enter aplica, Esc cancela.¦Ziehen Sie, um den zu behaltenden Bereich zu wählen. Enter übernimmt, Esc bricht ab.¦Faites glisser pour choisir la zone à conserver. Enter applique, Esc annule.¦ドラッグして残す範囲を選択します。Enter で適用、Esc でキャンセルします。¦드래그하여 유지할 영역을 선택하세요. Enter는 적용, Esc는 취소입니다.¦Перетащите, чтобы выбрать сохраняемую область. Enter — применить, Esc — отмена.
+Edit media¦编辑媒体¦編輯媒體¦Editar multimedia¦Editar mídia¦Medien bearbeiten¦Modifier le média¦メディアを編集¦미디어 편집¦Редактирование медиафайла
+Fade in (seconds)¦淡入（秒）¦淡入（秒）¦Fundido de entrada (segundos)¦Fade-in (segundos)¦Einblenden (Sekunden)¦Fondu d’entrée (secondes)¦フェードイン（秒）¦페이드 인(초)¦Плавное появление (секунды)
+Fade out (seconds)¦淡出（秒）¦淡出（秒）¦Fundido de salida (segundos)¦Fade-out (segundos)¦Ausblenden (Sekunden)¦Fondu de sortie (secondes)¦フェードアウト（秒）¦페이드 아웃(초)¦Плавное исчезание (секунды)
+Flip horizontal¦水平翻转¦水平翻轉¦Voltear horizontalmente¦Espelhar horizontalmente¦Horizontal spiegeln¦Retourner horizontalement¦左右反転¦좌우 뒤집기¦Отразить по горизонтали
+Flip vertical¦垂直翻转¦垂直翻轉¦Voltear verticalmente¦Espelhar verticalmente¦Vertikal spiegeln¦Retourner verticalement¦上下反転¦상하 뒤집기¦Отразить по вертикали
+Font size¦字号¦字級¦Tamaño de fuente¦Tamanho da fonte¦Schriftgröße¦Taille de police¦文字サイズ¦글꼴 크기¦Размер шрифта
+Free¦自由¦自由¦Libre¦Livre¦Frei¦Libre¦自由¦자유¦Произвольное
+Gamma¦伽马¦伽瑪¦Gamma¦Gama¦Gamma¦Gamma¦ガンマ¦감마¦Гамма
+Go to the beginning¦转到开头¦移至開頭¦Ir al principio¦Ir para o início¦Zum Anfang springen¦Aller au début¦先頭へ移動¦처음으로 이동¦Перейти в начало
+Go to the end¦转到结尾¦移至結尾¦Ir al final¦Ir para o fim¦Zum Ende springen¦Aller à la fin¦末尾へ移動¦끝으로 이동¦Перейти в конец
+Go to the selection end¦转到选区终点¦移至選取範圍終點¦Ir al final de la selección¦Ir para o fim da seleção¦Zum Auswahlende springen¦Aller à la fin de la sélection¦選択範囲の終了位置へ移動¦선택 영역 끝으로 이동¦Перейти к концу выделения
+Go to the selection start¦转到选区起点¦移至選取範圍起點¦Ir al inicio de la selección¦Ir para o início da seleção¦Zum Auswahlanfang springen¦Aller au début de la sélection¦選択範囲の開始位置へ移動¦선택 영역 시작으로 이동¦Перейти к началу выделения
+Grayscale¦灰度¦灰階¦Escala de grises¦Escala de cinza¦Graustufen¦Niveaux de gris¦グレースケール¦회색조¦Оттенки серого
+Hue¦色相¦色相¦Tono¦Matiz¦Farbton¦Teinte¦色相¦색조¦Оттенок
+Import from video¦从视频导入¦從影片匯入¦Importar del vídeo¦Importar do vídeo¦Aus Video importieren¦Importer depuis la vidéo¦動画から読み込む¦비디오에서 가져오기¦Импорт из видео
+Italic¦斜体¦斜體¦Cursiva¦Itálico¦Kursiv¦Italique¦斜体¦기울임꼴¦Курсив
+Keep segments¦保留片段¦保留片段¦Segmentos conservados¦Segmentos mantidos¦Behaltene Segmente¦Segments conservés¦保持するセグメント¦유지할 구간¦Сохраняемые сегменты
+Left¦左侧¦左側¦Izquierda¦Esquerda¦Links¦À gauche¦左¦왼쪽¦Слева
+Maintain aspect ratio¦保持宽高比¦維持長寬比¦Mantener relación de aspecto¦Manter proporção¦Seitenverhältnis beibehalten¦Conserver les proportions¦縦横比を維持¦가로세로 비율 유지¦Сохранять пропорции
+Make linear¦首尾衔接¦首尾銜接¦Hacer contiguos¦Tornar contíguos¦Lückenlos anordnen¦Rendre contigus¦隙間なく並べる¦연속으로 배치¦Выстроить подряд
+Maximize¦最大化¦最大化¦Maximizar¦Maximizar¦Maximieren¦Agrandir¦最大化¦최대화¦Развернуть
+Maximize or restore the editor¦最大化或还原编辑器¦最大化或還原編輯器¦Maximizar o restaurar el editor¦Maximizar ou restaurar o editor¦Editor maximieren oder wiederherstellen¦Agrandir ou restaurer l’éditeur¦エディターを最大化または元のサイズに戻す¦편집기 최대화 또는 복원¦Развернуть или восстановить редактор
+Media extractor¦媒体提取器¦媒體擷取器¦Extractor multimedia¦Extrator de mídia¦Medienextraktor¦Extracteur multimédia¦メディア抽出ツール¦미디어 추출기¦Извлечение медиа
+More¦更多¦更多¦Más¦Mais¦Mehr¦Plus¦その他¦더 보기¦Ещё
+More editing tools¦更多编辑工具¦更多編輯工具¦Más herramientas de edición¦Mais ferramentas de edição¦Weitere Bearbeitungswerkzeuge¦Plus d’outils de modification¦その他の編集ツール¦추가 편집 도구¦Другие инструменты редактирования
+Move down¦下移¦下移¦Bajar¦Mover para baixo¦Nach unten¦Descendre¦下へ移動¦아래로 이동¦Переместить вниз
+Move up¦上移¦上移¦Subir¦Mover para cima¦Nach oben¦Monter¦上へ移動¦위로 이동¦Переместить вверх
+Mute¦静音¦靜音¦Silenciar¦Silenciar¦Stummschalten¦Couper le son¦ミュート¦음소거¦Без звука
+Mute preview¦预览静音¦預覽靜音¦Silenciar la vista previa¦Silenciar a prévia¦Vorschau stummschalten¦Couper le son de l’aperçu¦プレビューをミュート¦미리 보기 음소거¦Отключить звук предпросмотра
+New subtitle¦新字幕¦新字幕¦Nuevo subtítulo¦Nova legenda¦Neuer Untertitel¦Nouveau sous-titre¦新しい字幕¦새 자막¦Новые субтитры
+Next frame¦下一帧¦下一畫格¦Fotograma siguiente¦Próximo quadro¦Nächstes Bild¦Image suivante¦次のフレーム¦다음 프레임¦Следующий кадр
+No rotation¦不旋转¦不旋轉¦Sin rotación¦Sem rotação¦Keine Drehung¦Aucune rotation¦回転なし¦회전 안 함¦Без поворота
+Noise level (dB)¦噪声电平（dB）¦雜訊位準（dB）¦Nivel de ruido (dB)¦Nível de ruído (dB)¦Rauschpegel (dB)¦Niveau de bruit (dB)¦ノイズレベル（dB）¦노이즈 레벨(dB)¦Уровень шума (dB)
+Noise reduction strength (dB)¦降噪强度（dB）¦降噪強度（dB）¦Intensidad de reducción de ruido (dB)¦Intensidade da redução de ruído (dB)¦Stärke der Rauschreduzierung (dB)¦Intensité de réduction du bruit (dB)¦ノイズ低減の強さ（dB）¦노이즈 감소 강도(dB)¦Сила шумоподавления (dB)
+None¦无¦無¦Ninguno¦Nenhum¦Keine¦Aucun¦なし¦없음¦Нет
+Normalize loudness¦响度归一化¦響度正規化¦Normalizar la sonoridad¦Normalizar a intensidade sonora¦Lautheit normalisieren¦Normaliser l’intensité sonore¦ラウドネスを正規化¦라우드니스 정규화¦Нормализовать громкость
+Off¦关闭¦關閉¦Desactivado¦Desligado¦Aus¦Désactivé¦オフ¦끔¦Выкл.
+Opacity¦不透明度¦不透明度¦Opacidad¦Opacidade¦Deckkraft¦Opacité¦不透明度¦불투명도¦Непрозрачность
+Open...¦打开...¦開啟...¦Abrir...¦Abrir...¦Öffnen...¦Ouvrir...¦開く...¦열기...¦Открыть...
+Original, rotated¦原始（旋转后）¦原始（旋轉後）¦Original, girado¦Original, girado¦Original, gedreht¦D’origine, pivoté¦オリジナル（回転後）¦원본(회전됨)¦Исходное, с поворотом
+Outline¦描边¦外框¦Contorno¦Contorno¦Kontur¦Contour¦縁取り¦테두리¦Обводка
+Override the subtitle style¦覆盖字幕样式¦覆寫字幕樣式¦Sustituir el estilo de los subtítulos¦Substituir o estilo da legenda¦Untertitelstil überschreiben¦Remplacer le style des sous-titres¦字幕のスタイルを上書き¦자막 스타일 재정의¦Заменить стиль субтитров
+Peak normalize¦峰值归一化¦峰值正規化¦Normalizar picos¦Normalizar pico¦Spitzenpegel normalisieren¦Normaliser la crête¦ピークを正規化¦피크 정규화¦Нормализовать пик
+Play or pause (Space)¦播放或暂停（Space）¦播放或暫停（Space）¦Reproducir o pausar (Space)¦Reproduzir ou pausar (Space)¦Wiedergabe oder Pause (Space)¦Lecture ou pause (Space)¦再生または一時停止（Space）¦재생 또는 일시 중지(Space)¦Воспроизведение или пауза (Space)
+Position¦位置¦位置¦Posición¦Posição¦Position¦Position¦位置¦위치¦Положение
+Preparing smooth preview¦正在准备流畅预览¦正在準備流暢預覽¦Preparando la vista previa fluida¦Preparando a prévia fluida¦Flüssige Vorschau wird vorbereitet¦Préparation de l’aperçu fluide¦スムーズプレビューを準備しています¦부드러운 미리 보기 준비 중¦Подготовка плавного предпросмотра
+Previous frame¦上一帧¦上一畫格¦Fotograma anterior¦Quadro anterior¦Vorheriges Bild¦Image précédente¦前のフレーム¦이전 프레임¦Предыдущий кадр
+Redo¦重做¦重做¦Rehacer¦Refazer¦Wiederholen¦Rétablir¦やり直し¦다시 실행¦Повторить
+Redo (Ctrl+Y)¦重做（Ctrl+Y）¦重做（Ctrl+Y）¦Rehacer (Ctrl+Y)¦Refazer (Ctrl+Y)¦Wiederholen (Ctrl+Y)¦Rétablir (Ctrl+Y)¦やり直し（Ctrl+Y）¦다시 실행(Ctrl+Y)¦Повторить (Ctrl+Y)
+Reduce background noise¦降低背景噪声¦降低背景雜訊¦Reducir el ruido de fondo¦Reduzir o ruído de fundo¦Hintergrundrauschen reduzieren¦Réduire le bruit de fond¦背景ノイズを低減¦배경 소음 줄이기¦Подавить фоновый шум
+Remove¦移除¦移除¦Quitar¦Remover¦Entfernen¦Retirer¦削除¦제거¦Удалить
+Reset adjustments¦重置画面调整¦重設畫面調整¦Restablecer ajustes¦Redefinir ajustes¦Anpassungen zurücksetzen¦Réinitialiser les réglages¦画面調整をリセット¦화면 조정 초기화¦Сбросить коррекцию
+Reset all¦全部重置¦全部重設¦Restablecer todo¦Redefinir tudo¦Alles zurücksetzen¦Tout réinitialiser¦すべてリセット¦모두 초기화¦Сбросить всё
+Reset all edits¦重置所有编辑¦重設所有編輯¦Restablecer todas las ediciones¦Redefinir todas as edições¦Alle Bearbeitungen zurücksetzen¦Réinitialiser toutes les modifications¦すべての編集をリセット¦모든 편집 초기화¦Сбросить все изменения
+Reset crop¦重置裁剪¦重設裁剪¦Restablecer recorte¦Redefinir recorte¦Zuschnitt zurücksetzen¦Réinitialiser le rognage¦切り抜きをリセット¦자르기 초기화¦Сбросить обрезку
+Reset effects¦重置效果¦重設效果¦Restablecer efectos¦Redefinir efeitos¦Effekte zurücksetzen¦Réinitialiser les effets¦エフェクトをリセット¦효과 초기화¦Сбросить эффекты
+Reset every edit¦重置全部编辑¦重設全部編輯¦Restablecer todas las ediciones¦Redefinir todas as edições¦Sämtliche Bearbeitungen zurücksetzen¦Réinitialiser toutes les modifications¦すべての編集をリセット¦모든 편집 초기화¦Сбросить все изменения
+Reset page¦重置本页¦重設本頁¦Restablecer página¦Redefinir página¦Seite zurücksetzen¦Réinitialiser la page¦ページをリセット¦페이지 초기화¦Сбросить страницу
+Reset range¦重置范围¦重設範圍¦Restablecer intervalo¦Redefinir intervalo¦Bereich zurücksetzen¦Réinitialiser la plage¦範囲をリセット¦범위 초기화¦Сбросить диапазон
+Reset the edits of this page¦重置本页的编辑¦重設本頁的編輯¦Restablecer las ediciones de esta página¦Redefinir as edições desta página¦Bearbeitungen dieser Seite zurücksetzen¦Réinitialiser les modifications de cette page¦このページの編集をリセット¦이 페이지의 편집 초기화¦Сбросить изменения на этой странице
+Right¦右侧¦右側¦Derecha¦Direita¦Rechts¦À droite¦右¦오른쪽¦Справа
+Rotate 90° clockwise¦顺时针旋转 90°¦順時針旋轉 90°¦Girar 90° en sentido horario¦Girar 90° no sentido horário¦Um 90° im Uhrzeigersinn drehen¦Faire pivoter de 90° dans le sens horaire¦時計回りに 90° 回転¦시계 방향으로 90° 회전¦Повернуть на 90° по часовой стрелке
+Rotate 90° counterclockwise¦逆时针旋转 90°¦逆時針旋轉 90°¦Girar 90° en sentido antihorario¦Girar 90° no sentido anti-horário¦Um 90° gegen den Uhrzeigersinn drehen¦Faire pivoter de 90° dans le sens antihoraire¦反時計回りに 90° 回転¦시계 반대 방향으로 90° 회전¦Повернуть на 90° против часовой стрелки
+Rotate and flip¦旋转和翻转¦旋轉和翻轉¦Girar y voltear¦Girar e espelhar¦Drehen und spiegeln¦Rotation et retournement¦回転と反転¦회전 및 뒤집기¦Поворот и отражение
+Rotate left¦向左旋转¦向左旋轉¦Girar a la izquierda¦Girar para a esquerda¦Nach links drehen¦Faire pivoter à gauche¦左に回転¦왼쪽으로 회전¦Повернуть влево
+Rotate right¦向右旋转¦向右旋轉¦Girar a la derecha¦Girar para a direita¦Nach rechts drehen¦Faire pivoter à droite¦右に回転¦오른쪽으로 회전¦Повернуть вправо
+Saturation¦饱和度¦飽和度¦Saturación¦Saturação¦Sättigung¦Saturation¦彩度¦채도¦Насыщенность
+Save as¦保存为¦儲存為¦Guardar como¦Salvar como¦Speichern als¦Enregistrer sous¦保存形式¦저장 형식¦Сохранить как
+Save the current frame as an image¦将当前帧保存为图片¦將目前畫格儲存為圖片¦Guardar el fotograma actual como imagen¦Salvar o quadro atual como imagem¦Aktuelles Bild als Bilddatei speichern¦Enregistrer l’image actuelle dans un fichier image¦現在のフレームを画像として保存¦현재 프레임을 이미지로 저장¦Сохранить текущий кадр как изображение
+Search online¦在线搜索¦線上搜尋¦Buscar en línea¦Buscar online¦Online suchen¦Rechercher en ligne¦オンラインで検索¦온라인 검색¦Искать в интернете
+Set end¦设置终点¦設定終點¦Establecer final¦Definir fim¦Ende setzen¦Définir la fin¦終了位置を設定¦끝 지점 설정¦Задать конец
+Set end at the playhead (O)¦在播放头处设置终点（O）¦在播放頭處設定終點（O）¦Establecer el final en el cabezal de reproducción (O)¦Definir o fim no cursor de reprodução (O)¦Ende am Abspielkopf setzen (O)¦Définir la fin à la tête de lecture (O)¦再生ヘッドの位置を終了位置に設定（O）¦재생 헤드 위치를 끝 지점으로 설정(O)¦Задать конец по указателю воспроизведения (O)
+Set start¦设置起点¦設定起點¦Establecer inicio¦Definir início¦Anfang setzen¦Définir le début¦開始位置を設定¦시작 지점 설정¦Задать начало
+Set start at the playhead (I)¦在播放头处设置起点（I）¦在播放頭處設定起點（I）¦Establecer el inicio en el cabezal de reproducción (I)¦Definir o início no cursor de reprodução (I)¦Anfang am Abspielkopf setzen (I)¦Définir le début à la tête de lecture (I)¦再生ヘッドの位置を開始位置に設定（I）¦재생 헤드 위치를 시작 지점으로 설정(I)¦Задать начало по указателю воспроизведения (I)
+Shift¦平移¦平移¦Desplazar¦Deslocar¦Verschieben¦Décaler¦ずらす¦이동¦Сдвинуть
+Shift all (ms)¦全部平移（ms）¦全部平移（ms）¦Desplazar todo (ms)¦Deslocar tudo (ms)¦Alle verschieben (ms)¦Tout décaler (ms)¦全体をずらす（ms）¦모두 이동(ms)¦Сдвинуть все (ms)
+Show the edits¦显示编辑效果¦顯示編輯效果¦Mostrar las ediciones¦Mostrar as edições¦Bearbeitungen anzeigen¦Afficher les modifications¦編集後を表示¦편집 결과 표시¦Показать изменения
+Show the original¦显示原始画面¦顯示原始畫面¦Mostrar el original¦Mostrar o original¦Original anzeigen¦Afficher l’original¦元の映像を表示¦원본 표시¦Показать оригинал
+Size¦大小¦大小¦Tamaño¦Tamanho¦Größe¦Taille¦サイズ¦크기¦Размер
+Smooth preview ready¦流畅预览已就绪¦流暢預覽已就緒¦Vista previa fluida lista¦Prévia fluida pronta¦Flüssige Vorschau bereit¦Aperçu fluide prêt¦スムーズプレビューの準備ができました¦부드러운 미리 보기 준비 완료¦Плавный предпросмотр готов
+Snapshot¦快照¦快照¦Captura¦Captura¦Schnappschuss¦Capture¦スナップショット¦스냅숏¦Снимок
+Sort¦排序¦排序¦Ordenar¦Ordenar¦Sortieren¦Trier¦並べ替え¦정렬¦Сортировать
+Split¦拆分¦分割¦Dividir¦Dividir¦Teilen¦Diviser¦分割¦분할¦Разделить
+Split the segment at the playhead¦在播放头处拆分片段¦在播放頭處分割片段¦Dividir el segmento en el cabezal de reproducción¦Dividir o segmento no cursor de reprodução¦Segment am Abspielkopf teilen¦Diviser le segment à la tête de lecture¦再生ヘッドの位置でセグメントを分割¦재생 헤드 위치에서 구간 분할¦Разделить сегмент по указателю воспроизведения
+Start visual crop¦开始可视化裁剪¦開始視覺化裁剪¦Iniciar recorte visual¦Iniciar recorte visual¦Visuellen Zuschnitt starten¦Démarrer le rognage visuel¦画面上で切り抜きを開始¦화면에서 자르기 시작¦Начать визуальную обрезку
+Strong¦强¦強¦Fuerte¦Forte¦Stark¦Forte¦強¦강함¦Сильное
+Style¦样式¦樣式¦Estilo¦Estilo¦Stil¦Style¦スタイル¦스타일¦Стиль
+SubRip (.srt)¦SubRip (.srt)¦SubRip (.srt)¦SubRip (.srt)¦SubRip (.srt)¦SubRip (.srt)¦SubRip (.srt)¦SubRip (.srt)¦SubRip (.srt)¦SubRip (.srt)
+Subtitle file¦字幕文件¦字幕檔案¦Archivo de subtítulos¦Arquivo de legenda¦Untertiteldatei¦Fichier de sous-titres¦字幕ファイル¦자막 파일¦Файл субтитров
+Subtitle studio¦字幕工作室¦字幕工作室¦Estudio de subtítulos¦Estúdio de legendas¦Untertitelstudio¦Studio de sous-titres¦字幕スタジオ¦자막 스튜디오¦Студия субтитров
+Swap¦互换¦互換¦Intercambiar¦Inverter¦Tauschen¦Permuter¦入れ替え¦바꾸기¦Поменять
+Swap portrait and landscape¦互换纵向和横向¦互換直向與橫向¦Intercambiar vertical y horizontal¦Alternar entre retrato e paisagem¦Hoch- und Querformat tauschen¦Permuter portrait et paysage¦縦向きと横向きを入れ替え¦세로 방향과 가로 방향 전환¦Поменять книжную и альбомную ориентацию
+The language may have up to 32 characters and the title up to 256, without control characters.¦语言最多 32 个字符，标题最多 256 个字符，且不得包含控制字符。¦語言最多 32 個字元，標題最多 256 個字元，且不得包含控制字元。¦El idioma puede tener hasta 32 caracteres y el título hasta 256, sin caracteres de control.¦O idioma pode ter até 32 caracteres e o título até 256, sem caracteres de controle.¦Die Sprache darf bis zu 32 und der Titel bis zu 256 Zeichen lang sein, ohne Steuerzeichen.¦La langue peut comporter jusqu’à 32 caractères et le titre jusqu’à 256, sans caractères de contrôle.¦言語は 32 文字以内、タイトルは 256 文字以内で入力し、制御文字は使用できません。¦언어는 최대 32자, 제목은 최대 256자까지 입력할 수 있으며 제어 문자는 사용할 수 없습니다.¦Язык может содержать до 32 символов, а название — до 256, без управляющих символов.
+The media file was not found.¦找不到媒体文件。¦找不到媒體檔案。¦No se encontró el archivo multimedia.¦O arquivo de mídia não foi encontrado.¦Die Mediendatei wurde nicht gefunden.¦Le fichier multimédia est introuvable.¦メディアファイルが見つかりませんでした。¦미디어 파일을 찾을 수 없습니다.¦Медиафайл не найден.
+The smooth preview could not be prepared.¦无法准备流畅预览。¦無法準備流暢預覽。¦No se pudo preparar la vista previa fluida.¦Não foi possível preparar a prévia fluida.¦Die flüssige Vorschau konnte nicht vorbereitet werden.¦Impossible de préparer l’aperçu fluide.¦スムーズプレビューを準備できませんでした。¦부드러운 미리 보기를 준비할 수 없습니다.¦Не удалось подготовить плавный предпросмотр.
+This file has no text subtitle track to import.¦此文件没有可导入的文本字幕轨道。¦此檔案沒有可匯入的文字字幕軌。¦Este archivo no tiene ninguna pista de subtítulos de texto para importar.¦Este arquivo não tem faixa de legenda em texto para importar.¦Diese Datei enthält keine Textuntertitelspur zum Importieren.¦Ce fichier ne contient aucune piste de sous-titres texte à importer.¦このファイルには読み込めるテキスト字幕トラックがありません。¦이 파일에는 가져올 텍스트 자막 트랙이 없습니다.¦В этом файле нет текстовой дорожки субтитров для импорта.
+Top¦顶部¦頂部¦Arriba¦Superior¦Oben¦En haut¦上¦위쪽¦Вверху
+Top left¦左上¦左上¦Arriba a la izquierda¦Superior esquerdo¦Oben links¦En haut à gauche¦左上¦왼쪽 위¦Вверху слева
+Top right¦右上¦右上¦Arriba a la derecha¦Superior direito¦Oben rechts¦En haut à droite¦右上¦오른쪽 위¦Вверху справа
+Track title¦轨道标题¦軌道標題¦Título de la pista¦Título da faixa¦Spurtitel¦Titre de la piste¦トラックのタイトル¦트랙 제목¦Название дорожки
+Trim¦修剪¦修剪¦Recortar¦Cortar¦Schneiden¦Découper¦トリム¦트림¦Обрезка
+Undo¦撤销¦復原¦Deshacer¦Desfazer¦Rückgängig¦Annuler¦元に戻す¦실행 취소¦Отменить
+Undo (Ctrl+Z)¦撤销（Ctrl+Z）¦復原（Ctrl+Z）¦Deshacer (Ctrl+Z)¦Desfazer (Ctrl+Z)¦Rückgängig (Ctrl+Z)¦Annuler (Ctrl+Z)¦元に戻す（Ctrl+Z）¦실행 취소(Ctrl+Z)¦Отменить (Ctrl+Z)
+Use subtitle¦使用字幕¦使用字幕¦Usar subtítulos¦Usar legenda¦Untertitel verwenden¦Utiliser les sous-titres¦字幕を使用¦자막 사용¦Использовать субтитры
+Using cached smooth preview¦正在使用缓存的流畅预览¦正在使用快取的流暢預覽¦Usando la vista previa fluida en caché¦Usando a prévia fluida em cache¦Zwischengespeicherte flüssige Vorschau wird verwendet¦Utilisation de l’aperçu fluide en cache¦キャッシュ済みのスムーズプレビューを使用しています¦캐시된 부드러운 미리 보기 사용 중¦Используется кэшированный плавный предпросмотр
+Vertical margin¦垂直边距¦垂直邊距¦Margen vertical¦Margem vertical¦Vertikaler Rand¦Marge verticale¦垂直方向の余白¦세로 여백¦Вертикальный отступ
+Volume (%)¦音量（%）¦音量（%）¦Volumen (%)¦Volume (%)¦Lautstärke (%)¦Volume (%)¦音量（%）¦볼륨(%)¦Громкость (%)
+Zoom in¦放大¦放大¦Acercar¦Aumentar zoom¦Vergrößern¦Zoom avant¦拡大¦확대¦Увеличить
+Zoom out¦缩小¦縮小¦Alejar¦Diminuir zoom¦Verkleinern¦Zoom arrière¦縮小¦축소¦Уменьшить
+{0} cue(s) loaded.¦已加载 {0} 个条目。¦已載入 {0} 個條目。¦Se han cargado {0} entrada(s).¦{0} entrada(s) carregada(s).¦Geladene Einträge: {0}.¦{0} entrée(s) chargée(s).¦{0} 個の字幕項目を読み込みました。¦항목 {0}개를 불러왔습니다.¦Загружено реплик: {0}.
+""";
     private const string WorkspaceR8Rows = """
 1080p¦1080p¦1080p¦1080p¦1080p¦1080p¦1080p¦1080p¦1080p¦1080p
 1440p¦1440p¦1440p¦1440p¦1440p¦1440p¦1440p¦1440p¦1440p¦1440p
