@@ -630,7 +630,68 @@ yt-dlp was updated. Try again.¦yt-dlp 已更新。请重试。¦yt-dlp 已更�
     private const string EncodingValidationRows = "";
     private const string ConversionFailureRows = "";
     private const string DiscFailureRows = "";
-    private const string R7ReviewRows = "";
+    private const string R7ReviewRows = """
+4K (2160p)¦4K (2160p)¦4K (2160p)¦4K (2160p)¦4K (2160p)¦4K (2160p)¦4K (2160p)¦4K (2160p)¦4K (2160p)¦4K (2160p)
+A preset, an output folder and at least one file are required.¦需要预设、输出文件夹和至少一个文件。¦需要預設、輸出資料夾和至少一個檔案。¦Se necesitan un perfil, una carpeta de salida y al menos un archivo.¦São necessários um perfil, uma pasta de saída e pelo menos um arquivo.¦Ein Profil, ein Ausgabeordner und mindestens eine Datei sind erforderlich.¦Un profil, un dossier de sortie et au moins un fichier sont requis.¦プリセット、出力フォルダー、および 1 つ以上のファイルが必要です。¦프리셋, 출력 폴더, 파일 하나 이상이 필요합니다.¦Требуются профиль, папка вывода и хотя бы один файл.
+Add URL¦添加 URL¦新增 URL¦Añadir URL¦Adicionar URL¦URL hinzufügen¦Ajouter une URL¦URL を追加¦URL 추가¦Добавить URL
+Add audio¦添加音频¦新增音訊¦Añadir audio¦Adicionar áudio¦Audio hinzufügen¦Ajouter de l’audio¦音声を追加¦오디오 추가¦Добавить аудио
+Add folder...¦添加文件夹...¦新增資料夾...¦Añadir carpeta...¦Adicionar pasta...¦Ordner hinzufügen...¦Ajouter un dossier...¦フォルダーを追加...¦폴더 추가...¦Добавить папку...
+Add media...¦添加媒体...¦新增媒體...¦Añadir multimedia...¦Adicionar mídia...¦Medien hinzufügen...¦Ajouter des médias...¦メディアを追加...¦미디어 추가...¦Добавить медиафайлы...
+Add photos¦添加图片¦新增圖片¦Añadir fotos¦Adicionar fotos¦Fotos hinzufügen¦Ajouter des photos¦写真を追加¦사진 추가¦Добавить фото
+Add video¦添加视频¦新增影片¦Añadir vídeo¦Adicionar vídeo¦Video hinzufügen¦Ajouter une vidéo¦動画を追加¦비디오 추가¦Добавить видео
+Advanced...¦高级...¦進階...¦Avanzado...¦Avançado...¦Erweitert...¦Avancé...¦詳細設定...¦고급...¦Дополнительно...
+Apply to all files¦应用于所有文件¦套用至所有檔案¦Aplicar a todos los archivos¦Aplicar a todos os arquivos¦Auf alle Dateien anwenden¦Appliquer à tous les fichiers¦すべてのファイルに適用¦모든 파일에 적용¦Применить ко всем файлам
+Audio bitrate¦音频码率¦音訊位元率¦Tasa de bits de audio¦Taxa de bits de áudio¦Audiobitrate¦Débit audio¦音声ビットレート¦오디오 비트레이트¦Битрейт аудио
+Check for yt-dlp updates¦检查 yt-dlp 更新¦檢查 yt-dlp 更新¦Buscar actualizaciones de yt-dlp¦Verificar atualizações do yt-dlp¦Nach yt-dlp-Updates suchen¦Rechercher les mises à jour de yt-dlp¦yt-dlp の更新を確認¦yt-dlp 업데이트 확인¦Проверить обновления yt-dlp
+Clear per-file settings¦清除文件单独设置¦清除檔案個別設定¦Borrar ajustes por archivo¦Limpar configurações por arquivo¦Dateispezifische Einstellungen löschen¦Effacer les paramètres propres au fichier¦ファイル個別の設定を消去¦파일별 설정 지우기¦Сбросить настройки файла
+Clear queue¦清空队列¦清除佇列¦Vaciar la cola¦Limpar fila¦Warteschlange leeren¦Vider la file d’attente¦キューをクリア¦대기열 비우기¦Очистить очередь
+Convert¦转换¦轉換¦Convertir¦Converter¦Konvertieren¦Convertir¦変換¦변환¦Конвертировать
+Converted sample¦转换后的样片¦轉換後的樣片¦Muestra convertida¦Amostra convertida¦Konvertierter Testausschnitt¦Extrait converti¦変換後のサンプル¦변환된 샘플¦Конвертированный фрагмент
+Converted: {0} -> {1}¦已转换：{0} -> {1}¦已轉換：{0} -> {1}¦Convertido: {0} -> {1}¦Convertido: {0} -> {1}¦Konvertiert: {0} -> {1}¦Converti : {0} -> {1}¦変換完了: {0} -> {1}¦변환됨: {0} -> {1}¦Конвертировано: {0} -> {1}
+Create Blu-ray¦创建 Blu-ray¦建立 Blu-ray¦Crear Blu-ray¦Criar Blu-ray¦Blu-ray erstellen¦Créer un Blu-ray¦Blu-ray を作成¦Blu-ray 만들기¦Создать Blu-ray
+Create DVD¦创建 DVD¦建立 DVD¦Crear DVD¦Criar DVD¦DVD erstellen¦Créer un DVD¦DVD を作成¦DVD 만들기¦Создать DVD
+Edit¦编辑¦編輯¦Editar¦Editar¦Bearbeiten¦Édition¦編集¦편집¦Правка
+Edit selected¦编辑所选项¦編輯所選項目¦Editar selección¦Editar seleção¦Auswahl bearbeiten¦Modifier la sélection¦選択項目を編集¦선택 항목 편집¦Редактировать выбранное
+Exit¦退出¦結束¦Salir¦Sair¦Beenden¦Quitter¦終了¦끝내기¦Выход
+Failed: {0}¦失败：{0}¦失敗：{0}¦Error: {0}¦Falha: {0}¦Fehlgeschlagen: {0}¦Échec : {0}¦失敗: {0}¦실패: {0}¦Ошибка: {0}
+Failed: {0}: {1}¦失败：{0}：{1}¦失敗：{0}：{1}¦Error: {0}: {1}¦Falha: {0}: {1}¦Fehlgeschlagen: {0}: {1}¦Échec : {0} : {1}¦失敗: {0}: {1}¦실패: {0}: {1}¦Ошибка: {0}: {1}
+File¦文件¦檔案¦Archivo¦Arquivo¦Datei¦Fichier¦ファイル¦파일¦Файл
+File size¦文件大小¦檔案大小¦Tamaño del archivo¦Tamanho do arquivo¦Dateigröße¦Taille du fichier¦ファイルサイズ¦파일 크기¦Размер файла
+Free Video Converter¦Free Video Converter¦Free Video Converter¦Free Video Converter¦Free Video Converter¦Free Video Converter¦Free Video Converter¦Free Video Converter¦Free Video Converter¦Free Video Converter
+Full HD (1080p)¦Full HD (1080p)¦Full HD (1080p)¦Full HD (1080p)¦Full HD (1080p)¦Full HD (1080p)¦Full HD (1080p)¦Full HD (1080p)¦Full HD (1080p)¦Full HD (1080p)
+Global settings¦全局设置¦全域設定¦Ajustes globales¦Configurações globais¦Globale Einstellungen¦Paramètres globaux¦全体設定¦전역 설정¦Общие настройки
+HD (720p)¦HD (720p)¦HD (720p)¦HD (720p)¦HD (720p)¦HD (720p)¦HD (720p)¦HD (720p)¦HD (720p)¦HD (720p)
+Help¦帮助¦說明¦Ayuda¦Ajuda¦Hilfe¦Aide¦ヘルプ¦도움말¦Справка
+Include all¦全部包含¦全部包含¦Incluir todos¦Incluir todos¦Alle einbeziehen¦Tout inclure¦すべて含める¦모두 포함¦Включить все
+Join files¦合并文件¦合併檔案¦Unir archivos¦Juntar arquivos¦Dateien zusammenfügen¦Fusionner les fichiers¦ファイルを結合¦파일 병합¦Объединить файлы
+MB¦MB¦MB¦MB¦MB¦MB¦MB¦MB¦MB¦MB
+Mb/s¦Mb/s¦Mb/s¦Mb/s¦Mb/s¦Mb/s¦Mb/s¦Mb/s¦Mb/s¦Mb/s
+Mobile (360p)¦手机 (360p)¦手機 (360p)¦Móvil (360p)¦Celular (360p)¦Mobil (360p)¦Mobile (360p)¦モバイル (360p)¦모바일 (360p)¦Мобильный (360p)
+Online inputs are downloaded when Convert starts, so this one cannot be edited yet.¦在线输入会在开始转换时下载，因此暂时无法编辑此项。¦線上輸入會在開始轉換時下載，因此暫時無法編輯此項目。¦Las entradas en línea se descargan al iniciar la conversión, así que esta aún no se puede editar.¦As entradas online são baixadas quando a conversão começa, por isso esta ainda não pode ser editada.¦Online-Eingaben werden beim Start der Konvertierung heruntergeladen, daher kann diese noch nicht bearbeitet werden.¦Les entrées en ligne sont téléchargées au lancement de la conversion ; celle-ci ne peut donc pas encore être modifiée.¦オンライン入力は変換の開始時にダウンロードされるため、この項目はまだ編集できません。¦온라인 입력은 변환을 시작할 때 다운로드되므로 이 항목은 아직 편집할 수 없습니다.¦Онлайн-источники скачиваются при запуске конвертации, поэтому этот элемент пока нельзя редактировать.
+Open editor¦打开编辑器¦開啟編輯器¦Abrir editor¦Abrir editor¦Editor öffnen¦Ouvrir l’éditeur¦エディターを開く¦편집기 열기¦Открыть редактор
+Open folder¦打开文件夹¦開啟資料夾¦Abrir carpeta¦Abrir pasta¦Ordner öffnen¦Ouvrir le dossier¦フォルダーを開く¦폴더 열기¦Открыть папку
+Open output folder¦打开输出文件夹¦開啟輸出資料夾¦Abrir carpeta de salida¦Abrir pasta de saída¦Ausgabeordner öffnen¦Ouvrir le dossier de sortie¦出力フォルダーを開く¦출력 폴더 열기¦Открыть папку вывода
+Outputs are saved in {0}¦输出文件保存在 {0}¦輸出檔案儲存在 {0}¦Las salidas se guardan en {0}¦As saídas são salvas em {0}¦Ausgaben werden in {0} gespeichert¦Les sorties sont enregistrées dans {0}¦出力ファイルは {0} に保存されます¦출력 파일은 {0}에 저장됩니다¦Выходные файлы сохраняются в {0}
+Outputs are saved next to each source file.¦输出文件保存在各源文件所在位置。¦輸出檔案儲存在各來源檔案所在位置。¦Las salidas se guardan junto a cada archivo de origen.¦As saídas são salvas junto a cada arquivo de origem.¦Ausgaben werden neben der jeweiligen Quelldatei gespeichert.¦Les sorties sont enregistrées à côté de chaque fichier source.¦出力ファイルは各ソースファイルと同じ場所に保存されます。¦출력 파일은 각 원본 파일과 같은 위치에 저장됩니다.¦Выходные файлы сохраняются рядом с исходными.
+Pause¦暂停¦暫停¦Pausa¦Pausar¦Pause¦Pause¦一時停止¦일시 중지¦Пауза
+Play¦播放¦播放¦Reproducir¦Reproduzir¦Wiedergabe¦Lecture¦再生¦재생¦Воспроизвести
+Preserve when supported¦支持时保留¦支援時保留¦Conservar si es compatible¦Preservar quando compatível¦Beibehalten, wenn unterstützt¦Conserver si pris en charge¦対応時は保持¦지원 시 유지¦Сохранять при поддержке
+Remove selected¦移除所选项¦移除所選項目¦Quitar selección¦Remover selecionados¦Auswahl entfernen¦Retirer la sélection¦選択項目を削除¦선택 항목 제거¦Удалить выбранное
+Reset¦重置¦重設¦Restablecer¦Redefinir¦Zurücksetzen¦Réinitialiser¦リセット¦초기화¦Сбросить
+Resolution¦分辨率¦解析度¦Resolución¦Resolução¦Auflösung¦Résolution¦解像度¦해상도¦Разрешение
+Retry failed¦重试失败项¦重試失敗項目¦Reintentar fallidos¦Tentar novamente as falhas¦Fehlgeschlagene wiederholen¦Réessayer les échecs¦失敗した項目を再試行¦실패한 항목 다시 시도¦Повторить неудачные
+Retry thumbnail¦重新生成缩略图¦重新產生縮圖¦Reintentar miniatura¦Tentar miniatura novamente¦Miniaturansicht erneut erstellen¦Réessayer la miniature¦サムネイルを再作成¦미리 보기 이미지 다시 만들기¦Повторить создание эскиза
+SD (480p)¦SD (480p)¦SD (480p)¦SD (480p)¦SD (480p)¦SD (480p)¦SD (480p)¦SD (480p)¦SD (480p)¦SD (480p)
+Sample length (minutes)¦样片长度（分钟）¦樣片長度（分鐘）¦Duración de la muestra (minutos)¦Duração da amostra (minutos)¦Testausschnittlänge (Minuten)¦Durée de l’extrait (minutes)¦サンプルの長さ（分）¦샘플 길이(분)¦Длина фрагмента (мин)
+Save next to source¦保存在源文件位置¦儲存在來源檔案位置¦Guardar junto al original¦Salvar junto à origem¦Neben Quelle speichern¦Enregistrer à côté de la source¦ソースと同じ場所に保存¦원본 위치에 저장¦Сохранять рядом с исходным
+Stopping disc import…¦正在停止光盘导入…¦正在停止光碟匯入…¦Deteniendo la importación del disco…¦Parando a importação do disco…¦Disc-Import wird gestoppt…¦Arrêt de l’importation du disque…¦ディスクの読み込みを停止しています…¦디스크 가져오기를 중지하는 중…¦Остановка импорта диска…
+The online input could not be prepared.¦无法准备在线输入。¦無法準備線上輸入。¦No se pudo preparar la entrada en línea.¦Não foi possível preparar a entrada online.¦Die Online-Eingabe konnte nicht vorbereitet werden.¦Impossible de préparer l’entrée en ligne.¦オンライン入力を準備できませんでした。¦온라인 입력을 준비할 수 없습니다.¦Не удалось подготовить онлайн-источник.
+This preset is not compatible with every file in the current queue.¦此预设与当前队列中的部分文件不兼容。¦此預設與目前佇列中的部分檔案不相容。¦Este perfil no es compatible con todos los archivos de la cola actual.¦Este perfil não é compatível com todos os arquivos da fila atual.¦Dieses Profil ist nicht mit allen Dateien der aktuellen Warteschlange kompatibel.¦Ce profil n’est pas compatible avec tous les fichiers de la file d’attente actuelle.¦このプリセットは現在のキュー内の一部のファイルに対応していません。¦이 프리셋은 현재 대기열의 일부 파일과 호환되지 않습니다.¦Этот профиль совместим не со всеми файлами в текущей очереди.
+Tools¦工具¦工具¦Herramientas¦Ferramentas¦Extras¦Outils¦ツール¦도구¦Сервис
+Unknown option {0}.¦未知选项 {0}。¦未知的選項 {0}。¦Opción desconocida: {0}.¦Opção desconhecida: {0}.¦Unbekannte Option {0}.¦Option inconnue : {0}.¦不明なオプション {0} です。¦알 수 없는 옵션 {0}입니다.¦Неизвестный параметр {0}.
+Unknown preset {0}.¦未知预设 {0}。¦未知的預設 {0}。¦Perfil desconocido: {0}.¦Perfil desconhecido: {0}.¦Unbekanntes Profil {0}.¦Profil inconnu : {0}.¦不明なプリセット {0} です。¦알 수 없는 프리셋 {0}입니다.¦Неизвестный профиль {0}.
+Video bitrate¦视频码率¦影片位元率¦Tasa de bits de vídeo¦Taxa de bits de vídeo¦Videobitrate¦Débit vidéo¦動画ビットレート¦비디오 비트레이트¦Битрейт видео
+""";
     private const string R8CatalogRows = "";
     private const string R8EncodingRows = "";
     private const string EditorR8Rows = """
