@@ -14,22 +14,27 @@ public sealed class BrandingService
 
     public BrandingService(string directory)
     {
+        // Both files are read in this order, so a key in brand.ini overrides the same key from
+        // branding.ini.
         foreach (string name in new[] { "branding.ini", "brand.ini" })
         {
             string path = Path.Combine(directory, name);
             try
             {
+                // Oversized or unreadable files are skipped, leaving earlier values or defaults in
+                // place.
                 if (!File.Exists(path) || new FileInfo(path).Length > 32_768) continue;
                 foreach (string line in File.ReadLines(path))
                 {
                     string trimmed = line.Trim();
                     int separator = trimmed.IndexOf('=');
+                    // Skips blank, '#'/';' comment and [section] lines, and lines whose '=' is
+                    // missing or first; splits at the first '=', so "A=b=c" gives key "A" and value "b=c".
                     if (trimmed.Length == 0 || trimmed[0] is '#' or ';' or '[' || separator < 1) continue;
                     _settings[trimmed[..separator].Trim()] = trimmed[(separator + 1)..].Trim();
                 }
             }
-            catch (IOException) { }
-            catch (UnauthorizedAccessException) { }
+            catch { }
         }
     }
 

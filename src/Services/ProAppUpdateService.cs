@@ -22,34 +22,11 @@ public sealed class ProAppUpdateService
 
     public ProAppUpdateService()
     {
-        var setup = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        // Both files are read in this order, so a key in brand.ini overrides the same key from
-        // branding.ini.
-        foreach (string name in new[] { "branding.ini", "brand.ini" })
-        {
-            string path = Path.Combine(AppContext.BaseDirectory, name);
-            try
-            {
-                // Oversized or unreadable files are skipped, leaving earlier values or defaults in
-                // place.
-                if (!File.Exists(path) || new FileInfo(path).Length > 32_768) continue;
-                foreach (string line in File.ReadLines(path))
-                {
-                    string trimmed = line.Trim();
-                    int separator = trimmed.IndexOf('=');
-                    // Skips blank, '#'/';' comment and [section] lines, and lines whose '=' is
-                    // missing or first.
-                    if (trimmed.Length == 0 || trimmed[0] is '#' or ';' or '[' || separator < 1) continue;
-                    // Splits at the first '=', so "A=b=c" gives key "A" and value "b=c".
-                    setup[trimmed[..separator].Trim()] = trimmed[(separator + 1)..].Trim();
-                }
-            }
-            catch { }
-        }
-
+        // BrandingService reads branding.ini and brand.ini beside the application (brand.ini wins).
+        var setup = BrandingService.Current;
         // A missing or non-HTTPS value leaves the feed null.
-        _feed = Https(setup.GetValueOrDefault("AppUpdateFeedUrl")); // Without a feed: visit-website mode.
-        _releasePage = Https(setup.GetValueOrDefault("ReleasePageUrl")) ?? Https(BrandingService.Current.WebsiteUrl)
+        _feed = Https(setup.Setting("AppUpdateFeedUrl")); // Without a feed: visit-website mode.
+        _releasePage = Https(setup.Setting("ReleasePageUrl")) ?? Https(BrandingService.Current.WebsiteUrl)
             ?? new Uri("https://product-site.example/");
     }
 
