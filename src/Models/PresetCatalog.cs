@@ -73,8 +73,7 @@ public static class PresetCatalog
     ];
 
     /// <summary>
-    /// Holds only entries whose SupportsVideo is false, from both this list and ProPresetCatalog.
-    /// Video presets remain in SourceCatalog but are never exposed here.
+    /// Holds every entry, video and audio, from both this list and ProPresetCatalog.
     /// </summary>
     public static IReadOnlyList<ConversionPreset> All { get; }
 
@@ -90,7 +89,7 @@ public static class PresetCatalog
         combined.AddRange(ProPresetCatalog.All);
         SourceCatalog = combined;
         // ToArray takes a snapshot, so All never changes after type initialization.
-        All = SourceCatalog.Where(preset => !preset.SupportsVideo).ToArray();
+        All = SourceCatalog.ToArray();
     }
 
     /// <summary>

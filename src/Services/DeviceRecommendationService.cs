@@ -38,7 +38,8 @@ public sealed class DeviceRecommendationService
     /// The words of a device name are tried in order against each family's name and the names of
     /// its presets, so the brand or model line that comes first decides: "Galaxy Note 10" is a
     /// Samsung because "Galaxy" is tried before "Note". Words shorter than three letters and numbers
-    /// are skipped, since sizes and versions would match unrelated families.
+    /// are skipped, since sizes and versions would match unrelated families, and so are the generic
+    /// words of GenericWords: "USB Mass Storage Device" names no maker, yet "Device" is in "Sony device".
     /// </summary>
     internal static IReadOnlyList<ProDeviceRecommendation> Recommend(IEnumerable<string> deviceNames)
     {
@@ -57,6 +58,10 @@ public sealed class DeviceRecommendationService
         return recommendations;
     }
 
+    private static readonly HashSet<string> GenericWords = new(
+        ["device", "devices", "usb", "mtp", "ptp", "wpd", "portable", "storage", "mass", "media", "player", "mobile", "phone", "phones", "tablet", "tablets", "composite", "generic"],
+        StringComparer.OrdinalIgnoreCase);
+
     private static IEnumerable<string> Words(string name)
-        => Regex.Split(name, @"[^\p{L}\p{N}]+").Where(word => word.Length >= 3 && word.Any(char.IsLetter));
+        => Regex.Split(name, @"[^\p{L}\p{N}]+").Where(word => word.Length >= 3 && word.Any(char.IsLetter) && !GenericWords.Contains(word));
 }

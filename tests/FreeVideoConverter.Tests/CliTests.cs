@@ -7,18 +7,21 @@ namespace FreeVideoConverter.Tests;
 public sealed class CliTests
 {
     [Fact]
-    public async Task ConvertsAClipWithAPresetIntoTheFolder()
+    public async Task ConvertsClipsWithAVideoPresetIntoTheFolder()
     {
         using var media = new TestMedia();
-        string clip = media.Clip("tone.wav", 2, size: null);
+        string[] clips = [media.Clip("first.mkv", 2), media.Clip("second.mkv", 1)];
         string folder = media.PathOf("out");
         var log = new StringWriter();
-        Assert.Equal(0, await CliConversionRunner.RunAsync(["--preset", "mp3", "--output", folder, clip], log));
-        string converted = Assert.Single(Directory.GetFiles(folder, "*.mp3"));
-        Assert.Contains(converted, log.ToString());
-        var item = await new MediaProbeService(new FfmpegLocator()).ProbeAsync(converted, CancellationToken.None);
-        Assert.Equal("mp3", item.AudioCodec);
-        Assert.InRange(item.Duration.TotalSeconds, 1.8, 2.3);
+        Assert.Equal(0, await CliConversionRunner.RunAsync(["--preset", "mp4-h264", "--output", folder, .. clips], log));
+        var converted = Directory.GetFiles(folder, "*.mp4").Order().ToArray();
+        Assert.Equal(2, converted.Length);
+        foreach (string path in converted)
+        {
+            Assert.Contains(path, log.ToString());
+            var item = await new MediaProbeService(new FfmpegLocator()).ProbeAsync(path, CancellationToken.None);
+            Assert.Equal((true, "h264", "aac"), (item.HasVideo, item.VideoCodec, item.AudioCodec));
+        }
     }
 
     [Fact]

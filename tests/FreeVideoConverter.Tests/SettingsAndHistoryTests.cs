@@ -120,6 +120,7 @@ public sealed class SettingsAndHistoryTests
     [InlineData("Redmi Note 8 Pro", "Xiaomi")]
     [InlineData("Sony Xperia 5", "Sony")]
     [InlineData("Generic USB Hub", null)]
+    [InlineData("USB Mass Storage Device", null)]
     public void ConnectedDevicesMapToTheirFamilysPreset(string deviceName, string? family)
     {
         var recommendations = DeviceRecommendationService.Recommend([deviceName, deviceName.ToUpperInvariant()]);
