@@ -383,6 +383,8 @@ private void BrowsePresets_Click(object sender, RoutedEventArgs e)
                     : cleanup is { WasRequired: true }
                         ? (cleanup.Succeeded ? T("Partial output was removed safely.") : T("Could not remove the partial output: {0}", cleanup.Path ?? T("Unknown")))
                         : T("No partial output was created.");
+                // A stopped download may leave temporary files behind; the user is told and offered a retry.
+                if (_cancelledDuringOnlinePreparation && !_isClosing) await ReportOnlineCleanupAsync();
             }
             catch (OnlineDownloadException ex)
             {

@@ -23,7 +23,8 @@ public sealed class OnlineSourcePreparationService(FfmpegLocator locator)
     /// <summary>
     /// A pending item with no local file yet. Its identity is a hash of the link and the request,
     /// lower-case so the window's case-insensitive set cannot merge two video ids that differ only
-    /// in case, and it never changes after the download.
+    /// in case, and it never changes after the download. Until then it says what the link gives, a
+    /// video unless only audio was asked for, so the output checks accept it; the probe corrects it.
     /// </summary>
     public static MediaItem CreateMediaItem(OnlineInputSource source)
     {
@@ -34,6 +35,8 @@ public sealed class OnlineSourcePreparationService(FfmpegLocator locator)
             OnlineSource = source,
             Title = string.IsNullOrWhiteSpace(source.Title) ? LocalizationService.Current.Text("Online video") : source.Title.Trim(),
             SourceIdentity = "online:" + Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(request))),
+            HasVideo = !source.AudioOnly,
+            HasAudio = true,
             Duration = source.Duration is > 0 and < 1e9 ? TimeSpan.FromSeconds(source.Duration.Value) : TimeSpan.Zero
         };
     }

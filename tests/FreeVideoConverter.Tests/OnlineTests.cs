@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using FreeVideoConverter.Models;
 using FreeVideoConverter.Services;
 using FreeVideoConverter.StandIns;
 using Xunit;
@@ -22,6 +23,9 @@ public sealed class OnlineTests
 
         var item = OnlineSourcePreparationService.CreateMediaItem(new OnlineInputSource { Url = site.Url("clip.mp4"), Title = info.Title, RequestedContainer = "auto" });
         Assert.True(item.IsOnlineSource && item.NeedsOnlineDownload && !item.CanEditSource);
+        // The window's compatibility rule lets Convert start on the link before it is downloaded.
+        var preset = PresetCatalog.Find("mp4-h264");
+        Assert.True(preset.SupportsVideo ? item.HasVideo : item.HasAudio);
         string identity = item.SourceIdentity;
         var service = new OnlineSourcePreparationService(Locator);
         var reports = new List<OnlineSourcePreparationProgress>();
@@ -39,6 +43,10 @@ public sealed class OnlineTests
             int requests = site.Requests;
             await service.PrepareAsync(item, CancellationToken.None);
             Assert.Equal(requests, site.Requests);
+            var result = Assert.Single(await new ConversionService(Locator).ConvertBatchAsync([item],
+                new ConversionSettings { Preset = preset, OutputDirectory = media.PathOf("out") }, HardwareCapabilities.None, CancellationToken.None));
+            Assert.True(result.Success, result.Error);
+            Assert.True(File.Exists(result.OutputPath));
         }
         finally
         {
