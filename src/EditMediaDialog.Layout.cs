@@ -57,6 +57,8 @@ public partial class EditMediaDialog
         root.Children.Add(BuildPreviewArea());
         Content = root;
         InitializeEditorLayout();
+        // The noise slider took its default before its handler was wired, so its box is filled here.
+        AudioNoiseLevelSlider_Changed(AudioNoiseLevelSlider, new RoutedPropertyChangedEventArgs<double>(AudioNoiseLevelSlider.Value, AudioNoiseLevelSlider.Value));
     }
 
     private Grid BuildPreviewArea()
@@ -192,6 +194,7 @@ public partial class EditMediaDialog
         foreach (var ratio in new[] { CropRatioFirstButton, CropRatioSecondButton, CropRatioThirdButton, CropRatioSquareButton, CropRatioOriginalButton })
             ratio.GroupName = "CropRatio";
         MaintainCropAspectCheck.IsChecked = true;
+        CropAspectCombo.SelectedIndex = 0;
 
         var audio = EditorPage(AudioSubtitleTab, "Audio",
             Caption("Volume (%)"),

@@ -142,6 +142,7 @@ public partial class SubtitleEditorDialog : Window
 
     private void DeleteCue_Click(object sender, RoutedEventArgs e)
     {
+        CueGrid.CommitEdit(DataGridEditingUnit.Row, true);
         if (CueGrid.SelectedItem is not SubtitleCue cue) return;
         _document.Cues.Remove(cue);
         CueGrid.Items.Refresh();
@@ -178,7 +179,11 @@ public partial class SubtitleEditorDialog : Window
         CueGrid.Items.Refresh();
     }
 
-    private void CueText_LostFocus(object sender, RoutedEventArgs e) => CueGrid.Items.Refresh();
+    private void CueText_LostFocus(object sender, RoutedEventArgs e)
+    {
+        CueGrid.CommitEdit(DataGridEditingUnit.Row, true);
+        CueGrid.Items.Refresh();
+    }
 
     /// <summary>
     /// Checks the track settings against the limits the export writes (language up to 32

@@ -1,6 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Media;
+using FreeVideoConverter.Controls;
 
 namespace FreeVideoConverter.Services;
 
@@ -46,14 +48,42 @@ public sealed class ThemeService
             }
             // The style refers to the brushes dynamically, so it is made once and follows every
             // later switch.
-            if (!resources.Contains("PrimaryButton")) resources["PrimaryButton"] = CreatePrimaryButtonStyle();
+            if (!resources.Contains(typeof(Button))) resources[typeof(Button)] = CreateIconButtonStyle();
+            if (!resources.Contains("PrimaryButton")) resources["PrimaryButton"] = CreatePrimaryButtonStyle((Style)resources[typeof(Button)]);
         }
         ThemeChanged?.Invoke(this, EventArgs.Empty);
     }
 
-    private static Style CreatePrimaryButtonStyle()
+    /// <summary>
+    /// The implicit button style: a button whose IconAssist.Name is set shows that LucideIcon
+    /// before its content; for the others the trigger clears the template, so they look as before.
+    /// </summary>
+    private static Style CreateIconButtonStyle()
     {
+        var icon = new FrameworkElementFactory(typeof(LucideIcon));
+        icon.SetBinding(LucideIcon.IconProperty, new Binding { Path = new PropertyPath(IconAssist.NameProperty), RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor, typeof(Button), 1) });
+        icon.SetValue(FrameworkElement.WidthProperty, 16d);
+        icon.SetValue(FrameworkElement.HeightProperty, 16d);
+        icon.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 0, 6, 0));
+        var content = new FrameworkElementFactory(typeof(ContentPresenter));
+        content.SetBinding(ContentPresenter.ContentProperty, new Binding());
+        content.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+        var panel = new FrameworkElementFactory(typeof(StackPanel));
+        panel.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+        panel.AppendChild(icon);
+        panel.AppendChild(content);
         var style = new Style(typeof(Button));
+        style.Setters.Add(new Setter(ContentControl.ContentTemplateProperty, new DataTemplate { VisualTree = panel }));
+        style.Triggers.Add(new Trigger { Property = IconAssist.NameProperty, Value = null, Setters = { new Setter(ContentControl.ContentTemplateProperty, null) } });
+        return style;
+    }
+
+    /// <summary>
+    /// Based on the icon style, so a primary button keeps its icon.
+    /// </summary>
+    private static Style CreatePrimaryButtonStyle(Style iconStyle)
+    {
+        var style = new Style(typeof(Button), iconStyle);
         style.Setters.Add(new Setter(Control.BackgroundProperty, new DynamicResourceExtension("AccentBrush")));
         style.Setters.Add(new Setter(Control.BorderBrushProperty, new DynamicResourceExtension("AccentBrush")));
         style.Setters.Add(new Setter(Control.ForegroundProperty, Brushes.White));
