@@ -41,6 +41,7 @@ public sealed class DiscSourceImportService
                 ? await DiscSourceBluRayParser.ParseAsync(root, options, reporter, cancellationToken).ConfigureAwait(false)
                 : await DiscSourceDvdParser.ParseAsync(root, options, reporter, cancellationToken).ConfigureAwait(false);
         }, cancellationToken).ConfigureAwait(false);
+        result.Titles.MaxBy(title => title.Duration)?.IsMainTitle = true;
         reporter.Report(100, "Disc structure read", null, result.Titles.Count, result.Titles.Count);
         return new DiscSourceScanResult(root, isBluRay, result.Titles, result.FilteredTitles, result.Warnings);
     }

@@ -122,7 +122,7 @@ public sealed class DiscSourceTitle
     public IReadOnlyList<DiscSourceSegment> Segments { get; }
     public IReadOnlyList<DiscSourceChapter> Chapters { get; }
     public IReadOnlyList<DiscSourceTrack> Tracks { get; }
-    public bool IsMainTitle { get; }
+    public bool IsMainTitle { get; internal set; }
     /// <summary>
     /// The VTS IFO or MPLS file the title was read from.
     /// </summary>

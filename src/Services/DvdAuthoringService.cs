@@ -138,7 +138,7 @@ internal sealed class DvdAuthoringService(FfmpegLocator locator)
         XElement Video() => new("video", new XAttribute("format", options.Standard == DiscStandard.Pal ? "pal" : "ntsc"),
             new XAttribute("aspect", options.Widescreen ? "16:9" : "4:3"), options.Widescreen ? new XAttribute("widescreen", "nopanscan") : null);
         var manager = menu is null
-            ? new XElement("vmgm", new XElement("fpc", "jump title 1;"))
+            ? new XElement("vmgm", new XElement("fpc", "jump title 1;"), new XElement("menus", Video()))
             : new XElement("vmgm", new XElement("menus", Video(), new XElement("pgc", new XAttribute("entry", "title"),
                 titles.Select((_, index) => new XElement("button", new XAttribute("name", index + 1), $"jump title {index + 1};")),
                 new XElement("vob", new XAttribute("file", menu), new XAttribute("pause", "inf")))));

@@ -52,6 +52,12 @@ public sealed class DiscAuthoringTests
         }
         Assert.Contains(progress, update => update.Stage == "Encoding the titles" && update.Percent is > 0 and < 80);
         Assert.Equal(100, progress[^1].Percent);
+
+        // Without a menu, PAL and 4:3, the titles still make a disc; the longest is the main title.
+        var plain = await new DvdAuthoringService(Locator).CreateAsync([items[1], items[0]], new DiscAuthoringOptions { OutputDirectory = output,
+            DiscTitle = "Plain", Standard = DiscStandard.Pal, Widescreen = false, MenuTheme = DiscMenuTheme.None, CreateIso = false });
+        scan = await new DiscSourceImportService().ScanAsync(plain.DvdFolder!, ShortTitles);
+        Assert.Equal([(1.5, false), (2.0, true)], scan.Titles.Select(title => (Math.Round(title.Duration.TotalSeconds * 2) / 2, title.IsMainTitle)));
     }
 
     [Fact]

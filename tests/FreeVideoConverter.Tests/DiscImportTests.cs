@@ -107,6 +107,8 @@ public sealed class DiscImportTests
 
         Assert.Equal(expected, scan.Titles.Select(title => title.Name));
         Assert.Equal(3 - expected.Length, scan.FilteredTitles.Count);
+        // The longest title is the main one, which the title picker checks.
+        Assert.Equal("DVD Title 1", scan.Titles.Single(title => title.IsMainTitle).Name);
     }
 
     [Theory]
