@@ -339,6 +339,7 @@ private void BrowsePresets_Click(object sender, RoutedEventArgs e)
             // All queued inputs are registered, not only the checked ones, presumably so no output
             // can overwrite any source in the list.
             _conversionService.ProtectInputPaths(_mediaItems.Select(item => item.FilePath));
+            DeleteEarlierSamples();
             OverallStatusText.Text = T("Converting {0} file(s)…", queuedItems.Count);
             DetailStatusText.Text = T("Preparing the first job.");
 

@@ -252,6 +252,7 @@ public partial class MainWindow
         }
 
         var preset = PresetCombo.SelectedItem as ConversionPreset ?? PresetCatalog.Find("remux-mkv");
+        DeleteEarlierSamples();
         // Every sample gets its own GUID folder under Cache/Samples, so TryDeleteSampleDirectory
         // can later remove it without touching other samples.
         var outputDirectory = AppDataPaths.UnderProduct("Cache", "Samples", Guid.NewGuid().ToString("N"));
@@ -268,8 +269,8 @@ public partial class MainWindow
         ToggleEditing(false);
         _conversionCancellation = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
         var cancellationToken = _conversionCancellation.Token;
-        // The item's runtime state is captured so a cancelled sample can restore it, since a
-        // preview must not look like a real job result.
+        // The item's runtime state is captured so that it is restored when the sample ends, since
+        // a preview must not look like a real job result.
         var oldState = source.Status;
         var oldProgress = source.Progress;
         var oldOutput = source.OutputPath;
@@ -298,8 +299,14 @@ public partial class MainWindow
         }
         catch (OperationCanceledException)
         {
-            // Restored only when the item is not still shown as Processing. This is compared with
-            // the localized text because Status holds the localized string.
+            OverallStatusText.Text = T("Sample creation stopped");
+            DetailStatusText.Text = T("Cleanup runs when you start a conversion, open a sample, or close FreeVideo.");
+        }
+        finally
+        {
+            // Restored after a finished sample as after a cancelled one, but not while the item
+            // is still shown as Processing. This is compared with the localized text because
+            // Status holds the localized string.
             if (source.Status != T("Processing"))
             {
                 source.Status = oldState;
@@ -308,11 +315,6 @@ public partial class MainWindow
                 source.DiagnosticLog = oldLog;
                 source.LastError = oldError;
             }
-            OverallStatusText.Text = T("Sample creation stopped");
-            DetailStatusText.Text = T("Cleanup runs when you start a conversion, open a sample, or close FreeVideo.");
-        }
-        finally
-        {
             _conversionService.ReleaseInputPaths();
             _isConverting = false;
             _pauseAfterCurrent = false;
@@ -327,6 +329,21 @@ public partial class MainWindow
             if (!_isClosing)
                 ToggleEditing(true);
         }
+    }
+
+    /// <summary>
+    /// Removes the sample folders of earlier previews. A linked Samples folder is not walked, and
+    /// a sample still open in a player stays until the next cleanup.
+    /// </summary>
+    private static void DeleteEarlierSamples()
+    {
+        try
+        {
+            var sampleRoot = AppDataPaths.UnderProduct("Cache", "Samples");
+            if (Directory.Exists(sampleRoot) && (File.GetAttributes(sampleRoot) & FileAttributes.ReparsePoint) == 0)
+                foreach (var directory in Directory.GetDirectories(sampleRoot)) TryDeleteSampleDirectory(directory);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
     }
 
     internal static void TryDeleteSampleDirectory(string path)

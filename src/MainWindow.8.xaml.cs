@@ -100,6 +100,7 @@ public partial class MainWindow : Window
             return;
         }
 
+        DeleteEarlierSamples();
         // A new GUID folder per sample keeps repeated samples from overwriting each other or a
         // file the preview window still holds.
         string sampleDirectory = AppDataPaths.UnderProduct(["Cache", "Samples", Guid.NewGuid().ToString("N")]);

@@ -102,6 +102,7 @@ public partial class MainWindow
         }
         finally
         {
+            DeleteEarlierSamples();
             _lifetime.Dispose();
             _closeHandshakeComplete = true;
             _closeHandshakeRunning = false;

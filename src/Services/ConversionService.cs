@@ -296,16 +296,19 @@ public sealed class ConversionService(FfmpegLocator locator)
     }
 
     /// <summary>
-    /// Gives the checked output its final name without replacing anything: a name taken meanwhile,
-    /// or one that belongs to a queued input, moves on to the next free name.
+    /// Gives the checked output its final name: a name that belongs to a queued input, or to the
+    /// job's own input, moves on to the next free name; so does a name taken meanwhile, unless the
+    /// Overwrite preference lets the output replace that file.
     /// </summary>
     private string MoveToFinalPath(FfmpegJob job)
     {
-        bool IsProtected(string path) { lock (_gate) return _protectedInputs.Contains(path); }
+        string input = Path.GetFullPath(job.InputPath);
+        bool IsProtected(string path) { lock (_gate) return _protectedInputs.Contains(path) || string.Equals(path, input, StringComparison.OrdinalIgnoreCase); }
+        bool replace = FfmpegCommandBuilder.OverwriteOutputs;
         string finalPath = Path.GetFullPath(job.FinalPath);
-        if (File.Exists(finalPath) || IsProtected(finalPath))
-            finalPath = OutputPathService.CreateAvailableNamedPath(Path.GetDirectoryName(finalPath)!, Path.GetFileNameWithoutExtension(finalPath), Path.GetExtension(finalPath), IsProtected);
-        File.Move(job.TemporaryPath, finalPath, false);
+        if ((File.Exists(finalPath) && !replace) || IsProtected(finalPath))
+            finalPath = OutputPathService.CreateAvailableNamedPath(Path.GetDirectoryName(finalPath)!, Path.GetFileNameWithoutExtension(finalPath), Path.GetExtension(finalPath), IsProtected, replace);
+        File.Move(job.TemporaryPath, finalPath, replace);
         return finalPath;
     }
 

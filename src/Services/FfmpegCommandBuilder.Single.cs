@@ -48,6 +48,8 @@ public static partial class FfmpegCommandBuilder
         int? subtitleInput = null;
         if (videoOutput && HasEmbeddedSubtitleTrack(item))
         {
+            // The track is shifted by the trim start like the media, so its cues count from zero too.
+            if (trimStart > TimeSpan.Zero) arguments.AddRange(["-ss", FormatTime(trimStart)]);
             arguments.AddRange(["-i", ProEditingAssetService.PrepareSubtitle(item)]);
             subtitleInput = nextInput++;
         }
@@ -102,6 +104,8 @@ public static partial class FfmpegCommandBuilder
         if (keepAuxiliary) AddPreservedAuxiliaryStreams(arguments, settings, extension, subtitleTracks);
         AddMappedTrackMetadata(arguments, subtitleTracks.Select(track => track.Metadata).ToArray(), "s", settings.PreserveMetadata);
         AddEmbeddedSubtitleTrack(arguments, item, extension, subtitleInput, subtitleTracks.Count);
+        // The track's later cues would run on past the trimmed media, so the output is cut there.
+        if (subtitleInput is not null && duration > TimeSpan.Zero) arguments.AddRange(["-t", FormatTime(duration)]);
         int attachments = keepAuxiliary && settings.PreserveAllTracks && extension == ".mkv" ? item.AttachmentTrackCount : 0;
 
         arguments.AddRange(["-map_metadata", settings.PreserveMetadata ? "0" : "-1",
@@ -118,9 +122,9 @@ public static partial class FfmpegCommandBuilder
     /// A custom name first, then the online title, then the input file's own name.
     /// </summary>
     private static string CreateOutputPath(MediaItem item, ConversionSettings settings) =>
-        !string.IsNullOrWhiteSpace(item.OutputNameOverride) ? OutputPathService.CreateAvailableOnlinePath(settings.OutputDirectory, item.OutputNameOverride, settings.Preset.Extension)
-        : item.IsOnlineSource ? OutputPathService.CreateAvailableOnlinePath(settings.OutputDirectory, item.Title, settings.Preset.Extension)
-        : OutputPathService.CreateAvailablePath(settings.OutputDirectory, item.FilePath, settings.Preset.Extension);
+        !string.IsNullOrWhiteSpace(item.OutputNameOverride) ? OutputPathService.CreateAvailableOnlinePath(settings.OutputDirectory, item.OutputNameOverride, settings.Preset.Extension, OverwriteOutputs)
+        : item.IsOnlineSource ? OutputPathService.CreateAvailableOnlinePath(settings.OutputDirectory, item.Title, settings.Preset.Extension, OverwriteOutputs)
+        : OutputPathService.CreateAvailablePath(settings.OutputDirectory, item.FilePath, settings.Preset.Extension, OverwriteOutputs);
 
     /// <summary>
     /// The automatic colour corrections from the stored analysis, then the chosen effects. Effects

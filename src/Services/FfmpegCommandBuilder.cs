@@ -349,7 +349,7 @@ public static partial class FfmpegCommandBuilder
                 // "-1" drops chapters when no chapter metadata input was added.
                 arguments.AddRange(["-map_chapters", chapterInputIndex?.ToString(CultureInfo.InvariantCulture) ?? "-1"]);
             }
-            string finalPath = OutputPathService.CreateAvailableNamedPath(settings.OutputDirectory, "Joined video", settings.Preset.Extension);
+            string finalPath = OutputPathService.CreateAvailableNamedPath(settings.OutputDirectory, "Joined video", settings.Preset.Extension, replace: OverwriteOutputs);
             string tempPath = OutputPathService.CreateTemporaryPath(finalPath);
             // Attachments are counted only for MKV and taken from the first item, which
             // ValidateJoinedAuxiliaryStreams has made equal across items.
@@ -379,7 +379,7 @@ public static partial class FfmpegCommandBuilder
         // Some extensions are not recognised as containers by FFmpeg, so the format is named
         // explicitly.
         AddExplicitContainer(arguments, settings.Preset.Extension);
-        string audioPath = OutputPathService.CreateAvailableNamedPath(settings.OutputDirectory, "Joined audio", settings.Preset.Extension);
+        string audioPath = OutputPathService.CreateAvailableNamedPath(settings.OutputDirectory, "Joined audio", settings.Preset.Extension, replace: OverwriteOutputs);
         string tempAudioPath = OutputPathService.CreateTemporaryPath(audioPath);
         return CompleteJob($"{items.Count} joined inputs", audioPath, tempAudioPath, arguments, TimeSpan.FromSeconds(startTimes.Sum(x => x.TotalSeconds)), "none", settings, null, new StreamManifest(0, 1, 0, 0, 0), note);
     }
@@ -495,7 +495,7 @@ public static partial class FfmpegCommandBuilder
         AddMappedTrackMetadata(arguments, subtitleTracks.Select(track => track.Metadata).ToArray(), "s", settings.PreserveMetadata);
         if (settings.Preset.Extension is ".mp4" or ".mov")
             arguments.AddRange(["-movflags", "+faststart"]);
-        string finalPath = OutputPathService.CreateAvailableNamedPath(settings.OutputDirectory, "Joined video lossless", settings.Preset.Extension);
+        string finalPath = OutputPathService.CreateAvailableNamedPath(settings.OutputDirectory, "Joined video lossless", settings.Preset.Extension, replace: OverwriteOutputs);
         string tempPath = OutputPathService.CreateTemporaryPath(finalPath);
         var expected = TimeSpan.FromSeconds(items.Sum(item => item.Duration.TotalSeconds));
         var manifest = new StreamManifest(1, audioTracks.Count, subtitleTracks.Count, settings.PreserveAllTracks && settings.Preset.Extension == ".mkv" ? items[0].AttachmentTrackCount : 0, 0);
@@ -917,6 +917,10 @@ public static partial class FfmpegCommandBuilder
             string logDirectory = Path.Combine(Path.GetTempPath(), "FreeVideoConverter", "PassLogs");
             Directory.CreateDirectory(logDirectory);
             passLogPrefix = CreatePassLogPrefix(logDirectory);
+            // Both passes get constant frame timing: the null output would otherwise pass the
+            // timestamps through, and a video that starts after 0 then gives pass 2 a frame more
+            // than the stats hold.
+            arguments.AddRange(["-fps_mode", "cfr"]);
             var first = new List<string>(arguments);
             // The first pass writes only the stats log, with audio, subtitles and data off and
             // output discarded to NUL.
@@ -1623,6 +1627,12 @@ public static partial class FfmpegCommandBuilder
     private static readonly AsyncLocal<bool> SuppressProFast = new();
     public static FfmpegJob BuildWithoutProFastCopy(MediaItem item, ConversionSettings settings, HardwareCapabilities hardware, CancellationToken cancellationToken = default)
     { bool old = SuppressProFast.Value; SuppressProFast.Value = true; try { return Build(item, settings, hardware, cancellationToken); } finally { SuppressProFast.Value = old; } }
+
+    /// <summary>
+    /// The Overwrite preference: an output then keeps its own name, and the checked file replaces
+    /// one of that name.
+    /// </summary>
+    internal static bool OverwriteOutputs => ProPreferencesService.Current.Load().ConflictPolicy == ProOutputConflictPolicy.Overwrite;
 
     /// <summary>Explains whether a conversion is eligible for the whole-file fast-copy path.</summary>
     public static LosslessJoinDecision EvaluateProFastCopy(MediaItem item, ConversionSettings settings)

@@ -101,12 +101,17 @@ public sealed class ConversionTests
         Assert.Equal(folder, item.OutputPath);
     }
 
-    [Fact]
-    public async Task TargetSizeLandsWithinTheTolerance()
+    /// <summary>
+    /// A video that starts after 0 once made the two passes see different frame counts.
+    /// </summary>
+    [Theory]
+    [InlineData("0")]
+    [InlineData("0.046")]
+    public async Task TargetSizeLandsWithinTheTolerance(string videoStart)
     {
         using var media = new TestMedia();
         // Noise keeps the encoder from undershooting the bitrate it is given.
-        var item = await ProbeAsync(media.Clip("noise.mkv", 4, extra: ["-vf", "noise=alls=60:allf=t+u", "-c:v", "mpeg4", "-q:v", "2"]));
+        var item = await ProbeAsync(media.Clip("noise.mkv", 4, extra: ["-vf", $"setpts=PTS+{videoStart}/TB,noise=alls=60:allf=t+u", "-c:v", "mpeg4", "-q:v", "2"]));
         var settings = Settings("mp4-h264", media.Folder) with { RateMode = EncodingRateMode.TargetSize, TargetSizeMb = 1, TargetSizeTolerancePercent = 5, TwoPass = true };
         var service = new ConversionService(Locator);
         var stages = new HashSet<string>();
@@ -117,6 +122,56 @@ public sealed class ConversionTests
         Assert.True(result.Success, result.Error);
         Assert.Equal(["Analyzing", "Completed", "Converting"], stages.Order());
         Assert.InRange(new FileInfo(result.OutputPath!).Length, 0.95 * 1048576, 1.05 * 1048576);
+    }
+
+    /// <summary>
+    /// The input lies in the output folder under the output's name, so it must stay protected
+    /// under both policies. The saved preferences are put back afterwards.
+    /// </summary>
+    [Theory]
+    [InlineData(ProOutputConflictPolicy.Overwrite, new[] { "loud (2).mp4", "loud.mp4" })]
+    [InlineData(ProOutputConflictPolicy.Rename, new[] { "loud (2).mp4", "loud (3).mp4", "loud.mp4" })]
+    public async Task TheConflictPolicyDecidesWhetherAnOutputReplacesTheLastOne(ProOutputConflictPolicy policy, string[] expected)
+    {
+        using var media = new TestMedia();
+        var item = await ProbeAsync(media.Clip("loud.mp4", 1));
+        byte[] input = File.ReadAllBytes(item.FilePath);
+        var preferences = ProPreferencesService.Current;
+        byte[]? saved = File.Exists(preferences.SettingsPath) ? File.ReadAllBytes(preferences.SettingsPath) : null;
+        try
+        {
+            preferences.Save(preferences.Load() with { ConflictPolicy = policy });
+            var service = new ConversionService(Locator);
+            service.ProtectInputPaths([item.FilePath]);
+            for (int run = 0; run < 2; run++)
+                Assert.True(Assert.Single(await service.ConvertBatchAsync([item], Settings("mp4-h264", media.Folder), HardwareCapabilities.None, CancellationToken.None)).Success);
+
+            Assert.Equal(expected, Outputs(media.Folder));
+            Assert.Equal(input, File.ReadAllBytes(item.FilePath));
+        }
+        finally
+        {
+            if (saved is null) File.Delete(preferences.SettingsPath);
+            else File.WriteAllBytes(preferences.SettingsPath, saved);
+        }
+    }
+
+    [Fact]
+    public async Task ATrimmedItemsSubtitleTrackIsShiftedAndCutWithIt()
+    {
+        using var media = new TestMedia();
+        var item = await ProbeAsync(media.Clip("talk.mkv", 6));
+        item.SubtitlePath = media.PathOf("talk.srt");
+        File.WriteAllText(item.SubtitlePath, "1\n00:00:01,000 --> 00:00:02,000\nOne\n\n2\n00:00:02,500 --> 00:00:03,500\nTwo\n\n3\n00:00:04,500 --> 00:00:05,500\nThree\n");
+        (item.TrimStart, item.TrimEnd) = (TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(4));
+        string folder = Directory.CreateDirectory(media.PathOf("out")).FullName;
+
+        var result = Assert.Single(await new ConversionService(Locator).ConvertBatchAsync([item], Settings("mp4-h264", folder), HardwareCapabilities.None, CancellationToken.None));
+
+        Assert.True(result.Success, result.Error);
+        string track = TestMedia.Run("ffmpeg", ["-v", "error", "-i", result.OutputPath!, "-map", "0:s", "-f", "srt", "-"]);
+        Assert.Equal("00:00:00,000 --> 00:00:01,000", track.Split('\n')[1].Trim());
+        Assert.InRange((await ProbeAsync(result.OutputPath!)).Duration.TotalSeconds, 2.95, 3.1);
     }
 
     [Fact]
