@@ -32,7 +32,8 @@ public sealed class ConversionService(FfmpegLocator locator)
     /// <summary>
     /// Replaces the set of queued inputs that no output may take the name of. The window protects
     /// the whole queue at every start and does not always release it, so the set is replaced
-    /// rather than extended.
+    /// rather than extended. Each output written afterwards joins the set, so that under Overwrite
+    /// a later segment or item of the same run never replaces an earlier one.
     /// </summary>
     public void ProtectInputPaths(IEnumerable<string> paths)
     {
@@ -309,6 +310,7 @@ public sealed class ConversionService(FfmpegLocator locator)
         if ((File.Exists(finalPath) && !replace) || IsProtected(finalPath))
             finalPath = OutputPathService.CreateAvailableNamedPath(Path.GetDirectoryName(finalPath)!, Path.GetFileNameWithoutExtension(finalPath), Path.GetExtension(finalPath), IsProtected, replace);
         File.Move(job.TemporaryPath, finalPath, replace);
+        lock (_gate) _protectedInputs.Add(finalPath);
         return finalPath;
     }
 

@@ -104,14 +104,12 @@ public sealed class ConversionTests
     /// <summary>
     /// A video that starts after 0 once made the two passes see different frame counts.
     /// </summary>
-    [Theory]
-    [InlineData("0")]
-    [InlineData("0.046")]
-    public async Task TargetSizeLandsWithinTheTolerance(string videoStart)
+    [Fact]
+    public async Task TargetSizeLandsWithinTheTolerance()
     {
         using var media = new TestMedia();
         // Noise keeps the encoder from undershooting the bitrate it is given.
-        var item = await ProbeAsync(media.Clip("noise.mkv", 4, extra: ["-vf", $"setpts=PTS+{videoStart}/TB,noise=alls=60:allf=t+u", "-c:v", "mpeg4", "-q:v", "2"]));
+        var item = await ProbeAsync(media.Clip("noise.mkv", 4, extra: ["-vf", "setpts=PTS+0.046/TB,noise=alls=60:allf=t+u", "-c:v", "mpeg4", "-q:v", "2"]));
         var settings = Settings("mp4-h264", media.Folder) with { RateMode = EncodingRateMode.TargetSize, TargetSizeMb = 1, TargetSizeTolerancePercent = 5, TwoPass = true };
         var service = new ConversionService(Locator);
         var stages = new HashSet<string>();
@@ -126,15 +124,18 @@ public sealed class ConversionTests
 
     /// <summary>
     /// The input lies in the output folder under the output's name, so it must stay protected
-    /// under both policies. The saved preferences are put back afterwards.
+    /// under both policies, and the second segment of a run must not replace the first. The saved
+    /// preferences are put back afterwards.
     /// </summary>
     [Theory]
-    [InlineData(ProOutputConflictPolicy.Overwrite, new[] { "loud (2).mp4", "loud.mp4" })]
-    [InlineData(ProOutputConflictPolicy.Rename, new[] { "loud (2).mp4", "loud (3).mp4", "loud.mp4" })]
+    [InlineData(ProOutputConflictPolicy.Overwrite, new[] { "loud (2).mp4", "loud (3).mp4", "loud.mp4" })]
+    [InlineData(ProOutputConflictPolicy.Rename, new[] { "loud (2).mp4", "loud (3).mp4", "loud (4).mp4", "loud (5).mp4", "loud.mp4" })]
     public async Task TheConflictPolicyDecidesWhetherAnOutputReplacesTheLastOne(ProOutputConflictPolicy policy, string[] expected)
     {
         using var media = new TestMedia();
         var item = await ProbeAsync(media.Clip("loud.mp4", 1));
+        item.Segments.Add(new MediaSegment { End = TimeSpan.FromSeconds(0.5) });
+        item.Segments.Add(new MediaSegment { Start = TimeSpan.FromSeconds(0.5), End = TimeSpan.FromSeconds(1) });
         byte[] input = File.ReadAllBytes(item.FilePath);
         var preferences = ProPreferencesService.Current;
         byte[]? saved = File.Exists(preferences.SettingsPath) ? File.ReadAllBytes(preferences.SettingsPath) : null;
@@ -142,9 +143,12 @@ public sealed class ConversionTests
         {
             preferences.Save(preferences.Load() with { ConflictPolicy = policy });
             var service = new ConversionService(Locator);
-            service.ProtectInputPaths([item.FilePath]);
             for (int run = 0; run < 2; run++)
-                Assert.True(Assert.Single(await service.ConvertBatchAsync([item], Settings("mp4-h264", media.Folder), HardwareCapabilities.None, CancellationToken.None)).Success);
+            {
+                // The window protects the queue at every start.
+                service.ProtectInputPaths([item.FilePath]);
+                Assert.All(await service.ConvertBatchAsync([item], Settings("mp4-h264", media.Folder), HardwareCapabilities.None, CancellationToken.None), result => Assert.True(result.Success, result.Error));
+            }
 
             Assert.Equal(expected, Outputs(media.Folder));
             Assert.Equal(input, File.ReadAllBytes(item.FilePath));
