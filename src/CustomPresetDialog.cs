@@ -15,6 +15,7 @@ public partial class CustomPresetDialog : Window
     private readonly CustomPresetService _service;
     private readonly ConversionSettings _current;
     private readonly List<CustomPresetProfile> _profiles;
+    private readonly Exception? _loadError;
     private string _localizedDefaultName = "My preset";
 
     public ObservableCollection<CustomPresetProfile> VisibleProfiles { get; } = new();
@@ -29,7 +30,7 @@ public partial class CustomPresetDialog : Window
         try { _profiles = _service.Load(); }
         catch (Exception ex)
         {
-            _profiles = new(); StatusText.Text = ex.Message;
+            _profiles = new(); _loadError = ex; StatusText.Text = ex.Message;
         }
         RefreshFilter(); ApplyLocalization();
     }
@@ -189,7 +190,12 @@ public partial class CustomPresetDialog : Window
 
     private void Persist()
     {
-        try { _service.Save(_profiles); }
+        try
+        {
+            // A store that could not be read is never overwritten, so its presets are not lost.
+            if (_loadError is not null) throw _loadError;
+            _service.Save(_profiles);
+        }
         catch (Exception ex)
         {
             MessageBox.Show(this, ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Warning);

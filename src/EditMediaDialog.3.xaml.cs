@@ -219,14 +219,14 @@ namespace FreeVideoConverter
         }
 
         private static string FormatTime(TimeSpan value)
-            => value.ToString(value.TotalHours >= 100 ? @"d\.hh\:mm\:ss\.fff" : @"hh\:mm\:ss\.fff");
+            => value.ToString(value.TotalHours >= 24 ? @"d\.hh\:mm\:ss\.fff" : @"hh\:mm\:ss\.fff");
 
         private static TimeSpan? ParseOptionalTime(string text, string field)
         {
             if (string.IsNullOrWhiteSpace(text)) return null;
-            // hh:mm:ss.fff forms are tried first. A plain number such as "12.5" is read as
-            // seconds, always with a dot as the decimal point.
-            if (TimeSpan.TryParse(text.Trim(), CultureInfo.InvariantCulture, out var ts)) return ts;
+            // Text with a colon is read as hh:mm:ss.fff. A plain number such as "12.5" or "90" is
+            // read as seconds, always with a dot as the decimal point.
+            if (text.Contains(':') && TimeSpan.TryParse(text.Trim(), CultureInfo.InvariantCulture, out var ts)) return ts;
             if (double.TryParse(text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var seconds))
                 return TimeSpan.FromSeconds(seconds);
             throw new FormatException(T("The {0} time is not valid. Use hh:mm:ss.fff or seconds.", T(field)));

@@ -212,11 +212,11 @@ namespace FreeVideoConverter
                 // The original file name is kept for display, while the preview and the watermark
                 // path use the normalized image. A failure in normalizing or loading is shown as a
                 // warning and leaves the rest of the watermark state as it was.
-                _proImageWatermarkPath = dialog.FileName;
                 LoadWatermarkPreview(
                     ProEditingAssetService.NormalizeImage(dialog.FileName));
                 _watermarkPath = ProEditingAssetService.NormalizeImage(
                     dialog.FileName);
+                _proImageWatermarkPath = dialog.FileName;
                 WatermarkPathText.Text = dialog.FileName;
                 EnableWatermarkCheck.IsChecked = true;
                 UpdateWatermarkPreview();

@@ -20,11 +20,13 @@ namespace FreeVideoConverter
             _service = service ?? new ConversionHistoryService(null);
             InitializeComponent();
             DataContext = this;
-            // A failed load leaves an empty list and shows the message in the count bar. The later
-            // filter refresh then overwrites that message with the entry count.
-            try { _entries = _service.Load(); } catch (Exception exception) { _entries = new(); CountText.Text = exception.Message; }
+            // A failed load leaves an empty list and shows the message in the count bar, after the
+            // filter refresh and localization have written the entry count there.
+            string? loadError = null;
+            try { _entries = _service.Load(); } catch (Exception exception) { _entries = new(); loadError = exception.Message; }
             RefreshFilter();
             ApplyLocalization();
+            if (loadError != null) CountText.Text = loadError;
         }
         public void ApplyLocalization()
         {

@@ -334,6 +334,9 @@ public partial class MainWindow
             {
                 // Cancellation is checked between items so a cancel stops the remaining additions.
                 cancellation.Token.ThrowIfCancellationRequested();
+                // The item leaves the unowned list before it is queued or released, so after a
+                // cancel the finally block releases only the items not reached yet.
+                unownedPreparedItems = unownedPreparedItems.Skip(1).ToArray();
                 // A path that is already known is not queued again, and its prepared title is
                 // released.
                 if (_knownPaths.Add(item.SourceIdentity))
@@ -346,8 +349,7 @@ public partial class MainWindow
                     await _discTitleAdapter.ReleaseAsync(item);
                 }
             }
-            // The list is emptied only after the loop, so the finally block releases nothing that
-            // the queue now owns.
+            // Every item is queued or released by now, so the finally block has nothing left.
             unownedPreparedItems = Array.Empty<MediaItem>();
             OverallStatusText.Text = T("Added {0} file(s)", added);
             DetailStatusText.Text = T("Choose an output preset, then convert.");

@@ -460,11 +460,11 @@ public partial class MainWindow : Window
         int.TryParse(value.Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault(), out var parsed) ? parsed : fallback;
 
     /// <summary>
-    /// Hours are shown only from one hour up. For example, 65 min 3 s gives "1:05:03", and 4 min 7
-    /// s gives "4:07".
+    /// Hours are shown only from one hour up, counting whole days as hours. For example, 65 min 3 s
+    /// gives "1:05:03", 26 h gives "26:00:00", and 4 min 7 s gives "4:07".
     /// </summary>
     private static string FormatEta(TimeSpan eta) =>
-        eta.TotalHours >= 1 ? eta.ToString(@"h\:mm\:ss") : eta.ToString(@"m\:ss");
+        eta.TotalHours >= 1 ? (int)eta.TotalHours + eta.ToString(@"\:mm\:ss") : eta.ToString(@"m\:ss");
 
     private static string LocalizeFilter(string filter)
     {

@@ -60,18 +60,23 @@ public partial class MainWindow
                 e.Cancel = true;
                 return;
             }
-
-            _conversionCancellation?.Cancel();
-            _conversionService.CancelActive();
-            _onlineDownloadCancellation?.Cancel();
-            _onlineMediaService.CancelActive();
-            _discImportCancellation?.Cancel();
         }
 
         if (ShowInTaskbar && !ConfirmDiscardOrSaveCurrentProject())
         {
             e.Cancel = true;
             return;
+        }
+
+        // Work is stopped only once the close is certain, so cancelling the project prompt leaves
+        // it running.
+        if (_isConverting || _onlineDownloadCancellation != null || discImportRunning)
+        {
+            _conversionCancellation?.Cancel();
+            _conversionService.CancelActive();
+            _onlineDownloadCancellation?.Cancel();
+            _onlineMediaService.CancelActive();
+            _discImportCancellation?.Cancel();
         }
 
         // The close is always cancelled here because the awaits below would return before the

@@ -34,7 +34,8 @@ public partial class OnlineSubtitleSearchDialog : Window
             if (key != _sessionApiKey) _sessionToken = null;
             _sessionApiKey = key;
             var client = new OnlineSubtitleService(key, _sessionToken);
-            if (!string.IsNullOrWhiteSpace(UsernameText.Text))
+            // A token already obtained is reused while the password box stays empty.
+            if (!string.IsNullOrWhiteSpace(UsernameText.Text) && (_sessionToken is null || PasswordBox.Password.Length > 0))
             {
                 _sessionToken = await client.LoginAsync(UsernameText.Text.Trim(), PasswordBox.Password, _lifetime.Token);
                 // The password is cleared once the token is obtained, so later searches reuse the

@@ -131,7 +131,8 @@ public partial class OutputSettingsDialog : Window
             }
             catch (Exception ex) when (ex is IOException or NotSupportedException or ArgumentException or FormatException) { }
         }
-        // Any failure loading saved presets is treated as having none.
+        // Any failure loading saved presets is treated as having none here; saving a preset reads
+        // the store again, so presets that were only unreadable are never overwritten.
         try { _profiles = _customPresets.Load(); } catch { _profiles = []; }
         PopulatePresets(selectedPreset);
         // Runs while _loading is true so the selection handlers triggered by setting each control
@@ -812,7 +813,7 @@ public partial class OutputSettingsDialog : Window
                 EncodingOptions = EncodingOptions
             };
             var profile = CustomPresetProfile.FromSettings(name.Text.Trim(), settings);
-            var profiles = _profiles.Append(profile).ToList();
+            var profiles = _customPresets.Load().Append(profile).ToList();
             // The file is written before _profiles is replaced, so a failed save leaves the
             // in-memory list unchanged.
             _customPresets.Save(profiles);

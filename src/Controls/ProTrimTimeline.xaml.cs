@@ -38,10 +38,10 @@ public partial class ProTrimTimeline : UserControl
     public bool IsPositionDragging { get; private set; }
     public ProTrimTimeline() { InitializeComponent(); SizeChanged += (_, _) => UpdateVisuals(); Loaded += (_, _) => UpdateVisuals(); }
     /// <summary>
-    /// Floored at 0.001 so the value-to-pixel divisions never divide by zero. Only UpperValue is
-    /// pulled down; LowerValue and Position keep their old values.
+    /// Floored at 0.001 so the value-to-pixel divisions never divide by zero. UpperValue, then
+    /// LowerValue and Position, are pulled down within a smaller Maximum.
     /// </summary>
-    public double Maximum { get => _maximum; set { _maximum = Math.Max(.001, value); _upperValue = Math.Min(_upperValue, _maximum); UpdateVisuals(); } }
+    public double Maximum { get => _maximum; set { _maximum = Math.Max(.001, value); _upperValue = Math.Min(_upperValue, _maximum); _lowerValue = Math.Min(_lowerValue, _upperValue); _position = Math.Min(_position, _maximum); UpdateVisuals(); } }
     /// <summary>
     /// The cap stays at or above zero even when UpperValue is below MinimumGap, so Math.Clamp never
     /// gets a minimum above its maximum.

@@ -40,10 +40,12 @@ public partial class TrimTimeline : UserControl
         get => _maximum;
         set
         {
-            // Floored above zero because every value-to-pixel mapping divides by Maximum. Only
-            // UpperValue is re-clamped here.
+            // Floored above zero because every value-to-pixel mapping divides by Maximum. A smaller
+            // Maximum pulls the upper value, then the lower value and position, back within it.
             _maximum = Math.Max(.001, value);
             _upperValue = Math.Min(_upperValue, _maximum);
+            _lowerValue = Math.Min(_lowerValue, _upperValue);
+            _position = Math.Min(_position, _maximum);
             UpdateVisuals();
         }
     }

@@ -89,7 +89,7 @@ public sealed partial class MediaItem : INotifyPropertyChanged
         HasVideo ? VideoCodec.ToUpperInvariant() : "",
         HasAudio ? AudioCodec.ToUpperInvariant() : ""
     }.Where(part => part.Length > 0));
-    public string DurationText => Duration.ToString(Duration.TotalHours >= 100 ? @"d\.hh\:mm\:ss" : @"hh\:mm\:ss");
+    public string DurationText => Duration.ToString(Duration.TotalHours >= 24 ? @"d\.hh\:mm\:ss" : @"hh\:mm\:ss");
 
     public TimeSpan? TrimStart { get; set; }
     public TimeSpan? TrimEnd { get; set; }

@@ -185,7 +185,8 @@ public sealed record ProEncodingOptions
         string extension = preset.Extension.ToLowerInvariant();
         return extension switch
         {
-            ".mp4" or ".m4v" or ".mov" or ".3gp" => new[] { "Auto", "None", "aac", "libmp3lame", "ac3" },
+            ".mp4" or ".m4v" or ".mov" => new[] { "Auto", "None", "aac", "libmp3lame", "ac3" },
+            ".3gp" => new[] { "Auto", "None", "aac" },
             ".mkv" => new[] { "Auto", "None", "aac", "libmp3lame", "libopus", "libvorbis", "flac", "pcm_s16le", "ac3" },
             ".avi" => new[] { "Auto", "None", "aac", "libmp3lame", "pcm_s16le", "ac3" },
             ".webm" => new[] { "Auto", "None", "libopus", "libvorbis" },

@@ -1605,9 +1605,9 @@ public static partial class FfmpegCommandBuilder
         // and the gain is undone after. Example: -90 dB gives a residual of -10, handled by those
         // volume steps.
         double residualGain = levelDb - filterLevel;
-        if (residualGain > .0001) filters.Add("volume=" + N(-residualGain) + "dB");
+        if (Math.Abs(residualGain) > .0001) filters.Add("volume=" + N(-residualGain) + "dB");
         filters.Add($"afftdn=nr={N(item.ProEditing.AudioNoiseReductionStrengthDb)}:nf={N(filterLevel)}:tn=1");
-        if (residualGain > .0001) filters.Add("volume=" + N(residualGain) + "dB");
+        if (Math.Abs(residualGain) > .0001) filters.Add("volume=" + N(residualGain) + "dB");
     }
 
     public static string ProEffectFilter(string id, int width, int height) => id switch

@@ -149,7 +149,7 @@ public sealed class OnlineMediaService(FfmpegLocator locator)
     {
         text = Regex.Replace(text, @"(?i)\b([a-z][a-z0-9+.-]*://)[^/\s@]+@", "$1[redacted]@");
         text = Regex.Replace(text, @"(?i)(\b[a-z][a-z0-9+.-]*://[^\s?#""'<>]*)[?#][^\s""'<>]*", "$1?[redacted]");
-        text = Regex.Replace(text, @"(?im)^(\s*(?:authorization|cookie|set-cookie)\s*[:=]\s*).*$", "$1[redacted]");
+        text = Regex.Replace(text, @"(?im)\b((?:authorization|cookie|set-cookie)\s*[:=]\s*).*$", "$1[redacted]");
         text = Regex.Replace(text, @"(?i)\b((?:access_|api_?|auth_?)?(?:token|key|password|cookie|authorization|secret|signature)[""']?\s*[:=]\s*[""']?)(?:bearer\s+)?[^\s""',;&]+", "$1[redacted]");
         string profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         return profile.Length > 1 ? text.Replace(profile, "%USERPROFILE%", StringComparison.OrdinalIgnoreCase) : text;

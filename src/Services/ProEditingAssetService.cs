@@ -150,9 +150,9 @@ public static class ProEditingAssetService
             : options.SubtitleEncoding == "UTF-16" ? Encoding.Unicode
             : options.SubtitleEncoding == "Shift-JIS" ? Encoding.GetEncoding(932)
             : Encoding.GetEncoding(options.SubtitleEncoding);
-        // The re-encoded text is written as UTF-8 without a BOM, next to the final .ass file,
-        // using the same key.
-        var utf8 = CachePath(key, Path.GetExtension(item.SubtitlePath));
+        // The re-encoded text is written as UTF-8 without a BOM under a key of its own, so an .ass
+        // source that fails to load or save never sits at the final path as if it were finished.
+        var utf8 = CachePath(key + "|source", Path.GetExtension(item.SubtitlePath));
         using (StreamReader reader = new(item.SubtitlePath, encoding, true))
         {
             var text = reader.ReadToEnd();

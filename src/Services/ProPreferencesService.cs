@@ -157,12 +157,13 @@ public sealed class ProPreferencesService(string? path = null)
 
     /// <summary>
     /// Order matters: URL credentials and header lines are handled before the broad key=value rule,
-    /// which would otherwise redact only part of those values.
+    /// which would otherwise redact only part of those values. A header may follow a timestamp or
+    /// other prefix on its line; its whole value is redacted either way.
     /// </summary>
     private static string Redact(string text)
     {
         text = Regex.Replace(text, @"(?i)(https?://)[^/\s:@]+:[^/\s@]+@", "$1[redacted]@");
-        text = Regex.Replace(text, @"(?im)^(\s*(?:authorization|cookie|set-cookie)\s*[:=]\s*).*$", "$1[redacted]");
+        text = Regex.Replace(text, @"(?im)\b((?:authorization|cookie|set-cookie)\s*[:=]\s*).*$", "$1[redacted]");
         // Quoted JSON values are replaced as a whole while keeping the closing quote, so the
         // output stays valid JSON.
         text = Regex.Replace(text, @"(?i)(""(?:access_token|authorization|password|cookie|api_key)""\s*:\s*"")[^""]*""", "$1[redacted]\"");

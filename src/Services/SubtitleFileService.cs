@@ -280,10 +280,15 @@ public sealed partial class SubtitleFileService
     private static string EscapeAssText(string value) => NormalizeLines(value).Replace("\\", "\\\\", StringComparison.Ordinal)
         .Replace("{", "\\{", StringComparison.Ordinal).Replace("}", "\\}", StringComparison.Ordinal).Replace("\n", "\\N", StringComparison.Ordinal);
     /// <summary>
-    /// Upper and lower case line-break and hard-space codes are both accepted.
+    /// Upper and lower case line-break and hard-space codes are both accepted. One pass reads each
+    /// escape once, so a doubled backslash before N, h or a brace stays a backslash.
     /// </summary>
-    private static string UnescapeAssText(string value) => value.Replace("\\N", Environment.NewLine, StringComparison.OrdinalIgnoreCase)
-        .Replace("\\h", " ", StringComparison.OrdinalIgnoreCase).Replace("\\{", "{", StringComparison.Ordinal).Replace("\\}", "}", StringComparison.Ordinal).Replace("\\\\", "\\", StringComparison.Ordinal);
+    private static string UnescapeAssText(string value) => Regex.Replace(value, @"\\([NnHh{}\\])", static match => match.Groups[1].Value switch
+    {
+        "N" or "n" => Environment.NewLine,
+        "H" or "h" => " ",
+        var other => other
+    });
     /// <summary>
     /// ASS colours are &amp;HAABBGGRR; normalized "#RRGGBB" such as "#112233" becomes
     /// "&amp;H00332211" with alpha fixed at 00.
@@ -332,6 +337,6 @@ public sealed partial class SubtitleFileService
         try { if (File.Exists(path)) File.Delete(path); }
         catch { }
     }
-    [GeneratedRegex(@"\n[\t ]*\n+", RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"\n(?:[\t ]*\n)+", RegexOptions.CultureInvariant)]
     private static partial Regex BlankLineRegex();
 }

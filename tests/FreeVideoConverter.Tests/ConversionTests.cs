@@ -179,6 +179,39 @@ public sealed class ConversionTests
     }
 
     [Fact]
+    public async Task AnAssTrackThatCannotBeShiftedFailsEachTimeRatherThanGoUnshifted()
+    {
+        using var media = new TestMedia();
+        var item = await ProbeAsync(media.Clip("talk.mkv", 2));
+        item.SubtitlePath = media.PathOf("talk.ass");
+        File.WriteAllText(item.SubtitlePath, "[Events]\nFormat: Layer, Start, End, Style, Name, MarginL, MarginR, MarginV, Effect, Text\nDialogue: 0,0:00:00.50,later,Default,,0,0,0,,One\n");
+        item.ProEditing = item.ProEditing with { SubtitleDelayMilliseconds = 500 };
+        var service = new ConversionService(Locator);
+
+        foreach (int run in new[] { 1, 2 })
+        {
+            var result = Assert.Single(await service.ConvertBatchAsync([item], Settings("mkv-h264", Directory.CreateDirectory(media.PathOf($"out{run}")).FullName), HardwareCapabilities.None, CancellationToken.None));
+            Assert.False(result.Success, $"run {run}");
+            Assert.Contains("invalid time range", result.Error);
+        }
+    }
+
+    [Fact]
+    public async Task EveryAudioCodecOfferedFor3gpConverts()
+    {
+        using var media = new TestMedia();
+        var item = await ProbeAsync(media.Clip("phone.mkv", 1));
+        var service = new ConversionService(Locator);
+
+        foreach (string codec in ProEncodingOptions.AudioCodecsFor(PresetCatalog.Find("3gp")))
+        {
+            var settings = Settings("3gp", Directory.CreateDirectory(media.PathOf(codec)).FullName) with { EncodingOptions = new ProEncodingOptions { AudioCodec = codec } };
+            var result = Assert.Single(await service.ConvertBatchAsync([item], settings, HardwareCapabilities.None, CancellationToken.None));
+            Assert.True(result.Success, $"{codec}: {result.Error}");
+        }
+    }
+
+    [Fact]
     public async Task CancelActiveStopsTheJobAndRemovesItsTemporaryFile()
     {
         using var media = new TestMedia();

@@ -205,6 +205,7 @@ public sealed class OnlineTests
     [InlineData("GET https://cdn.example/v.mp4?sig=SECRET&expire=1 done", "GET https://cdn.example/v.mp4?[redacted] done")]
     [InlineData("proxy http://user:SECRET@proxy.example:8080/", "proxy http://[redacted]@proxy.example:8080/")]
     [InlineData("Cookie: SID=SECRET; HSID=SECRET", "Cookie: [redacted]")]
+    [InlineData("[debug] 12:00 Cookie: SID=SECRET; HSID=SECRET", "[debug] 12:00 Cookie: [redacted]")]
     [InlineData("--add-header Authorization: Bearer SECRET", "--add-header Authorization: [redacted]")]
     [InlineData("{\"password\": \"SECRET\", \"api_key\":\"SECRET\"}", "{\"password\": \"[redacted]\", \"api_key\":\"[redacted]\"}")]
     [InlineData("{profile}/Videos/clip.mp4", "%USERPROFILE%/Videos/clip.mp4")]

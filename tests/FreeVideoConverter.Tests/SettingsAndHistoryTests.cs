@@ -114,6 +114,19 @@ public sealed class SettingsAndHistoryTests
         Assert.Empty(service.Load());
     }
 
+    [Fact]
+    public void ExportedDiagnosticsHideWholeHeaderValuesAfterALinePrefix()
+    {
+        using var media = new TestMedia();
+        var item = new MediaItem { FilePath = media.PathOf("clip.mp4"), DiagnosticLog = "12:00:01 Authorization: Basic SECRET\n12:00:02 Set-Cookie: SID=SECRET; Path=/" };
+
+        ProPreferencesService.ExportDiagnostics(media.PathOf("diagnostics.zip"), [item]);
+
+        using var archive = System.IO.Compression.ZipFile.OpenRead(media.PathOf("diagnostics.zip"));
+        using var log = new StreamReader(archive.GetEntry("queue/job-001.txt")!.Open());
+        Assert.Equal("12:00:01 Authorization: [redacted]\n12:00:02 Set-Cookie: [redacted]", log.ReadToEnd());
+    }
+
     [Theory]
     [InlineData("Apple iPhone", "Apple")]
     [InlineData("Galaxy Note 10+", "Samsung")]
