@@ -53,7 +53,8 @@ public partial class MainWindow
         }
 
         var discImportRunning = _discImportCancellation != null;
-        if (_isConverting || _onlineDownloadCancellation != null || discImportRunning)
+        var workRunning = _isConverting || _onlineDownloadCancellation != null || discImportRunning;
+        if (workRunning)
         {
             if (MessageBox.Show(this, T("A conversion, online download, or disc import is still running. Stop it and close the application?"), T("Work in progress"), MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
             {
@@ -70,7 +71,7 @@ public partial class MainWindow
 
         // Work is stopped only once the close is certain, so cancelling the project prompt leaves
         // it running.
-        if (_isConverting || _onlineDownloadCancellation != null || discImportRunning)
+        if (workRunning)
         {
             _conversionCancellation?.Cancel();
             _conversionService.CancelActive();
