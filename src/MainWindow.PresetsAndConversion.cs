@@ -185,7 +185,7 @@ private void BrowsePresets_Click(object sender, RoutedEventArgs e)
                 _videoBitrateKbps = Math.Clamp(selectedPreset.DefaultVideoBitrateKbps, 100, 200000);
                 _targetSizeMb = Math.Clamp(selectedPreset.DefaultTargetSizeMb, 1, 1000000);
                 _twoPass = selectedPreset.DefaultTwoPass;
-                _proEncodingOptions = ProDefaultEncodingOptions(selectedPreset);
+                _proEncodingOptions = ProPresetCatalog.CreateEncodingDefaults(selectedPreset);
                 if (selectedPreset.RequiredHardwareEncoder is not null)
                     HardwareCheck.IsChecked = true;
             }

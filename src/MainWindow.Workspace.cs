@@ -42,8 +42,6 @@ public partial class MainWindow
         return preset with { VideoEncoder = options.VideoCodec == "Auto" ? preset.VideoEncoder : options.VideoCodec, AudioEncoder = audio! };
     }
 
-    private static ProEncodingOptions ProDefaultEncodingOptions(ConversionPreset preset) => ProPresetCatalog.CreateEncodingDefaults(preset);
-
     /// <summary>
     /// The encoder's own quality scale, as the command builder passes it on: CRF-like scales for
     /// H.264/HEVC and the hardware encoders, 0-63 for AV1 and VP9, q:v 2-31 for the MPEG family and

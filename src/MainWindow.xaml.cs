@@ -81,22 +81,13 @@ public partial class MainWindow : Window
         // gestures stay attached to the automation-identified menu items.
         Menu? rootMenu = EnumerateDescendants(this).OfType<Menu>().FirstOrDefault();
         if (rootMenu is null) return;
-        foreach (MenuItem menuItem in EnumerateAcceleratorMenuItems(rootMenu))
+        foreach (MenuItem menuItem in EnumerateMenuItems(rootMenu))
         {
             if (menuItem.InputGestureText is "Ctrl+N" or "Ctrl+Shift+O" or "Ctrl+S" or
                 "Ctrl+O")
             {
                 AutomationProperties.SetAcceleratorKey(menuItem, menuItem.InputGestureText);
             }
-        }
-    }
-
-    private static IEnumerable<MenuItem> EnumerateAcceleratorMenuItems(ItemsControl parent)
-    {
-        foreach (MenuItem item in parent.Items.OfType<MenuItem>())
-        {
-            yield return item;
-            foreach (MenuItem child in EnumerateAcceleratorMenuItems(item)) yield return child;
         }
     }
 
@@ -129,7 +120,7 @@ public partial class MainWindow : Window
         // run before ConfigureAccessibilityMetadata, which looks items up by those ids.
         BindFileMenuCommands();
         ConfigureAccessibilityMetadata();
-        ReplaceAboutMessageWithAccessibleWindow();
+        DescribeAboutMenuItem();
         LocalizationService.Current.LanguageChanged += Localization_LanguageChanged;
         Unloaded += KeyboardAccessibility_Unloaded;
         MediaList.ItemContainerGenerator.StatusChanged += (_, _) =>
@@ -303,20 +294,12 @@ public partial class MainWindow : Window
         AutomationProperties.SetLiveSetting(DetailStatusText, AutomationLiveSetting.Polite);
     }
 
-    private void ReplaceAboutMessageWithAccessibleWindow()
+    private void DescribeAboutMenuItem()
     {
         MenuItem? aboutItem = FindDescendant<MenuItem>(
             this, item => AutomationProperties.GetAutomationId(item) == "AboutMenuItem");
         if (aboutItem is null) return;
-        // Removing the original handler keeps a click from opening both about displays.
-        aboutItem.Click -= About_Click;
-        aboutItem.Click += AccessibleAbout_Click;
         AutomationProperties.SetHelpText(aboutItem, BrandingService.Current.AboutTitle);
-    }
-
-    private void AccessibleAbout_Click(object sender, RoutedEventArgs e)
-    {
-        new AboutWindow { Owner = this }.ShowDialog();
     }
 
     private void Localization_LanguageChanged(object? sender, EventArgs e)
