@@ -113,7 +113,7 @@ public partial class MainWindow
             _closeHandshakeComplete = true;
             _closeHandshakeRunning = false;
             // Posted to the dispatcher because Close cannot be called again from inside OnClosing.
-            Dispatcher.BeginInvoke(new Action(Close));
+            Dispatcher.BeginInvoke(Close);
         }
     }
 }
@@ -140,7 +140,7 @@ internal static class MainWindowAcceleratorBootstrap
                 {
                     // Deferred to Loaded priority so the accelerators are published after the
                     // window's loading work has run.
-                    window.Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(window.PublishCommandAccelerators));
+                    window.Dispatcher.BeginInvoke(DispatcherPriority.Loaded, window.PublishCommandAccelerators);
                 }
             }));
     }

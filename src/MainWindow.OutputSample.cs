@@ -103,7 +103,7 @@ public partial class MainWindow : Window
         DeleteEarlierSamples();
         // A new GUID folder per sample keeps repeated samples from overwriting each other or a
         // file the preview window still holds.
-        string sampleDirectory = AppDataPaths.UnderProduct(["Cache", "Samples", Guid.NewGuid().ToString("N")]);
+        string sampleDirectory = AppDataPaths.UnderProduct("Cache", "Samples", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(sampleDirectory);
 
         MediaSegment? firstSegment = item.Segments.FirstOrDefault();

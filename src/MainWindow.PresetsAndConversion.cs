@@ -100,7 +100,7 @@ private void BrowsePresets_Click(object sender, RoutedEventArgs e)
         private bool ShowOutputSettings(bool convertAction)
         {
             if (PresetCombo.SelectedItem is not ConversionPreset preset) return false;
-            var compatiblePresets = FreeVideoConverter.Models.PresetCatalog.All
+            var compatiblePresets = PresetCatalog.All
                 .Where(ProCanApplyPreset)
                 .ToList();
             if (compatiblePresets.Count == 0)
@@ -164,8 +164,8 @@ private void BrowsePresets_Click(object sender, RoutedEventArgs e)
         {
             // An unknown id falls back to the first catalog entry, so PresetCombo always ends up
             // with a selection.
-            var selectedPreset = FreeVideoConverter.Models.PresetCatalog.All.FirstOrDefault(x => x.Id == presetId)
-                ?? FreeVideoConverter.Models.PresetCatalog.All[0];
+            var selectedPreset = PresetCatalog.All.FirstOrDefault(x => x.Id == presetId)
+                ?? PresetCatalog.All[0];
             // During window load or project loading, preparation is skipped because the controls
             // are being restored, not changed by the user.
             if (applyDefaults && IsLoaded && !_isLoadingProject) PrepareProGlobalSettingsChange();
@@ -205,7 +205,7 @@ private void BrowsePresets_Click(object sender, RoutedEventArgs e)
             // nothing to join yet.
             JoinHintText.Text = enabled ? LocalizationService.Current.Text("One output in queue order") : IncludedJoinPartCount < 2 ? LocalizationService.Current.Text("Add two files or keep ranges") : LocalizationService.Current.Text("Off — separate outputs");
             LocalizationService.Current.SetLocalizedContent(ConvertButton, enabled ? "Join & convert" : _mediaItems.Count == 0 ? "Add files" : "Convert");
-            FreeVideoConverter.Controls.IconAssist.SetName(ConvertButton, _mediaItems.Count == 0 ? "plus" : "play");
+            IconAssist.SetName(ConvertButton, _mediaItems.Count == 0 ? "plus" : "play");
             RefreshProRows();
             // Toggles made while loading or restoring a project must not mark the project dirty.
             if (IsLoaded && !_isLoadingProject)
@@ -221,7 +221,7 @@ private void BrowsePresets_Click(object sender, RoutedEventArgs e)
 
         private void AddFolder_Click(object sender, RoutedEventArgs e)
         {
-            var dialog = new Microsoft.Win32.OpenFolderDialog
+            var dialog = new OpenFolderDialog
             {
                 Title = T("Add every supported media file in a folder"),
                 Multiselect = false
@@ -314,8 +314,7 @@ private void BrowsePresets_Click(object sender, RoutedEventArgs e)
                 MessageBox.Show(this, T("The selected output is not compatible with every queued file. Choose one of the enabled output targets."), T("Output compatibility"), MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
-            string resolvedOutput = OutputFolderText.Text.Trim();
-            var settings = CreateCurrentSettings(preset, resolvedOutput, JoinCheck.IsChecked == true);
+            var settings = CreateCurrentSettings(preset, OutputFolderText.Text.Trim(), JoinCheck.IsChecked == true);
             // For a join the destination is resolved from the first queued item, since the single
             // output has no other source to go by.
             if (settings.JoinFiles) settings = ResolveProDestination(queuedItems[0], settings);
@@ -407,7 +406,7 @@ private void BrowsePresets_Click(object sender, RoutedEventArgs e)
                 _resumeQueueSignal?.TrySetCanceled();
                 _resumeQueueSignal = null;
                 LocalizationService.Current.SetLocalizedContent(PauseQueueButton, "Pause after current file");
-                FreeVideoConverter.Controls.IconAssist.SetName(PauseQueueButton, "pause");
+                IconAssist.SetName(PauseQueueButton, "pause");
                 _conversionCancellation?.Dispose();
                 _conversionCancellation = null;
                 // While the window is closing, editing is not re-enabled and no retry is offered,

@@ -1,7 +1,5 @@
 using FreeVideoConverter.Models;
 using FreeVideoConverter.Services;
-using Diagnostics = System.Diagnostics;
-using Documents = System.Windows.Documents;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

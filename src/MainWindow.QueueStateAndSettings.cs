@@ -202,7 +202,7 @@ public partial class MainWindow : Window
         // Apply runs once now and again at Loaded priority, so elements the refresh above
         // regenerates (preset items, queue rows) also get the new language once they have been
         // rebuilt.
-        Dispatcher.BeginInvoke(new Action(() => LocalizationService.Current.Apply(this)), System.Windows.Threading.DispatcherPriority.Loaded);
+        Dispatcher.BeginInvoke(() => LocalizationService.Current.Apply(this), System.Windows.Threading.DispatcherPriority.Loaded);
         SaveRecovery();
         SaveSettings();
     }
@@ -238,9 +238,8 @@ public partial class MainWindow : Window
 
     private bool IsPresetCompatible(ConversionPreset preset)
     {
-        // `_hardware` is assumed to be initialized before any preset check. A preset that needs a
-        // hardware encoder the machine lacks is never offered.
-        if (preset.RequiredHardwareEncoder is not null && !_hardware!.Supports(preset.RequiredHardwareEncoder))
+        // A preset that needs a hardware encoder the machine lacks is never offered.
+        if (preset.RequiredHardwareEncoder is not null && !_hardware.Supports(preset.RequiredHardwareEncoder))
         {
             return false;
         }
@@ -317,7 +316,7 @@ public partial class MainWindow : Window
                 : LocalizationService.Current.Text("Add two files or keep ranges");
         UpdateFormatPage();
         ConvertButton.IsEnabled = !_isConverting && (_mediaItems.Count == 0 || IncludedItems.Count > 0);
-        Dispatcher.BeginInvoke(new Action(() => LocalizationService.Current.Apply(this)),
+        Dispatcher.BeginInvoke(() => LocalizationService.Current.Apply(this),
             System.Windows.Threading.DispatcherPriority.Loaded);
     }
 
@@ -351,7 +350,7 @@ public partial class MainWindow : Window
         {
             // The tool-update prompt is deferred to Background priority so it appears only after
             // editing is re-enabled and the UI has settled.
-            Dispatcher.BeginInvoke(new Action(TryPromptToolUpdate), System.Windows.Threading.DispatcherPriority.Background);
+            Dispatcher.BeginInvoke(TryPromptToolUpdate, System.Windows.Threading.DispatcherPriority.Background);
         }
     }
 
@@ -435,7 +434,7 @@ public partial class MainWindow : Window
 
     private static void SelectComboByContent(ComboBox combo, string content, int fallback = 0)
     {
-        var item = combo.Items.Cast<object>().OfType<ComboBoxItem>().FirstOrDefault(x =>
+        var item = combo.Items.OfType<ComboBoxItem>().FirstOrDefault(x =>
             string.Equals(x.Tag?.ToString(), content, StringComparison.OrdinalIgnoreCase)
             || string.Equals(x.Content?.ToString(), content, StringComparison.OrdinalIgnoreCase));
         // Only these three combos accept a value not already in their list: it is added as a new

@@ -312,8 +312,7 @@ public partial class MainWindow : Window
             timeout.CancelAfter(TimeSpan.FromSeconds(15));
             // Run on the thread pool so the check cannot block the UI thread; any error is
             // swallowed so it never disturbs queue status.
-            var releaseTask = Task.Run(() => (service ?? new YtDlpUpdateService(null)).CheckForUpdateAsync(timeout.Token), timeout.Token);
-            var release = await releaseTask;
+            var release = await Task.Run(() => (service ?? new YtDlpUpdateService(null)).CheckForUpdateAsync(timeout.Token), timeout.Token);
             if (!release.IsUpdateAvailable || _isClosing) return;
             _pendingToolUpdate = release;
             // Queued at background priority, so the prompt is shown only after pending UI work has

@@ -161,9 +161,9 @@ public partial class MainWindow
     {
         if (App.IsDiagnosticMode || !_proPreferences.DetectLowVolume || _isClosing)
             return;
-        if (!item.HasAudio || item.NeedsOnlineDownload || !System.IO.File.Exists(item.FilePath))
+        if (!item.HasAudio || item.NeedsOnlineDownload || !File.Exists(item.FilePath))
             return;
-        var info = new System.IO.FileInfo(item.FilePath);
+        var info = new FileInfo(item.FilePath);
         // The key is path, size and last write time, so an unchanged file is analyzed once per
         // session, and a file that is replaced or edited on disk is analyzed again. Example:
         // "C:\a.mp3|5242880|638000000000000000".
@@ -189,7 +189,7 @@ public partial class MainWindow
             {
                 // The item may have been removed from the list or its file deleted while it waited
                 // in the queue.
-                if (!_mediaItems.Contains(item) || !System.IO.File.Exists(item.FilePath))
+                if (!_mediaItems.Contains(item) || !File.Exists(item.FilePath))
                     continue;
                 try
                 {
