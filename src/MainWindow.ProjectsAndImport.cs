@@ -581,5 +581,5 @@ public partial class MainWindow
     /// There are eight cards per page. For example, 17 cards give a last page index of (17 - 1) / 8
     /// = 2. With no cards, the page stays at 0.
     /// </summary>
-    private void NextFormatPage_Click(object sender, RoutedEventArgs e) { _formatPage = Math.Min(Math.Max(0, (FilteredProCards().Count - 1) / 8), _formatPage + 1); UpdateFormatPage(); }
+    private void NextFormatPage_Click(object sender, RoutedEventArgs e) { _formatPage = Math.Min(Math.Max(0, (FilteredProCards().Count - 1) / ProCardsPerPage), _formatPage + 1); UpdateFormatPage(); }
 }

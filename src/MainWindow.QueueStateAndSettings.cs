@@ -334,7 +334,7 @@ public partial class MainWindow : Window
         // Format cards are paged eight at a time. For example, 17 cards give (17 - 1) / 8 = 2, so
         // pages 0 to 2 exist. With no cards, (0 - 1) / 8 truncates to 0 in C#, so Next stays
         // disabled.
-        NextFormatsButton.IsEnabled = enabled && _formatPage < (FilteredProCards().Count - 1) / 8;
+        NextFormatsButton.IsEnabled = enabled && _formatPage < (FilteredProCards().Count - 1) / ProCardsPerPage;
         PreviewSampleButton.IsEnabled = enabled && (MediaList.SelectedItem as MediaItem ?? _mediaItems.FirstOrDefault()) is { CanEditSource: true, HasVideo: true };
         BrowsePresetsButton.IsEnabled = enabled;
         // Pausing is not offered during a join conversion, since the join produces a single
