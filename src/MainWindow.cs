@@ -68,15 +68,15 @@ public partial class MainWindow
 
     private static HardwareCapabilities FilterProAcceleration(
         HardwareCapabilities detected,
-        ProPreferences p)
+        ProPreferences preferences)
     {
         // An encoder is removed only when its vendor suffix matches and that vendor is turned off.
         // Encoders with no listed suffix, such as software encoders, always pass.
         return new HardwareCapabilities(detected.Encoders
-            .Where(e =>
-                (!e.EndsWith("_nvenc", StringComparison.Ordinal) || p.UseNvidia) &&
-                (!e.EndsWith("_qsv", StringComparison.Ordinal) || p.UseIntel) &&
-                (!e.EndsWith("_amf", StringComparison.Ordinal) || p.UseAmd))
+            .Where(encoder =>
+                (!encoder.EndsWith("_nvenc", StringComparison.Ordinal) || preferences.UseNvidia) &&
+                (!encoder.EndsWith("_qsv", StringComparison.Ordinal) || preferences.UseIntel) &&
+                (!encoder.EndsWith("_amf", StringComparison.Ordinal) || preferences.UseAmd))
             .ToHashSet(StringComparer.Ordinal));
     }
 
