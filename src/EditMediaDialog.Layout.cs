@@ -13,7 +13,7 @@ namespace FreeVideoConverter;
 public partial class EditMediaDialog
 {
     /// <summary>
-    /// Places the controls that EditMediaDialog.4.xaml.cs declares: header, page rail, preview with
+    /// Places the controls that EditMediaDialog.Controls.cs declares: header, page rail, preview with
     /// its overlays, transport and timeline rows, the side panel with the eight hidden-header pages,
     /// and the footer. The texts are English so that LocalizationService.Apply translates them.
     /// Ends by subscribing every handler through InitializeEditorLayout, which must run only once.
