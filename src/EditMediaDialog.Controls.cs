@@ -359,10 +359,10 @@ namespace FreeVideoConverter
             WatermarkFontCombo.SelectionChanged += ProTextWatermark_Changed;
             WatermarkFontSizeSlider.ValueChanged += ProTextWatermark_Changed;
             // The fill and outline buttons, and both subtitle color buttons below, all share
-            // WatermarkColor_Click. It has to work out from the sender which color to set.
-            WatermarkColorButton.Click += WatermarkColor_Click;
+            // ColorButton_Click. It has to work out from the sender which color to set.
+            WatermarkColorButton.Click += ColorButton_Click;
             WatermarkColorText.TextChanged += ProTextWatermark_Changed;
-            WatermarkOutlineColorButton.Click += WatermarkColor_Click;
+            WatermarkOutlineColorButton.Click += ColorButton_Click;
             WatermarkOutlineColorText.TextChanged += ProTextWatermark_Changed;
             // Both states are wired so that turning the outline off is also applied.
             WatermarkOutlineCheck.Checked += ProTextWatermark_Changed;
@@ -397,8 +397,8 @@ namespace FreeVideoConverter
             SubtitleMediaExtractorButton.Click += OpenMediaExtractor_Click;
             // The subtitle color pickers reuse the watermark color handler rather than having
             // their own.
-            SubtitleColorButton.Click += WatermarkColor_Click;
-            SubtitleOutlineColorButton.Click += WatermarkColor_Click;
+            SubtitleColorButton.Click += ColorButton_Click;
+            SubtitleOutlineColorButton.Click += ColorButton_Click;
 
             // Trim times are committed on LostFocus, so a time that is still being typed is never
             // parsed.

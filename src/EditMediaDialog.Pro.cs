@@ -299,7 +299,7 @@ public partial class EditMediaDialog
         ScheduleProPreview();
     }
 
-    private void WatermarkColor_Click(object sender, RoutedEventArgs e)
+    private void ColorButton_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not Button { Tag: string target }) return;
         var dialog = new ColorPickerDialog(ProColorField(target).Text) { Owner = this };
@@ -451,8 +451,8 @@ public partial class EditMediaDialog
         string? rotation = (RotationCombo.SelectedItem as ComboBoxItem)?.Tag?.ToString();
         // A quarter-turn rotation swaps the axes, so the edited width comes from the source height
         // minus the top and bottom crop. For example, 1080 − 20 − 20 gives 1040.
-        bool portrait = rotation is "Clockwise90" or "Clockwise270" or "Transpose" or "Transverse";
-        return portrait
+        bool swapsAxes = rotation is "Clockwise90" or "Clockwise270" or "Transpose" or "Transverse";
+        return swapsAxes
             ? _item.Height - ProCropValue(CropTopText.Text) - ProCropValue(CropBottomText.Text)
             : _item.Width - ProCropValue(CropLeftText.Text) - ProCropValue(CropRightText.Text);
     }

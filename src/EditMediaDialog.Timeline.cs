@@ -638,9 +638,9 @@ public partial class EditMediaDialog
             // At the cap, keep the newest 99 states: Take walks the stack newest-first, so the
             // slice is reversed before re-pushing to restore the original order. Example: with 100
             // states, the oldest is dropped and 99 remain before the new push.
-            var oldest = _undoStates.Take(maximumUndoStates - 1).Reverse().ToArray();
+            var keptStates = _undoStates.Take(maximumUndoStates - 1).Reverse().ToArray();
             _undoStates.Clear();
-            foreach (var oldState in oldest)
+            foreach (var oldState in keptStates)
             {
                 _undoStates.Push(oldState);
             }
