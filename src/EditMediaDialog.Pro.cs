@@ -278,8 +278,7 @@ public partial class EditMediaDialog
 
     private void ProAdjustmentDragStarted(object sender, DragStartedEventArgs e)
     {
-        var dependency = e.OriginalSource as DependencyObject;
-        var slider = FindAncestor<Slider>(dependency);
+        var slider = FindAncestor<Slider>(e.OriginalSource as DependencyObject);
         // Drags that happen while a saved state is being restored, and drags on sliders that do
         // not preview live, do not start an undo gesture.
         if (_restoringEditorState || !IsLiveAdjustmentSlider(slider)) return;

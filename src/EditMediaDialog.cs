@@ -189,8 +189,7 @@ public partial class EditMediaDialog : Window
 
         // The timeline is never narrower than 260 px. For example, a 400 px viewport at zoom 2.0
         // gives 800 px, while a 100 px viewport at zoom 1.0 still gives 260 px.
-        var newWidth = Math.Max(260, viewport * TimelineZoomSlider.Value);
-        Timeline.Width = newWidth;
+        Timeline.Width = Math.Max(260, viewport * TimelineZoomSlider.Value);
         TimelineZoomSlider.ToolTip = $"{TimelineZoomSlider.Value:0.0}×";
         // The view is re-centred only when the zoom factor actually changes. Resizes at the same
         // zoom leave the scroll offset alone.
