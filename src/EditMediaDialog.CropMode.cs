@@ -18,8 +18,6 @@ using DragDropEffects = System.Windows.DragDropEffects;
 using DataFormats = System.Windows.DataFormats;
 using Rectangle = System.Windows.Shapes.Rectangle;
 using WpfMediaElement = System.Windows.Controls.MediaElement;
-using MathPoint = System.Windows.Point;
-using MathRect = System.Windows.Rect;
 
 namespace FreeVideoConverter
 {
@@ -468,7 +466,7 @@ namespace FreeVideoConverter
             // 196. The width and height are kept at least 1.
             var right = _item.Width - crop.Right;
             var bottom = _item.Height - crop.Bottom;
-            _cropSelection = new MathRect(
+            _cropSelection = new Rect(
                 videoRect.Left + crop.Left / (double)_item.Width * videoRect.Width,
                 videoRect.Top + crop.Top / (double)_item.Height * videoRect.Height,
                 Math.Max(1, (right - crop.Left) / (double)_item.Width * videoRect.Width),
@@ -577,7 +575,7 @@ namespace FreeVideoConverter
                 return;
             }
 
-            MathRect next = _cropDragStartRect;
+            Rect next = _cropDragStartRect;
             if (_cropDragMode == CropDragMode.New)
             {
                 var activeAspect = GetActiveCropDragAspect();
@@ -593,7 +591,7 @@ namespace FreeVideoConverter
                     videoRect.Left, videoRect.Right - _cropDragStartRect.Width);
                 var top = Math.Clamp(_cropDragStartRect.Top + point.Y - _cropDragStart.Y,
                     videoRect.Top, videoRect.Bottom - _cropDragStartRect.Height);
-                next = new MathRect(left, top, _cropDragStartRect.Width,
+                next = new Rect(left, top, _cropDragStartRect.Width,
                     _cropDragStartRect.Height);
             }
             else
@@ -616,7 +614,7 @@ namespace FreeVideoConverter
                 if (_cropDragMode is CropDragMode.Bottom or CropDragMode.BottomLeft
                     or CropDragMode.BottomRight)
                     bottom = Math.Max(point.Y, top + 14);
-                next = new MathRect(
+                next = new Rect(
                     Math.Max(videoRect.Left, left),
                     Math.Max(videoRect.Top, top),
                     Math.Min(videoRect.Right, right) - Math.Max(videoRect.Left, left),
