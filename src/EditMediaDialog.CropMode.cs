@@ -10,14 +10,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using Microsoft.Win32;
-using Brushes = System.Windows.Media.Brushes;
-using Cursor = System.Windows.Input.Cursor;
-using Cursors = System.Windows.Input.Cursors;
-using DragEventArgs = System.Windows.DragEventArgs;
-using DragDropEffects = System.Windows.DragDropEffects;
-using DataFormats = System.Windows.DataFormats;
-using Rectangle = System.Windows.Shapes.Rectangle;
-using WpfMediaElement = System.Windows.Controls.MediaElement;
 
 namespace FreeVideoConverter
 {

@@ -8,9 +8,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using Microsoft.Win32;
-using WpfColor = System.Windows.Media.Color;
-using WpfPath = System.Windows.Shapes.Path;
-using Math = System.Math;
 
 namespace FreeVideoConverter;
 
