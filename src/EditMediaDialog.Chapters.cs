@@ -179,7 +179,7 @@ namespace FreeVideoConverter
                 UpdateCropModeButton();
                 RefreshCropRatioButtons();
                 if (_cropModeActive) UpdateCropOverlay();
-            }, System.Windows.Threading.DispatcherPriority.Background);
+            }, DispatcherPriority.Background);
         }
 
         private void ApplyChapterLocalization()

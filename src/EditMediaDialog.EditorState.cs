@@ -16,9 +16,9 @@ namespace FreeVideoConverter
         /// Parses any WPF colour string, such as a name or hex value, and paints the swatch. Text
         /// that does not parse leaves the previous background in place rather than throwing.
         /// </summary>
-        internal static void SetProColorSwatch(System.Windows.Controls.Border swatch, string color)
+        internal static void SetProColorSwatch(Border swatch, string color)
         {
-            try { swatch.Background = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(color)); }
+            try { swatch.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(color)); }
             catch (Exception exception) when (exception is FormatException or NotSupportedException or ArgumentException) { }
         }
         /// <summary>

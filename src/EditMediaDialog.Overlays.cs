@@ -346,7 +346,7 @@ public partial class EditMediaDialog : Window
         int sourceWidth = Math.Max(2, GetProEditedSourceWidth());
         int overlayWidth = TextWatermarkRadio?.IsChecked != true
             ? (int)Math.Round(sourceWidth * WatermarkSizeSlider.Value / 100)
-            : WatermarkPreviewImage.Source is System.Windows.Media.Imaging.BitmapSource source ? source.PixelWidth : 100;
+            : WatermarkPreviewImage.Source is BitmapSource source ? source.PixelWidth : 100;
         overlayWidth = Math.Max(2, overlayWidth);
         // Overlay width is forced even and at least 2. Example: 1920 px at 7% rounds to 134, which
         // stays 134.
@@ -360,7 +360,7 @@ public partial class EditMediaDialog : Window
         WatermarkDragContainer.Opacity = WatermarkOpacitySlider.Value / 100;
         // The canvas is clipped to the frame so a watermark larger than the frame does not paint
         // over the letterbox.
-        WatermarkCanvas.Clip = new System.Windows.Media.RectangleGeometry(frame);
+        WatermarkCanvas.Clip = new RectangleGeometry(frame);
         Canvas.SetLeft(WatermarkDragContainer, frame.Left + Math.Clamp(_watermarkX, 0, 1) * (frame.Width - width));
         Canvas.SetTop(WatermarkDragContainer, frame.Top + Math.Clamp(_watermarkY, 0, 1) * (frame.Height - height));
     }

@@ -149,14 +149,14 @@ public partial class EditMediaDialog : Window
         // The final true means handledEventsToo. Clicks, value changes and text changes are still
         // seen when a child control has already marked the event handled.
         EditTabs.AddHandler(PreviewMouseDownEvent, new System.Windows.Input.MouseButtonEventHandler(EditorControl_PreviewMouseDown), true);
-        AddHandler(System.Windows.Controls.Primitives.RangeBase.ValueChangedEvent, new RoutedPropertyChangedEventHandler<double>(EditorValue_Changed), true);
-        AddHandler(System.Windows.Controls.Primitives.ToggleButton.CheckedEvent, new RoutedEventHandler(EditorToggle_Changed), true);
-        AddHandler(System.Windows.Controls.Primitives.ToggleButton.UncheckedEvent, new RoutedEventHandler(EditorToggle_Changed), true);
-        AddHandler(System.Windows.Controls.Primitives.Selector.SelectionChangedEvent, new System.Windows.Controls.SelectionChangedEventHandler(EditorSelection_Changed), true);
-        AddHandler(System.Windows.Controls.Primitives.TextBoxBase.TextChangedEvent, new System.Windows.Controls.TextChangedEventHandler(EditorText_Changed), true);
-        AddHandler(System.Windows.Controls.Primitives.ButtonBase.ClickEvent, new RoutedEventHandler(EditorButton_Click), true);
-        AddHandler(System.Windows.Controls.Primitives.Thumb.DragStartedEvent, new System.Windows.Controls.Primitives.DragStartedEventHandler(ProAdjustmentDragStarted), true);
-        AddHandler(System.Windows.Controls.Primitives.Thumb.DragCompletedEvent, new System.Windows.Controls.Primitives.DragCompletedEventHandler(ProAdjustmentDragCompleted), true);
+        AddHandler(RangeBase.ValueChangedEvent, new RoutedPropertyChangedEventHandler<double>(EditorValue_Changed), true);
+        AddHandler(ToggleButton.CheckedEvent, new RoutedEventHandler(EditorToggle_Changed), true);
+        AddHandler(ToggleButton.UncheckedEvent, new RoutedEventHandler(EditorToggle_Changed), true);
+        AddHandler(Selector.SelectionChangedEvent, new SelectionChangedEventHandler(EditorSelection_Changed), true);
+        AddHandler(TextBoxBase.TextChangedEvent, new TextChangedEventHandler(EditorText_Changed), true);
+        AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(EditorButton_Click), true);
+        AddHandler(Thumb.DragStartedEvent, new DragStartedEventHandler(ProAdjustmentDragStarted), true);
+        AddHandler(Thumb.DragCompletedEvent, new DragCompletedEventHandler(ProAdjustmentDragCompleted), true);
         // The baseline snapshot is taken only after every control holds the item's values and all
         // handlers are attached. Capturing it earlier would make the initial population look like
         // a pending change.
@@ -204,7 +204,7 @@ public partial class EditMediaDialog : Window
             // Timeline.Width first. Otherwise the offset would be clamped against the old extent.
             _ = Dispatcher.BeginInvoke(
                 () => TimelineScroll.ScrollToHorizontalOffset(Math.Max(0, center)),
-                System.Windows.Threading.DispatcherPriority.Loaded);
+                DispatcherPriority.Loaded);
         }
     }
 
@@ -488,7 +488,7 @@ public partial class EditMediaDialog : Window
         }
     }
 
-    private async void PreviewMedia_MediaFailed(object sender, System.Windows.ExceptionRoutedEventArgs e)
+    private async void PreviewMedia_MediaFailed(object sender, ExceptionRoutedEventArgs e)
     {
         _openWatchdog.Stop();
         LocalizationService.Current.SetLocalizedToolTip(PreviewStatusText, "Preview playback could not start. A still-frame preview is available.");
