@@ -545,7 +545,7 @@ public partial class EditMediaDialog
         }
         // A snapshot is taken before typing into a text box, so a text edit can be undone back to
         // its pre-keystroke state.
-        if (Keyboard.FocusedElement is TextBox and not null && !Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
+        if (Keyboard.FocusedElement is TextBox && !Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
         {
             RememberUndo();
         }
