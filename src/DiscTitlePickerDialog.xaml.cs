@@ -11,7 +11,7 @@ public partial class DiscTitlePickerDialog : Window
 {
     private readonly IReadOnlyList<TitleRow> _rows;
 
-    public IReadOnlyList<DiscSourceTitle> SelectedQueueItems { get; private set; } = [];
+    public IReadOnlyList<DiscSourceTitle> SelectedTitles { get; private set; } = [];
 
     public DiscTitlePickerDialog(DiscSourceScanResult scan)
     {
@@ -34,7 +34,7 @@ public partial class DiscTitlePickerDialog : Window
             WarningText.Text = T("Select at least one title.");
             return;
         }
-        SelectedQueueItems = chosen;
+        SelectedTitles = chosen;
         DialogResult = true;
     }
 

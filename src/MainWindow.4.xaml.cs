@@ -326,7 +326,7 @@ public partial class MainWindow
                     : Path.GetFileName(value.CurrentFile);
             });
             unownedPreparedItems = await _discTitleAdapter.CreateMediaItemsAsync(
-                picker.SelectedQueueItems,
+                picker.SelectedTitles,
                 progress: prepareProgress,
                 cancellationToken: cancellation.Token);
             int added = 0;

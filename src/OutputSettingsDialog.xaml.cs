@@ -47,8 +47,8 @@ public partial class OutputSettingsDialog : Window
     public bool PreserveAllTracks => TracksCheck.IsChecked == true;
     public HdrHandling HdrHandling => Enum.TryParse<HdrHandling>(SelectedContent(HdrCombo), out var mode) ? mode : HdrHandling.Auto;
     public EncodingRateMode RateMode => Enum.TryParse<EncodingRateMode>(SelectedContent(RateModeCombo), out var mode) ? mode : EncodingRateMode.Quality;
-    public int VideoBitrateKbps => ParsePositive(VideoBitrateText.Text, 4000);
-    public int TargetSizeMb => ParsePositive(TargetSizeText.Text, 700);
+    public int VideoBitrateKbps => ParseNonNegative(VideoBitrateText.Text, 4000);
+    public int TargetSizeMb => ParseNonNegative(TargetSizeText.Text, 700);
     public bool TwoPass => TwoPassCheck.IsChecked == true;
     public JoinStrategy JoinStrategy => Enum.TryParse<JoinStrategy>(SelectedContent(JoinStrategyCombo), out var strategy) ? strategy : JoinStrategy.Auto;
     public bool ConvertRequested { get; private set; }
@@ -76,8 +76,8 @@ public partial class OutputSettingsDialog : Window
         Tune = SelectedContent(VideoTuneCombo),
         GopSize = _gopSize,
         MaximumBFrames = SelectedContent(VideoProfileCombo) == "simple" ? 0 : _maximumBFrames,
-        AudioSampleRate = ParsePositive(SelectedContent(AudioSampleRateCombo), 0),
-        AudioChannels = ParsePositive(SelectedContent(AudioChannelsCombo), 0),
+        AudioSampleRate = ParseNonNegative(SelectedContent(AudioSampleRateCombo), 0),
+        AudioChannels = ParseNonNegative(SelectedContent(AudioChannelsCombo), 0),
     };
 
     public OutputSettingsDialog(IReadOnlyList<ConversionPreset> presets, ConversionPreset selectedPreset,
@@ -799,7 +799,7 @@ public partial class OutputSettingsDialog : Window
                 OutputDirectory = OutputFolder,
                 Resolution = Resolution,
                 FrameRate = FrameRate,
-                AudioBitrate = ParsePositive(AudioBitrate.Replace(" kbps", ""), 192),
+                AudioBitrate = ParseNonNegative(AudioBitrate.Replace(" kbps", ""), 192),
                 Quality = Quality,
                 UseHardwareAcceleration = UseHardwareAcceleration,
                 PreserveMetadata = PreserveMetadata,
@@ -961,7 +961,7 @@ public partial class OutputSettingsDialog : Window
     /// <summary>
     /// Negative or unparsable text returns the fallback; zero is accepted.
     /// </summary>
-    private static int ParsePositive(string text, int fallback) =>
+    private static int ParseNonNegative(string text, int fallback) =>
         int.TryParse(text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var value) && value >= 0 ? value : fallback;
 
     internal static (double Width, double Height) PreviewSize(int width, int height)
