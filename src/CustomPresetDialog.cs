@@ -109,7 +109,7 @@ public partial class CustomPresetDialog : Window
             // Keeping the old Id and favourite flag makes the replacement look like an edit of the
             // same preset instead of a new one.
             profile.Id = existing.Id; profile.IsFavorite = existing.IsFavorite;
-            int index = _profiles.IndexOf(existing); _profiles[index] = profile;
+            _profiles[_profiles.IndexOf(existing)] = profile;
         }
         else _profiles.Add(profile);
         // Persist shows its own error and returns, so the list is still refreshed and the change
