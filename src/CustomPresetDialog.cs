@@ -140,7 +140,7 @@ public partial class CustomPresetDialog : Window
 
     private void Import_Click(object? sender, RoutedEventArgs e)
     {
-        var dialog = new Microsoft.Win32.OpenFileDialog
+        var dialog = new OpenFileDialog
         {
             Title = T("Import custom preset"),
             Filter = $"{T("Free Video Converter preset")}|*.fvcpreset|{T("All files")}|*.*"

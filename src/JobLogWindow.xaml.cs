@@ -31,6 +31,6 @@ namespace FreeVideoConverter
             catch { MessageBox.Show(this, T("The diagnostics log could not be saved."), Title, MessageBoxButton.OK, MessageBoxImage.Warning); }
         }
         void Close_Click(object sender, RoutedEventArgs e) => Close();
-        static string T(string value) => FreeVideoConverter.Services.LocalizationService.Current.Text(value);
+        static string T(string value) => LocalizationService.Current.Text(value);
     }
 }

@@ -162,6 +162,6 @@ public partial class PreferencesDialog
             ProPreferencesService.ExportDiagnostics(dialog.FileName, (Owner as MainWindow)?.MediaItems);
             ApplicationUpdateStatusText.Text = T("Diagnostic logs were exported.");
         }
-        catch (Exception ex) { System.Windows.MessageBox.Show(this, T("Logs could not be exported. {0}", ex.Message), T("Export logs"), MessageBoxButton.OK, MessageBoxImage.Warning); }
+        catch (Exception ex) { MessageBox.Show(this, T("Logs could not be exported. {0}", ex.Message), T("Export logs"), MessageBoxButton.OK, MessageBoxImage.Warning); }
     }
 }
