@@ -86,7 +86,7 @@ public partial class OnlineSubtitleSearchDialog : Window
     /// assigned.
     /// </summary>
     private void Results_Changed(object sender, SelectionChangedEventArgs e) { if (DownloadButton is not null) DownloadButton.IsEnabled = !_busy && ResultsGrid.SelectedItem is OnlineSubtitleResult; }
-    private void ServiceInfo_Click(object sender, RoutedEventArgs e) => Process.Start(new ProcessStartInfo("https://opensubtitles.stoplight.io/docs/opensubtitles-api") { UseShellExecute = true });
+    private void ServiceInfo_Click(object sender, RoutedEventArgs e) => Process.Start(new ProcessStartInfo(OnlineSubtitleService.DocumentationUrl) { UseShellExecute = true });
     private void Cancel_Click(object sender, RoutedEventArgs e) => Close();
     /// <summary>
     /// Cancels any pending login, search or download once the window is gone.
