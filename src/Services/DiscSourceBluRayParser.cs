@@ -282,13 +282,13 @@ internal static class DiscSourceBluRayParser
 		int tableEnd = checked(table + 2 + length);
 		if (length < 14 || tableEnd > playItemEnd)
 			throw new InvalidDataException("MPLS stream-number table has an invalid length.");
-		byte counts0 = data[table + 4];
-		byte counts1 = data[table + 5];
-		byte counts2 = data[table + 6];
-		byte[] counts = [counts0, counts1, counts2];
+		byte videoCount = data[table + 4];
+		byte audioCount = data[table + 5];
+		byte subtitleCount = data[table + 6];
+		byte[] counts = [videoCount, audioCount, subtitleCount];
 		var kinds = new[] { DiscSourceTrackKind.Video, DiscSourceTrackKind.Audio, DiscSourceTrackKind.Subtitle };
 		int cursor = table + 16;
-		var tracks = new List<RawBluRayTrack>(counts0 + counts1 + counts2);
+		var tracks = new List<RawBluRayTrack>(videoCount + audioCount + subtitleCount);
 		for (int group = 0; group < counts.Length; group++)
 		{
 			for (int index = 0; index < counts[group]; index++)

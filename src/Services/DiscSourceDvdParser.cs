@@ -581,9 +581,9 @@ internal static class DiscSourceDvdParser
         // Cell span in sectors. The mapped bytes must reach at least into the cell's last sector,
         // because the last VOB may end partway through its final sector. Example: a 3-sector cell
         // needs at least 2*2048+1 = 4097 bytes.
-        long cellBytes = (long)cell.LastSector - cell.FirstSector + 1;
+        long cellSectors = (long)cell.LastSector - cell.FirstSector + 1;
         long mappedBytes = extents.Sum(extent => extent.ByteLength);
-        if (extents.Count == 0 || mappedBytes < ((cellBytes - 1) * 2048 + 1))
+        if (extents.Count == 0 || mappedBytes < ((cellSectors - 1) * 2048 + 1))
         {
             throw new DiscSourceException(DiscSourceErrorCode.MissingMedia, "A DVD cell sector range extends beyond the available title-domain VOB files.", root);
         }

@@ -196,9 +196,9 @@ public static partial class FfmpegCommandBuilder
 
         var arguments = new List<string> { "-hide_banner", "-nostdin", "-loglevel", "warning",
             "-progress", "pipe:1", "-stats_period", "0.25" };
-        // Despite its name, this list holds each item's output duration and not a start time. It
-        // is used for chapter offsets, fades, silence length and the estimated total.
-        var startTimes = new List<TimeSpan>();
+        // Each item's output duration, used for chapter offsets, fades, silence length and the
+        // estimated total.
+        var itemDurations = new List<TimeSpan>();
         var inputIndexes = new List<int>();
         var watermarkIndexes = new List<int?>();
         int nextInput = 0;
@@ -210,7 +210,7 @@ public static partial class FfmpegCommandBuilder
             // duration gets 5 seconds.
             var duration = trimEnd > trimStart ? trimEnd - trimStart : item.Duration;
             if (duration <= TimeSpan.Zero && IsStillImage(item.FilePath)) duration = TimeSpan.FromSeconds(5);
-            startTimes.Add(duration);
+            itemDurations.Add(duration);
             // "-ss" comes before "-i", so it applies as an input seek on the file that follows.
             if (trimStart > TimeSpan.Zero) arguments.AddRange(["-ss", FormatTime(trimStart)]);
             if (IsStillImage(item.FilePath) && videoOutput) arguments.AddRange(["-loop", "1"]);
@@ -229,7 +229,7 @@ public static partial class FfmpegCommandBuilder
             }
             else watermarkIndexes.Add(null);
         }
-        var setupArguments = new List<string>();
+        var auxiliaryPaths = new List<string>();
         int? auxiliaryInputIndex = null;
         int? chapterInputIndex = null;
         // Subtitles and attachments cannot pass through the concat filter, so they are read from a
@@ -237,7 +237,7 @@ public static partial class FfmpegCommandBuilder
         if (settings.PreserveAllTracks && videoOutput && (mappedSubtitleTracks.Any(tracks => tracks.Count > 0) || items.Any(item => item.AttachmentTrackCount > 0)))
         {
             string concatPath = CreateConcatList(items, settings.OutputDirectory);
-            setupArguments.Add(concatPath);
+            auxiliaryPaths.Add(concatPath);
             arguments.AddRange(["-f", "concat", "-safe", "0", "-i", concatPath]);
             auxiliaryInputIndex = nextInput++;
         }
@@ -245,11 +245,11 @@ public static partial class FfmpegCommandBuilder
         {
             // Chapters go in as an ffmetadata input, and "-map_chapters" below points at that
             // input's index.
-            var chapters = BuildJoinedChapters(items, startTimes);
+            var chapters = BuildJoinedChapters(items, itemDurations);
             if (chapters.Count > 0)
             {
                 string metadataPath = CreateChapterMetadata(chapters, settings.OutputDirectory);
-                setupArguments.Add(metadataPath);
+                auxiliaryPaths.Add(metadataPath);
                 arguments.AddRange(["-f", "ffmetadata", "-i", metadataPath]);
                 chapterInputIndex = nextInput++;
             }
@@ -302,11 +302,11 @@ public static partial class FfmpegCommandBuilder
                             "aformat=sample_fmts=fltp:channel_layouts=stereo" };
                             // Loudness normalisation is left out per clip here and applied once to
                             // the joined track.
-                            audioFilters.AddRange(BuildAudioFilters(item, startTimes[index], false));
+                            audioFilters.AddRange(BuildAudioFilters(item, itemDurations[index], false));
                             audioFilters.Add("asetpts=PTS-STARTPTS");
                             complex.Add($"[{inputIndexes[index]}:a:{mappedAudioTracks[index][track].SourceIndex}]{string.Join(',', audioFilters)}[a{index}_{track}]");
                         }
-                        else complex.Add($"anullsrc=r=48000:cl=stereo:d={Math.Max(0.1, startTimes[index].TotalSeconds).ToString("0.###", CultureInfo.InvariantCulture)},asetpts=PTS-STARTPTS[a{index}_{track}]");
+                        else complex.Add($"anullsrc=r=48000:cl=stereo:d={Math.Max(0.1, itemDurations[index].TotalSeconds).ToString("0.###", CultureInfo.InvariantCulture)},asetpts=PTS-STARTPTS[a{index}_{track}]");
                     }
             }
             // The video concat lists [v0]..[vN-1] in item order. Example with three items:
@@ -335,7 +335,7 @@ public static partial class FfmpegCommandBuilder
             if (preserveHdr && IsHardwareEncoder(encoder)) encoder = settings.Preset.VideoEncoder;
             // The estimate is the sum of per-item output durations. It feeds bitrate sizing and
             // the job's expected duration.
-            var estimated = TimeSpan.FromSeconds(startTimes.Sum(x => x.TotalSeconds));
+            var estimated = TimeSpan.FromSeconds(itemDurations.Sum(x => x.TotalSeconds));
             AddVideo(arguments, encoder, settings, estimated, preserveHdr);
             AddAudio(arguments, hasAudio ? settings.Preset.AudioEncoder : null, settings.AudioBitrate, settings.EncodingOptions);
             AddMappedTrackMetadata(arguments, joinedAudioTracks, "a", settings.PreserveMetadata);
@@ -354,8 +354,8 @@ public static partial class FfmpegCommandBuilder
             // Attachments are counted only for MKV and taken from the first item, which
             // ValidateJoinedAuxiliaryStreams has made equal across items.
             var manifest = new StreamManifest(1, joinedAudioTrackCount, settings.PreserveAllTracks ? joinedSubtitleTracks.Length : 0, settings.PreserveAllTracks && settings.Preset.Extension.Equals(".mkv", StringComparison.OrdinalIgnoreCase) ? items[0].AttachmentTrackCount : 0,
-                chapterInputIndex == null ? 0 : BuildJoinedChapters(items, startTimes).Count);
-            return CompleteJob($"{items.Count} joined inputs", finalPath, tempPath, arguments, estimated, encoder, settings, setupArguments, manifest, note);
+                chapterInputIndex == null ? 0 : BuildJoinedChapters(items, itemDurations).Count);
+            return CompleteJob($"{items.Count} joined inputs", finalPath, tempPath, arguments, estimated, encoder, settings, auxiliaryPaths, manifest, note);
         }
         // Audio-only joins need a selected track in every item, because each item's first selected
         // track is concatenated.
@@ -365,7 +365,7 @@ public static partial class FfmpegCommandBuilder
         {
             var item = items[index];
             var filters = new List<string> { "aresample=48000:async=1:first_pts=0", "aformat=sample_fmts=fltp:channel_layouts=stereo" };
-            filters.AddRange(BuildAudioFilters(item, startTimes[index], false));
+            filters.AddRange(BuildAudioFilters(item, itemDurations[index], false));
             filters.Add("asetpts=PTS-STARTPTS");
             complex.Add($"[{inputIndexes[index]}:a:{mappedAudioTracks[index][0].SourceIndex}]{string.Join(',', filters)}[a{index}_0]");
         }
@@ -381,7 +381,7 @@ public static partial class FfmpegCommandBuilder
         AddExplicitContainer(arguments, settings.Preset.Extension);
         string audioPath = OutputPathService.CreateAvailableNamedPath(settings.OutputDirectory, "Joined audio", settings.Preset.Extension, replace: OverwriteOutputs);
         string tempAudioPath = OutputPathService.CreateTemporaryPath(audioPath);
-        return CompleteJob($"{items.Count} joined inputs", audioPath, tempAudioPath, arguments, TimeSpan.FromSeconds(startTimes.Sum(x => x.TotalSeconds)), "none", settings, null, new StreamManifest(0, 1, 0, 0, 0), note);
+        return CompleteJob($"{items.Count} joined inputs", audioPath, tempAudioPath, arguments, TimeSpan.FromSeconds(itemDurations.Sum(x => x.TotalSeconds)), "none", settings, null, new StreamManifest(0, 1, 0, 0, 0), note);
     }
 
     private static void AddExplicitContainer(List<string> arguments, string extension)
@@ -1323,11 +1323,11 @@ public static partial class FfmpegCommandBuilder
         ConversionSettings source)
     {
         var options = source.EncodingOptions ?? new ProEncodingOptions();
-        bool constantQualityPro = source.Preset.Id is "pro-vcd-pal" or "pro-vcd-ntsc" or
+        bool fixedStandardPreset = source.Preset.Id is "pro-vcd-pal" or "pro-vcd-ntsc" or
             "pro-svcd-pal" or "pro-svcd-ntsc" or "pro-mxf-50";
         // Fixed-standard presets discard user options and use constant bitrate with stereo 44.1
         // kHz audio, or 48 kHz for MXF.
-        if (constantQualityPro) options = new ProEncodingOptions { BitrateType = "Constant", AudioSampleRate = source.Preset.Id == "pro-mxf-50" ? 48000 : 44100, AudioChannels = 2 };
+        if (fixedStandardPreset) options = new ProEncodingOptions { BitrateType = "Constant", AudioSampleRate = source.Preset.Id == "pro-mxf-50" ? 48000 : 44100, AudioChannels = 2 };
         options.Validate();
         var basePreset = source.Preset;
         if (basePreset.IsRemux && (options.ChangesFrame || options.HasExplicitVideoTuning ||
@@ -1361,10 +1361,10 @@ public static partial class FfmpegCommandBuilder
         bool dvdPreset = basePreset.Id.StartsWith("pro-dvd-", StringComparison.Ordinal);
         if (dvdPreset && (videoEncoder != "mpeg2video" || audioEncoder != "mp2")) throw new InvalidDataException("DVD-compatible profiles require MPEG-2 video and MP2 audio. Choose another output profile to change codecs.");
         if (proImageOutput) audioEncoder = null;
-        int audioTargetsBitrate = source.AudioBitrate > 0 ? source.AudioBitrate
+        int fallbackAudioBitrate = source.AudioBitrate > 0 ? source.AudioBitrate
             : basePreset.DefaultAudioBitrate > 0 ? basePreset.DefaultAudioBitrate : 192;
         int audioBitrate = options.AutoAudioBitrate
-            ? (item.AudioBitrateKbps > 0 ? item.AudioBitrateKbps : audioTargetsBitrate) : source.AudioBitrate;
+            ? (item.AudioBitrateKbps > 0 ? item.AudioBitrateKbps : fallbackAudioBitrate) : source.AudioBitrate;
         if (options.AutoAudioBitrate)
             audioBitrate = ProEncodingOptions.NormalizeAudioBitrate(audioEncoder, audioBitrate,
                 options.AudioSampleRate > 0 ? options.AudioSampleRate : item.AudioSampleRate);
@@ -1382,22 +1382,22 @@ public static partial class FfmpegCommandBuilder
         {
             Preset = basePreset with { VideoEncoder = videoEncoder, AudioEncoder = audioEncoder },
             OutputDirectory = source.OutputDirectory,
-            Resolution = constantQualityPro ? basePreset.DefaultResolution : source.Resolution,
-            FrameRate = constantQualityPro ? basePreset.DefaultFrameRate : source.FrameRate,
+            Resolution = fixedStandardPreset ? basePreset.DefaultResolution : source.Resolution,
+            FrameRate = fixedStandardPreset ? basePreset.DefaultFrameRate : source.FrameRate,
             Quality = source.Quality,
-            AudioBitrate = constantQualityPro ? 224 : audioBitrate,
-            VideoBitrateKbps = constantQualityPro ? basePreset.DefaultVideoBitrateKbps : videoBitrate,
+            AudioBitrate = fixedStandardPreset ? 224 : audioBitrate,
+            VideoBitrateKbps = fixedStandardPreset ? basePreset.DefaultVideoBitrateKbps : videoBitrate,
             RateMode = proImageOutput || videoEncoder == "prores_ks" ? EncodingRateMode.Quality : rateMode,
             TargetSizeMb = source.TargetSizeMb,
             TargetSizeTolerancePercent = source.TargetSizeTolerancePercent,
             TargetSizeMaximumAttempts = source.TargetSizeMaximumAttempts,
-            TwoPass = !constantQualityPro && !proImageOutput && source.TwoPass,
+            TwoPass = !fixedStandardPreset && !proImageOutput && source.TwoPass,
             JoinFiles = source.JoinFiles,
             JoinStrategy = source.JoinStrategy,
             UseHardwareAcceleration = source.UseHardwareAcceleration && !options.HasExplicitVideoTuning && options.BitrateType != "Constant",
             PreferredHardwareEncoder = source.PreferredHardwareEncoder,
             PreserveMetadata = !proImageOutput && source.PreserveMetadata,
-            PreserveAllTracks = !proImageOutput && !constantQualityPro && basePreset.SupportsVideo && source.PreserveAllTracks,
+            PreserveAllTracks = !proImageOutput && !fixedStandardPreset && basePreset.SupportsVideo && source.PreserveAllTracks,
             EncodingOptions = dvdPreset
                 ? options with { AudioSampleRate = options.AudioSampleRate == 0 ? 44100 : options.AudioSampleRate, AudioChannels = options.AudioChannels == 0 ? 2 : options.AudioChannels }
                 : options,

@@ -3,8 +3,8 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using FreeVideoConverter.Models;
-using SystemColor = System.Windows.Media.Color;
-using SystemPoint = System.Windows.Point;
+using WpfColor = System.Windows.Media.Color;
+using WpfPoint = System.Windows.Point;
 using SystemBrush = System.Windows.Media.Brush;
 using WpfColorConverter = System.Windows.Media.ColorConverter;
 using WpfPen = System.Windows.Media.Pen;
@@ -59,7 +59,7 @@ public static class ProEditingAssetService
                     // unknown name falls back to Segoe UI instead of failing.
                     var family = System.Windows.Media.Fonts.SystemFontFamilies.FirstOrDefault(f => f.Source.Equals(options.WatermarkFontFamily, StringComparison.OrdinalIgnoreCase))
                         ?? new System.Windows.Media.FontFamily("Segoe UI");
-                    System.Windows.Media.FormattedText text = new(options.WatermarkText, System.Globalization.CultureInfo.InvariantCulture, System.Windows.FlowDirection.LeftToRight, new System.Windows.Media.Typeface(family, System.Windows.FontStyles.Normal, System.Windows.FontWeights.Normal, System.Windows.FontStretches.Normal), options.WatermarkFontSize, new WpfSolidBrush((SystemColor)WpfColorConverter.ConvertFromString(options.WatermarkTextColor)!), 1);
+                    System.Windows.Media.FormattedText text = new(options.WatermarkText, System.Globalization.CultureInfo.InvariantCulture, System.Windows.FlowDirection.LeftToRight, new System.Windows.Media.Typeface(family, System.Windows.FontStyles.Normal, System.Windows.FontWeights.Normal, System.Windows.FontStretches.Normal), options.WatermarkFontSize, new WpfSolidBrush((WpfColor)WpfColorConverter.ConvertFromString(options.WatermarkTextColor)!), 1);
                     // The margin leaves room for the outline, which is drawn with a pen twice the
                     // outline width and so reaches one outline width past the glyph edge, plus 3
                     // pixels.
@@ -71,14 +71,14 @@ public static class ProEditingAssetService
                     var visual = new System.Windows.Media.DrawingVisual();
                     using (var drawing = visual.RenderOpen())
                     {
-                        var geometry = text.BuildGeometry(new SystemPoint(strokePadding, strokePadding));
+                        var geometry = text.BuildGeometry(new WpfPoint(strokePadding, strokePadding));
                         if (options.WatermarkOutlineEnabled && options.WatermarkOutlineWidth > 0)
                         {
                             // The outline is drawn first so the fill covers its inner half,
                             // leaving only the outer width visible.
-                            drawing.DrawGeometry(null, new WpfPen(new WpfSolidBrush((SystemColor)WpfColorConverter.ConvertFromString(options.WatermarkOutlineColor)!), options.WatermarkOutlineWidth * 2) { LineJoin = System.Windows.Media.PenLineJoin.Round }, geometry);
+                            drawing.DrawGeometry(null, new WpfPen(new WpfSolidBrush((WpfColor)WpfColorConverter.ConvertFromString(options.WatermarkOutlineColor)!), options.WatermarkOutlineWidth * 2) { LineJoin = System.Windows.Media.PenLineJoin.Round }, geometry);
                         }
-                        drawing.DrawGeometry(new WpfSolidBrush((SystemColor)WpfColorConverter.ConvertFromString(options.WatermarkTextColor)!), null, geometry);
+                        drawing.DrawGeometry(new WpfSolidBrush((WpfColor)WpfColorConverter.ConvertFromString(options.WatermarkTextColor)!), null, geometry);
                     }
                     var bitmap = new System.Windows.Media.Imaging.RenderTargetBitmap(width, height, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
                     bitmap.Render(visual);

@@ -153,17 +153,18 @@ Apply this page to all files¦将本页设置应用于所有文件¦將本頁設
         // so only real rows reach the column check.
         foreach (var row in Rows.Split('\n', System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries))
         {
-            // p[0] is the English key, and p[1] to p[9] are the translations in Codes order.
-            var p = row.Split('¦');
+            // fields[0] is the English key, and fields[1] to fields[9] are the translations in Codes
+            // order.
+            var fields = row.Split('¦');
             // Every row needs exactly the English key plus one cell per entry in Codes (1 + 9 =
             // 10), and no cell may be blank. A bad row throws and ends the merge there. Rows
             // before it have already been added, so the dictionaries can be left partly merged.
-            if (p.Length != 10 || p.Any(string.IsNullOrWhiteSpace)) throw new System.InvalidOperationException("Invalid PRO translation row.");
-            // Column i + 1 belongs to Codes[i]. For example, p[5] is the "de" text because "de" is
-            // Codes[4]. A language with no dictionary in translations is skipped rather than
+            if (fields.Length != 10 || fields.Any(string.IsNullOrWhiteSpace)) throw new System.InvalidOperationException("Invalid PRO translation row.");
+            // Column i + 1 belongs to Codes[i]. For example, fields[5] is the "de" text because "de"
+            // is Codes[4]. A language with no dictionary in translations is skipped rather than
             // created. TryAdd keeps any entry that already exists, including one added by an
             // earlier row with the same English key, so the first text for a key wins.
-            for (var i = 0; i < Codes.Length; i++) if (translations.TryGetValue(Codes[i], out var d)) d.TryAdd(p[0], p[i + 1]);
+            for (var i = 0; i < Codes.Length; i++) if (translations.TryGetValue(Codes[i], out var d)) d.TryAdd(fields[0], fields[i + 1]);
         }
         // This runs after all rows are merged, so each base label from Rows is already in place
         // before its alias looks for it. A base label can also come from an entry that was already
