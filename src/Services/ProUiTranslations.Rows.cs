@@ -630,7 +630,7 @@ yt-dlp was updated. Try again.¦yt-dlp 已更新。请重试。¦yt-dlp 已更�
     private const string EncodingValidationRows = "";
     private const string ConversionFailureRows = "";
     private const string DiscFailureRows = "";
-    private const string R7ReviewRows = """
+    private const string MainWindowRows = """
 4K (2160p)¦4K (2160p)¦4K (2160p)¦4K (2160p)¦4K (2160p)¦4K (2160p)¦4K (2160p)¦4K (2160p)¦4K (2160p)¦4K (2160p)
 A preset, an output folder and at least one file are required.¦需要预设、输出文件夹和至少一个文件。¦需要預設、輸出資料夾和至少一個檔案。¦Se necesitan un perfil, una carpeta de salida y al menos un archivo.¦São necessários um perfil, uma pasta de saída e pelo menos um arquivo.¦Ein Profil, ein Ausgabeordner und mindestens eine Datei sind erforderlich.¦Un profil, un dossier de sortie et au moins un fichier sont requis.¦プリセット、出力フォルダー、および 1 つ以上のファイルが必要です。¦프리셋, 출력 폴더, 파일 하나 이상이 필요합니다.¦Требуются профиль, папка вывода и хотя бы один файл.
 Add URL¦添加 URL¦新增 URL¦Añadir URL¦Adicionar URL¦URL hinzufügen¦Ajouter une URL¦URL を追加¦URL 추가¦Добавить URL
@@ -692,9 +692,9 @@ Unknown option {0}.¦未知选项 {0}。¦未知的選項 {0}。¦Opción descon
 Unknown preset {0}.¦未知预设 {0}。¦未知的預設 {0}。¦Perfil desconocido: {0}.¦Perfil desconhecido: {0}.¦Unbekanntes Profil {0}.¦Profil inconnu : {0}.¦不明なプリセット {0} です。¦알 수 없는 프리셋 {0}입니다.¦Неизвестный профиль {0}.
 Video bitrate¦视频码率¦影片位元率¦Tasa de bits de vídeo¦Taxa de bits de vídeo¦Videobitrate¦Débit vidéo¦動画ビットレート¦비디오 비트레이트¦Битрейт видео
 """;
-    private const string R8CatalogRows = "";
-    private const string R8EncodingRows = "";
-    private const string EditorR8Rows = """
+    private const string CatalogRows = "";
+    private const string EncodingRows = "";
+    private const string EditorRows = """
 90° clockwise¦顺时针 90°¦順時針 90°¦90° en sentido horario¦90° no sentido horário¦90° im Uhrzeigersinn¦90° dans le sens horaire¦時計回りに 90°¦시계 방향 90°¦90° по часовой стрелке
 90° counterclockwise¦逆时针 90°¦逆時針 90°¦90° en sentido antihorario¦90° no sentido anti-horário¦90° gegen den Uhrzeigersinn¦90° dans le sens antihoraire¦反時計回りに 90°¦시계 반대 방향 90°¦90° против часовой стрелки
 Add a chapter at the playhead¦在播放头位置添加章节¦在播放頭位置新增章節¦Añadir un capítulo en el cabezal de reproducción¦Adicionar um capítulo no cursor de reprodução¦Kapitel am Abspielkopf hinzufügen¦Ajouter un chapitre à la tête de lecture¦再生ヘッドの位置にチャプターを追加¦재생 헤드 위치에 챕터 추가¦Добавить главу в позиции указателя воспроизведения
@@ -840,7 +840,7 @@ Zoom in¦放大¦放大¦Acercar¦Aumentar zoom¦Vergrößern¦Zoom avant¦拡�
 Zoom out¦缩小¦縮小¦Alejar¦Diminuir zoom¦Verkleinern¦Zoom arrière¦縮小¦축소¦Уменьшить
 {0} cue(s) loaded.¦已加载 {0} 个条目。¦已載入 {0} 個條目。¦Se han cargado {0} entrada(s).¦{0} entrada(s) carregada(s).¦Geladene Einträge: {0}.¦{0} entrée(s) chargée(s).¦{0} 個の字幕項目を読み込みました。¦항목 {0}개를 불러왔습니다.¦Загружено реплик: {0}.
 """;
-    private const string WorkspaceR8Rows = """
+    private const string WorkspaceRows = """
 1080p¦1080p¦1080p¦1080p¦1080p¦1080p¦1080p¦1080p¦1080p¦1080p
 1440p¦1440p¦1440p¦1440p¦1440p¦1440p¦1440p¦1440p¦1440p¦1440p
 2160p¦2160p¦2160p¦2160p¦2160p¦2160p¦2160p¦2160p¦2160p¦2160p

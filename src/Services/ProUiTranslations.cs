@@ -13,7 +13,7 @@ internal static partial class ProUiTranslations
 
     public static void Merge(Dictionary<string, Dictionary<string, string>> translations)
     {
-        var rows = string.Join('\n', Rows, DetailRows, ValidationRows, EditorValidationRows, EncodingValidationRows, ConversionFailureRows, DiscFailureRows, R7ReviewRows, R8CatalogRows, R8EncodingRows, EditorR8Rows, WorkspaceR8Rows)
+        var rows = string.Join('\n', Rows, DetailRows, ValidationRows, EditorValidationRows, EncodingValidationRows, ConversionFailureRows, DiscFailureRows, MainWindowRows, CatalogRows, EncodingRows, EditorRows, WorkspaceRows)
             .Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         foreach (string line in rows)
         {
