@@ -749,8 +749,7 @@ public static partial class FfmpegCommandBuilder
             "Mobile (360p)" => 640,
             _ => orientedWidth
         };
-        int target = maximumWidth;
-        orientedWidth = Math.Min(orientedWidth, target);
+        orientedWidth = Math.Min(orientedWidth, maximumWidth);
         if (forceGifDefaults) orientedWidth = Math.Min(orientedWidth, 960);
         // The result is rounded down to even with a minimum of 2, e.g. 1279 becomes 1278.
         return Math.Max(2, orientedWidth / 2 * 2);

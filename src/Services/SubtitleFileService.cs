@@ -62,8 +62,7 @@ public sealed partial class SubtitleFileService
             // before the rename replaces the target.
             await using (FileStream stream = new(partial, FileMode.CreateNew, FileAccess.Write, FileShare.None, 64 * 1024, FileOptions.Asynchronous | FileOptions.WriteThrough))
             {
-                byte[] bytes = Utf8NoBom.GetBytes(text);
-                await stream.WriteAsync(bytes, cancellationToken);
+                await stream.WriteAsync(Utf8NoBom.GetBytes(text), cancellationToken);
                 await stream.FlushAsync(cancellationToken);
             }
             // A cancellation after writing still leaves the target untouched; the catch removes
