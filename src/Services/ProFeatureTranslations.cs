@@ -151,7 +151,7 @@ Apply this page to all files¦将本页设置应用于所有文件¦將本頁設
         // Splitting on '\n' with TrimEntries also strips a trailing '\r' when the file uses CRLF
         // line endings. RemoveEmptyEntries drops the blank lines at either end of the raw literal,
         // so only real rows reach the column check.
-        foreach (var row in Rows.Split('\n', System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries))
+        foreach (var row in Rows.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {
             // fields[0] is the English key, and fields[1] to fields[9] are the translations in Codes
             // order.
@@ -159,7 +159,7 @@ Apply this page to all files¦将本页设置应用于所有文件¦將本頁設
             // Every row needs exactly the English key plus one cell per entry in Codes (1 + 9 =
             // 10), and no cell may be blank. A bad row throws and ends the merge there. Rows
             // before it have already been added, so the dictionaries can be left partly merged.
-            if (fields.Length != 10 || fields.Any(string.IsNullOrWhiteSpace)) throw new System.InvalidOperationException("Invalid PRO translation row.");
+            if (fields.Length != 10 || fields.Any(string.IsNullOrWhiteSpace)) throw new InvalidOperationException("Invalid PRO translation row.");
             // Column i + 1 belongs to Codes[i]. For example, fields[5] is the "de" text because "de"
             // is Codes[4]. A language with no dictionary in translations is skipped rather than
             // created. TryAdd keeps any entry that already exists, including one added by an

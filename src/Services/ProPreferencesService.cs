@@ -109,7 +109,7 @@ public sealed class ProPreferencesService(string? path = null)
             using var stream = new StreamWriter(archive.CreateEntry(name, CompressionLevel.Optimal).Open(), new System.Text.UTF8Encoding(false));
             stream.Write(Redact(text));
         }
-        AddText("application.txt", $"{FreeVideoConverter.Services.BrandingService.Current.AppName}\nVersion: {FreeVideoConverter.Services.ProAppUpdateService.CurrentVersion}\nOS: {Environment.OSVersion}\nUTC: {DateTimeOffset.UtcNow:O}\n");
+        AddText("application.txt", $"{BrandingService.Current.AppName}\nVersion: {ProAppUpdateService.CurrentVersion}\nOS: {Environment.OSVersion}\nUTC: {DateTimeOffset.UtcNow:O}\n");
         AddText("preferences.json", JsonSerializer.Serialize(Current.Load(), JsonOptions));
         var jobIndex = 0;
         // At most 100 job logs, numbered in order as job-001 onward; items with blank logs are

@@ -28,7 +28,7 @@ internal static partial class ProUiTranslations
                 // and "{1}" but may not drop, add or reformat one.
                 if (!variables.SequenceEqual(Placeholders(fields[index + 1])))
                     throw new InvalidOperationException("PRO UI translation placeholders differ: " + fields[0]);
-                translations[Codes[index]][fields[0].Replace("\\n", "\n", System.StringComparison.Ordinal)] = fields[index + 1].Replace("\\n", "\n", System.StringComparison.Ordinal);
+                translations[Codes[index]][fields[0].Replace("\\n", "\n", StringComparison.Ordinal)] = fields[index + 1].Replace("\\n", "\n", StringComparison.Ordinal);
             }
         }
     }
@@ -38,5 +38,5 @@ internal static partial class ProUiTranslations
     /// "{2:N0}"; plain braces do not count.
     /// </summary>
     private static IEnumerable<string> Placeholders(string value) =>
-        System.Text.RegularExpressions.Regex.Matches(value, @"\{\d+(?:,[^}:]+)?(?::[^}]+)?\}").Select(match => match.Value).OrderBy(a => a, System.StringComparer.Ordinal);
+        System.Text.RegularExpressions.Regex.Matches(value, @"\{\d+(?:,[^}:]+)?(?::[^}]+)?\}").Select(match => match.Value).OrderBy(a => a, StringComparer.Ordinal);
 }

@@ -11,8 +11,8 @@ public sealed class RecoveryAutosaveController : IDisposable
 {
     private readonly ObservableCollection<MediaItem> _items;
     private readonly HashSet<MediaItem> _tracked = [];
-    private readonly System.Action _save;
-    private readonly System.Action? _onChanged;
+    private readonly Action _save;
+    private readonly Action? _onChanged;
     private readonly System.Windows.Threading.DispatcherTimer _timer;
     private bool _disposed;
     public bool Suspended { get; set; }
@@ -20,11 +20,11 @@ public sealed class RecoveryAutosaveController : IDisposable
     /// <summary>
     /// With no debounce given, saves wait for 120 ms of quiet after the last change.
     /// </summary>
-    public RecoveryAutosaveController(ObservableCollection<MediaItem> items, System.Action save, System.Windows.Threading.Dispatcher dispatcher, System.TimeSpan? debounce = null, System.Action? onChanged = null)
+    public RecoveryAutosaveController(ObservableCollection<MediaItem> items, Action save, System.Windows.Threading.Dispatcher dispatcher, TimeSpan? debounce = null, Action? onChanged = null)
     {
         _items = items; _save = save; _onChanged = onChanged;
         _timer = new System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.Background, dispatcher)
-        { Interval = debounce ?? System.TimeSpan.FromMilliseconds(120) };
+        { Interval = debounce ?? TimeSpan.FromMilliseconds(120) };
         _timer.Tick += Timer_Tick;
         _items.CollectionChanged += Items_CollectionChanged;
         // Subscribes to items already in the collection, which raise no CollectionChanged of their
@@ -73,7 +73,7 @@ public sealed class RecoveryAutosaveController : IDisposable
         foreach (var item in _items.Where(item => !_tracked.Contains(item))) { item.PropertyChanged += Item_PropertyChanged; _tracked.Add(item); }
     }
 
-    private void Timer_Tick(object? sender, System.EventArgs e)
+    private void Timer_Tick(object? sender, EventArgs e)
     {
         // The timer is one-shot in effect: one save per started interval.
         _timer.Stop();
