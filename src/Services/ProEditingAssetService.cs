@@ -5,10 +5,8 @@ using System.Text;
 using FreeVideoConverter.Models;
 using WpfColor = System.Windows.Media.Color;
 using WpfPoint = System.Windows.Point;
-using SystemBrush = System.Windows.Media.Brush;
 using WpfColorConverter = System.Windows.Media.ColorConverter;
 using WpfPen = System.Windows.Media.Pen;
-using WpfSize = System.Windows.Size;
 using WpfSolidBrush = System.Windows.Media.SolidColorBrush;
 
 namespace FreeVideoConverter.Services;
