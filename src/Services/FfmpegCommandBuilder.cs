@@ -1261,11 +1261,6 @@ public static partial class FfmpegCommandBuilder
         return new[] { ".jpg", ".jpeg", ".png", ".bmp", ".webp", ".tif", ".tiff" }.Contains(Path.GetExtension(path), StringComparer.OrdinalIgnoreCase);
     }
 
-    private static string L(string english, params object[] arguments)
-    {
-        return LocalizationService.Current.Text(english, arguments);
-    }
-
     private static (int Width, int Height) ResolveJoinCanvas(MediaItem first, string resolution)
     {
         if (TryParseProResolution(resolution, out int customWidth, out int customHeight)) return (customWidth, customHeight);
