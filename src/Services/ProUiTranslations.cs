@@ -13,7 +13,7 @@ internal static partial class ProUiTranslations
 
     public static void Merge(Dictionary<string, Dictionary<string, string>> translations)
     {
-        var rows = string.Join('\n', Rows, DetailRows, ValidationRows, EditorValidationRows, EncodingValidationRows, ConversionFailureRows, DiscFailureRows, R7ReviewRows, R8CatalogRows, R8EncodingRows, EditorR8Rows, WorkspaceR8Rows)
+        var rows = string.Join('\n', Rows, DetailRows, ValidationRows, EditorValidationRows, EncodingValidationRows, ConversionFailureRows, DiscFailureRows, MainWindowRows, CatalogRows, EncodingRows, EditorRows, WorkspaceRows)
             .Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         foreach (string line in rows)
         {
@@ -28,7 +28,7 @@ internal static partial class ProUiTranslations
                 // and "{1}" but may not drop, add or reformat one.
                 if (!variables.SequenceEqual(Placeholders(fields[index + 1])))
                     throw new InvalidOperationException("PRO UI translation placeholders differ: " + fields[0]);
-                translations[Codes[index]][fields[0].Replace("\\n", "\n", System.StringComparison.Ordinal)] = fields[index + 1].Replace("\\n", "\n", System.StringComparison.Ordinal);
+                translations[Codes[index]][fields[0].Replace("\\n", "\n", StringComparison.Ordinal)] = fields[index + 1].Replace("\\n", "\n", StringComparison.Ordinal);
             }
         }
     }
@@ -38,5 +38,5 @@ internal static partial class ProUiTranslations
     /// "{2:N0}"; plain braces do not count.
     /// </summary>
     private static IEnumerable<string> Placeholders(string value) =>
-        System.Text.RegularExpressions.Regex.Matches(value, @"\{\d+(?:,[^}:]+)?(?::[^}]+)?\}").Select(match => match.Value).OrderBy(a => a, System.StringComparer.Ordinal);
+        System.Text.RegularExpressions.Regex.Matches(value, @"\{\d+(?:,[^}:]+)?(?::[^}]+)?\}").Select(match => match.Value).OrderBy(a => a, StringComparer.Ordinal);
 }
