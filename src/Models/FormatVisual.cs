@@ -152,7 +152,7 @@ public sealed record FormatVisual(
                     : "audio";
             return new(audioBadge, detail, symbol, true);
         }
-        FormatVisual described = label switch
+        return label switch
         {
             "DVD-Compatible Video" => new("DVD", "VIDEO", "disc", true),
             "HEVC (H.265)" => new("HEVC", "H.265", "codec", true),
@@ -166,7 +166,6 @@ public sealed record FormatVisual(
             _ when badge == "MORE" => new("+", category.ToUpperInvariant(), "folder", true),
             _ => new(badge, "VIDEO", "file", true)
         };
-        return described;
     }
 
     private static string ImageSymbol(string badge) => badge switch

@@ -155,8 +155,7 @@ public sealed record ProEncodingOptions
 
         // The extension is lowercased here, while the .gif check above compares it exactly as
         // given.
-        string extension = preset.Extension.ToLowerInvariant();
-        return extension switch
+        return preset.Extension.ToLowerInvariant() switch
         {
             ".mp4" or ".m4v" => new[] { "Auto", "libx264", "libx265", "libaom-av1", "mpeg4" },
             ".mkv" => new[] { "Auto", "libx264", "libx265", "libaom-av1", "libvpx-vp9", "mpeg4", "mpeg2video" },
@@ -182,8 +181,7 @@ public sealed record ProEncodingOptions
             return new[] { "Auto" };
 
         // An extension not in the table offers only "Auto".
-        string extension = preset.Extension.ToLowerInvariant();
-        return extension switch
+        return preset.Extension.ToLowerInvariant() switch
         {
             ".mp4" or ".m4v" or ".mov" => new[] { "Auto", "None", "aac", "libmp3lame", "ac3" },
             ".3gp" => new[] { "Auto", "None", "aac" },

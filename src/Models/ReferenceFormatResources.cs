@@ -717,7 +717,7 @@ public static class ReferenceFormatResources
             // The exact names are matched before the prefix rules, and the prefix rules are tried
             // in order. Any profile that matches no arm keeps its own stem and relies on the
             // fallback below.
-            var exactDeviceIcon = profile switch
+            profile = profile switch
             {
                 "iphone_4__4s" => "iphone_4",
                 "kindle_fire___hd_8_9__" => "kindle",
@@ -731,7 +731,6 @@ public static class ReferenceFormatResources
                 _ when profile.StartsWith("xboxone", StringComparison.Ordinal) => "xboxone___h264",
                 _ => profile
             };
-            profile = exactDeviceIcon;
             // "mobile_phone" has a listed file, so this branch always returns a path.
             return Preset(profile) ?? Preset("mobile_phone");
         }
