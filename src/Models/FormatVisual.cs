@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using FreeVideoConverter.Models;
 
 namespace FreeVideoConverter.Models;
 
@@ -129,7 +128,6 @@ public sealed record FormatVisual(
     {
         if (category == "Devices")
         {
-            string deviceLabel = label == "Apple" ? "Apple" : label;
             string symbol = label switch
             {
                 "TVs" => "display",
@@ -137,7 +135,7 @@ public sealed record FormatVisual(
                 "Tablets" or "Amazon Kindle" => "tablet",
                 _ => "phone"
             };
-            return new(deviceLabel, string.Empty, symbol, true);
+            return new(label, string.Empty, symbol, true);
         }
         if (category == "Images")
             return new(badge, string.Empty, ImageSymbol(badge), true);
