@@ -337,7 +337,7 @@ public static class ProDevicePresetCatalog
     /// </summary>
     private static IReadOnlyList<ProFormatFamily> CreateFamilies() =>
     [
-        ..new (string Tag, string Visible, string[] Ids)[]
+        ..new (string Tag, string Label, string[] Ids)[]
         {
             ("device_apple", "Apple", ["pro-iphone-x", "device-apple", "device-apple-hevc-4k"]),
             ("device_android", "Android", ["pro-android-2160", "pro-android-1080", "pro-android-720", "pro-android-480", "device-android", "device-android-hevc-4k"]),
@@ -367,9 +367,9 @@ public static class ProDevicePresetCatalog
             ("device_mobile_phone", "Mobile phones", [])
         }
         .Select(definition => new ProFormatFamily(
-            definition.Visible,
-            definition.Visible.ToUpperInvariant(),
-            definition.Visible == "TVs" ? "tv-minimal-play" : definition.Visible is "Xbox" or "PlayStation" ? "gamepad-2" : "smartphone",
+            definition.Label,
+            definition.Label.ToUpperInvariant(),
+            definition.Label == "TVs" ? "tv-minimal-play" : definition.Label is "Xbox" or "PlayStation" ? "gamepad-2" : "smartphone",
             "Devices",
             OrderDeviceProfiles(definition.Tag, definition.Ids.Concat(Profiles
                 .Where(profile => profile.Families.Contains(definition.Tag, StringComparer.Ordinal))

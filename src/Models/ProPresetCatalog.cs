@@ -130,20 +130,20 @@ public static class ProPresetCatalog
         var still = IsStillImageOutput(preset);
         var gif = preset.Extension.Equals(".gif", StringComparison.OrdinalIgnoreCase);
         var compatibleHigh = preset.Id == "pro-iphone-x" || preset.Id.StartsWith("pro-android-", StringComparison.Ordinal);
-        // Audio profiles with a fixed bitrate, such as "pro-mp3-192", count as auto audio. Because
+        // Audio profiles with a fixed bitrate, such as "pro-mp3-192", are marked here. Because
         // of this, AutoAudioBitrate below is false for them, and only "-default" and "-original"
         // audio ids can get automatic audio bitrate.
-        var autoAudio = !preset.SupportsVideo && !preset.Id.EndsWith("-default", StringComparison.Ordinal) &&
-                        !preset.Id.EndsWith("-original", StringComparison.Ordinal);
+        var fixedBitrateAudio = !preset.SupportsVideo && !preset.Id.EndsWith("-default", StringComparison.Ordinal) &&
+                                !preset.Id.EndsWith("-original", StringComparison.Ordinal);
         // A video preset in Quality rate mode, such as the VBR ones, encodes with variable bitrate
         // and is excluded from automatic video bitrate.
         var variableOutput = preset.SupportsVideo && preset.DefaultRateMode == EncodingRateMode.Quality && !still && !gif;
         var autoVideo = preset.SupportsVideo && !legacy && preset.Id != "pro-mxf-50" && !still && !gif
             && !preset.IsRemux && !variableOutput && preset.Id != "pro-powerpoint";
         // The "&&" binds to the whole "is ... or ..." pattern. The encoder must be in the list and
-        // the preset must be neither legacy nor auto audio.
+        // the preset must be neither legacy nor fixed-bitrate audio.
         var autoAudioBitrate = preset.AudioEncoder is "aac" or "ac3" or "mp2" or "libmp3lame"
-            or "wmav2" or "libopus" or "libvorbis" && !legacy && !autoAudio;
+            or "wmav2" or "libopus" or "libvorbis" && !legacy && !fixedBitrateAudio;
         var resolutionParts = preset.DefaultResolution.Split('x');
         // A resolution of "Same as source" has no 'x' and so never counts as high. Only an
         // explicit height of 1080 or more chooses the H.264 "high" profile.
