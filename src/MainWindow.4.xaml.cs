@@ -534,7 +534,7 @@ public partial class MainWindow
     private void OutputTarget_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not Button { Tag: OutputTargetViewModel target } ||
-            !target.IsEnabled || target.PresetId is not { } presetId)
+            !target.IsEnabled || target.Definition.PresetId is not { } presetId)
             return;
         if (presetId is "disc-dvd")
         {

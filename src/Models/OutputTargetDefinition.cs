@@ -19,5 +19,4 @@ public sealed class OutputTargetViewModel
     public required OutputTargetDefinition Definition { get; init; }
     public string Label { get; init; } = string.Empty;
     public bool IsEnabled { get; set; }
-    public string? PresetId => Definition.PresetId;
 }
