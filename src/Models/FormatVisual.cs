@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using FreeVideoConverter.Models;
 
 namespace FreeVideoConverter.Models;
 
@@ -129,7 +128,6 @@ public sealed record FormatVisual(
     {
         if (category == "Devices")
         {
-            string deviceLabel = label == "Apple" ? "Apple" : label;
             string symbol = label switch
             {
                 "TVs" => "display",
@@ -137,7 +135,7 @@ public sealed record FormatVisual(
                 "Tablets" or "Amazon Kindle" => "tablet",
                 _ => "phone"
             };
-            return new(deviceLabel, string.Empty, symbol, true);
+            return new(label, string.Empty, symbol, true);
         }
         if (category == "Images")
             return new(badge, string.Empty, ImageSymbol(badge), true);
@@ -152,7 +150,7 @@ public sealed record FormatVisual(
                     : "audio";
             return new(audioBadge, detail, symbol, true);
         }
-        FormatVisual described = label switch
+        return label switch
         {
             "DVD-Compatible Video" => new("DVD", "VIDEO", "disc", true),
             "HEVC (H.265)" => new("HEVC", "H.265", "codec", true),
@@ -166,7 +164,6 @@ public sealed record FormatVisual(
             _ when badge == "MORE" => new("+", category.ToUpperInvariant(), "folder", true),
             _ => new(badge, "VIDEO", "file", true)
         };
-        return described;
     }
 
     private static string ImageSymbol(string badge) => badge switch
