@@ -347,8 +347,6 @@ public partial class MainWindow
                     await _discTitleAdapter.ReleaseAsync(item);
                 }
             }
-            // Every item is queued or released by now, so the finally block has nothing left.
-            unownedPreparedItems = Array.Empty<MediaItem>();
             OverallStatusText.Text = T("Added {0} file(s)", added);
             DetailStatusText.Text = T("Choose an output preset, then convert.");
         }
